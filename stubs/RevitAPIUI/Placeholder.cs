@@ -1,0 +1,2 @@
+// Stand-in of the host API (RevitAPIUI): see README.md.
+namespace Autodesk.Revit.UI { }

@@ -1,0 +1,2 @@
+using Xunit;
+namespace JALNOTIA.Tests { public class PlaceholderTests { [Fact] public void Runs() { Assert.True(true); } } }
