@@ -92,7 +92,8 @@ namespace JALNOTIA
             return report;
         }
 
-        private static JalnotiaRepairItem EnsureOpeningNumberParameter(Document doc)
+        /// <summary>With inOpenTransaction the binding joins the caller's transaction instead of its own.</summary>
+        internal static JalnotiaRepairItem EnsureOpeningNumberParameter(Document doc, bool inOpenTransaction = false)
         {
             var item = new JalnotiaRepairItem
             {
@@ -211,7 +212,7 @@ namespace JALNOTIA
                         doc,
                         "JALNOTIA Install Opening Number Parameter"))
                 {
-                    transaction.Start();
+                    if (!inOpenTransaction) transaction.Start();
 
                     bool inserted =
                         doc.ParameterBindings.Insert(
@@ -227,7 +228,7 @@ namespace JALNOTIA
                             GroupTypeId.IdentityData);
                     }
 
-                    transaction.Commit();
+                    if (!inOpenTransaction) transaction.Commit();
                 }
 
                 if (!HasProjectParameter(

@@ -3,7 +3,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         private int documentCount;
 
@@ -12,7 +12,9 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Creates an empty project document, as the host's New Project does.</summary>
         public Document NewProjectDocument(UnitSystem unitSystem)
         {
-            return new Document(this, "Project" + (++documentCount));
+            var document = new Document(this, "Project" + (++documentCount));
+            document.AddTemplateContent();
+            return document;
         }
     }
 }
@@ -20,4 +22,15 @@ namespace Autodesk.Revit.ApplicationServices
 namespace Autodesk.Revit.DB
 {
     public enum UnitSystem { Imperial, Metric }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    /// <summary>The application as an add-in sees it while it starts.</summary>
+    public class ControlledApplication
+    {
+        internal ControlledApplication(Application application) { Application = application; }
+        internal Application Application { get; }
+        public string VersionNumber { get { return Application.VersionNumber; } }
+    }
 }

@@ -134,6 +134,11 @@ namespace Autodesk.Revit.DB
         {
             if (scopes.Count == 0 || scopes[scopes.Count - 1] != scope)
                 throw new Exceptions.InvalidOperationException("Only the innermost transaction can be ended.");
+            if (commit && scope.Kind == TransactionScope.ScopeKind.Transaction)
+            {
+                try { UpdaterRegistry.Run(this, scope); }
+                catch { scopes.RemoveAt(scopes.Count - 1); scope.Undo(); throw; }
+            }
             scopes.RemoveAt(scopes.Count - 1);
             if (!commit)
             {

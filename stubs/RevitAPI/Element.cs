@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Element
     {
-        private readonly List<Parameter> parameters = new List<Parameter>();
+        private List<Parameter> parameters = new List<Parameter>();
         private string name = "";
 
         public Document Document { get; internal set; }
@@ -26,11 +26,13 @@ namespace Autodesk.Revit.DB
         /// <summary>Sets the name while the element is built (no undo step).</summary>
         internal void InitName(string value) { name = value ?? ""; }
 
-        public ParameterSet Parameters { get { return new ParameterSet(parameters); } }
+        private IEnumerable<Parameter> AllParameters { get { return parameters.Concat(BoundParameters()); } }
+
+        public ParameterSet Parameters { get { return new ParameterSet(AllParameters); } }
 
         public Parameter LookupParameter(string name)
         {
-            return parameters.FirstOrDefault(p => p.Definition.Name == name);
+            return AllParameters.FirstOrDefault(p => p.Definition.Name == name);
         }
 
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -40,12 +42,12 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(Definition definition)
         {
-            return definition == null ? null : parameters.FirstOrDefault(p => p.Definition.Matches(definition));
+            return definition == null ? null : AllParameters.FirstOrDefault(p => p.Definition.Matches(definition));
         }
 
         public Parameter get_Parameter(Guid guid)
         {
-            return parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+            return AllParameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         }
 
         internal Parameter AddParameter(Parameter parameter)
@@ -56,6 +58,12 @@ namespace Autodesk.Revit.DB
         }
 
         internal void RemoveParameter(Parameter parameter) { parameters.Remove(parameter); }
+
+        /// <summary>Gives a cloned element its own copies of the stored parameters (types have no computed ones).</summary>
+        private void ResetParametersFrom(Element source)
+        {
+            parameters = source.parameters.Where(p => !p.IsComputed).Select(p => p.CopyFor(this)).ToList();
+        }
 
         /// <summary>True when deleting <paramref name="other"/> must delete this element too.</summary>
         internal virtual bool DependsOn(Element other) { return false; }
@@ -135,6 +143,14 @@ namespace Autodesk.Revit.DB
         public bool HasValue { get { return read != null ? read() != null : hasValue; } }
 
         internal object Raw { get { return read != null ? read() : stored; } }
+        internal bool IsComputed { get { return read != null; } }
+
+        internal Parameter CopyFor(Element owner)
+        {
+            var copy = (Parameter)MemberwiseClone();
+            copy.Element = owner;
+            return copy;
+        }
 
         public string AsString() { return StorageType == StorageType.String ? (string)Raw : null; }
         public int AsInteger() { return StorageType == StorageType.Integer && Raw != null ? Convert.ToInt32(Raw) : 0; }
@@ -222,6 +238,10 @@ namespace Autodesk.Revit.DB
             { BuiltInCategory.OST_PipeCurves, "Pipes" },
             { BuiltInCategory.OST_TitleBlocks, "Title Blocks" },
             { BuiltInCategory.OST_Walls, "Walls" },
+            { BuiltInCategory.OST_PipeTags, "Pipe Tags" },
+            { BuiltInCategory.OST_RvtLinks, "RVT Links" },
+            { BuiltInCategory.OST_DuctTags, "Duct Tags" },
+            { BuiltInCategory.OST_GenericModelTags, "Generic Model Tags" },
         };
 
         private static readonly Dictionary<BuiltInCategory, Category> Shared = new Dictionary<BuiltInCategory, Category>();

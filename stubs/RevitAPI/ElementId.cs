@@ -59,6 +59,10 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         OST_CableTray = -2008130,
+        OST_PipeTags,
+        OST_RvtLinks,
+        OST_DuctTags,
+        OST_GenericModelTags,
         OST_Conduit,
         OST_Dimensions,
         OST_DuctCurves,
