@@ -18,7 +18,7 @@ namespace JALNOTIA
         /// One shared client for every call; the 20-second timeout applies to each request, and a
         /// timeout surfaces as an exception to the caller rather than an error DTO.
         /// </summary>
-        private static readonly HttpClient Client = CreateClient();
+        internal static readonly HttpClient Client = CreateClient();
 
         private static HttpClient CreateClient()
         {
@@ -131,7 +131,7 @@ namespace JALNOTIA
             return dto;
         }
 
-        private static string Serialize(object value)
+        internal static string Serialize(object value)
         {
             // A null request still sends a valid empty JSON object.
             if (value == null)
@@ -149,7 +149,7 @@ namespace JALNOTIA
             }
         }
 
-        private static T Deserialize<T>(string json) where T : class
+        internal static T Deserialize<T>(string json) where T : class
         {
             // Whitespace-only and empty bodies, such as a 204 response, map to null without
             // reaching the serializer.
@@ -311,7 +311,20 @@ namespace JALNOTIA
 
     internal static class JalnotiaBackendConfig
     {
-        public const string ProjectUrl = "https://backend-project.example";
+        public const string DefaultProjectUrl = "https://backend-project.example";
+
+        /// <summary>
+        /// The environment variable JALNOTIA_BACKEND_URL points the add-in at another server (a
+        /// local one for tests); otherwise the default.
+        /// </summary>
+        public static string ProjectUrl
+        {
+            get
+            {
+                var configured = Environment.GetEnvironmentVariable("JALNOTIA_BACKEND_URL");
+                return string.IsNullOrWhiteSpace(configured) ? DefaultProjectUrl : configured.Trim().TrimEnd('/');
+            }
+        }
         public const string PublishableKey = "YOUR_PUBLISHABLE_KEY";
 
         public static string AuthBaseUrl

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
 
 namespace JALNOTIA
 {
@@ -118,5 +121,31 @@ namespace JALNOTIA
         [DataMember(Name = "server_time")] public string ServerTime { get; set; }
         [DataMember(Name = "total")] public int Total { get; set; }
         [DataMember(Name = "counts")] public Dictionary<string, int> Counts { get; set; }
+    }
+
+    internal static class JalnotiaCloudApiClient
+    {
+        /// <summary>
+        /// Posts one request to the sync API with the project key and the user's bearer token, as
+        /// JalnotiaApiClient.CallAccountApiAsync does for the account API.
+        /// </summary>
+        internal static async Task<JalnotiaCloudResponseDto> CallAsync(string accessToken, JalnotiaCloudRequestDto request)
+        {
+            var message = new HttpRequestMessage(HttpMethod.Post, JalnotiaBackendConfig.SyncApiUrl);
+            message.Headers.Add("apikey", JalnotiaBackendConfig.PublishableKey);
+            message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            message.Content = new StringContent(JalnotiaApiClient.Serialize(request), Encoding.UTF8, "application/json");
+
+            var response = await JalnotiaApiClient.Client.SendAsync(message);
+            string responseJson = await response.Content.ReadAsStringAsync();
+            var dto = JalnotiaApiClient.Deserialize<JalnotiaCloudResponseDto>(responseJson) ?? new JalnotiaCloudResponseDto
+            {
+                Ok = false,
+                Error = "Invalid response from JALNOTIA Cloud."
+            };
+            if (!response.IsSuccessStatusCode && string.IsNullOrWhiteSpace(dto.Error))
+                dto.Error = "JALNOTIA Cloud returned HTTP " + ((int)response.StatusCode) + ".";
+            return dto;
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace JALNOTIA
             if (account == null)
                 return false;
 
-            if (permission == JalnotiaPermission.UseLicensedCommands)
+            if (permission == JalnotiaPermission.UseJalnotia)
             {
                 string ignored;
                 return JalnotiaLicenseService.CanUseJalnotia(account, out ignored);
