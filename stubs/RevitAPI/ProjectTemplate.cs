@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The stand-in keeps every derived value current, so there is nothing left to compute.</summary>
         public void Regenerate() { RequireTransaction(); }
 
-        /// <summary>A level with its floor plan, a solid fill pattern, and pipe, duct and system types.</summary>
+        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct and system types, a wall type and a floor type.</summary>
         internal void AddTemplateContent()
         {
             AddWithoutUndo(new ProjectInfo()).InitName("Project Name");
@@ -31,6 +31,8 @@ namespace Autodesk.Revit.DB
             AddWithoutUndo(new DuctType { Shape = ConnectorProfileType.Round, Category = Category.Of(BuiltInCategory.OST_DuctCurves) }).InitName("Round Duct");
             AddWithoutUndo(new PipingSystemType { Classification = "Domestic Cold Water" }).InitName("Domestic Cold Water");
             AddWithoutUndo(new MechanicalSystemType { Classification = "Supply Air" }).InitName("Supply Air");
+            AddWithoutUndo(new WallType { Category = Category.Of(BuiltInCategory.OST_Walls) }).InitName("Generic - 200mm");
+            AddWithoutUndo(new FloorType { Category = Category.Of(BuiltInCategory.OST_Floors) }).InitName("Generic 200mm");
         }
     }
 }

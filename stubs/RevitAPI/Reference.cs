@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The reference for a sub-element token, or null when this element has no such part.</summary>
         internal virtual Reference ResolveReference(string token)
         {
-            return token.Length == 0 ? new Reference(this) : null;
+            return token.Length == 0 ? new Reference(this) : ResolveGeometryReference(token);
         }
 
         /// <summary>The document a link instance shows; null for other elements.</summary>
