@@ -145,10 +145,10 @@ namespace JALNOTIA
             int existing;
             counts.TryGetValue(result.Status, out existing);
             counts[result.Status] = existing + 1;
-            // Only outcomes other than Updated, Unchanged and Preserved are listed per element. At
+            // Only outcomes other than Assigned, Unchanged and Preserved are listed per element. At
             // most 12 lines are kept so the summary dialog stays readable, but the counts still
             // include every opening.
-            if (result.Status != DisciplineWriteStatus.Updated &&
+            if (result.Status != DisciplineWriteStatus.Assigned &&
                 result.Status != DisciplineWriteStatus.Unchanged &&
                 result.Status != DisciplineWriteStatus.Preserved && details.Count < 12)
                 details.Add("Element " + opening.Id.Value + ": " + result.Message);
