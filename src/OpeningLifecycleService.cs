@@ -112,6 +112,27 @@ namespace JALNOTIA
         }
 
         /// <summary>
+        /// Submits an opening for review: SUBMITTED, a new revision, the submit time. Refused for an
+        /// opening without a record and for one already submitted or approved.
+        /// </summary>
+        internal static bool Submit(Element element, out string error)
+        {
+            error = "";
+            var record = Read(element);
+            if (record == null) error = "The opening has no lifecycle record; run Initialize first.";
+            else if (record.Status == OpeningLifecycleStatus.Submitted) error = "The opening is already submitted.";
+            else if (record.Status == OpeningLifecycleStatus.Approved) error = "The opening is already approved.";
+            if (error.Length > 0) return false;
+            record.Status = OpeningLifecycleStatus.Submitted;
+            record.Revision = Math.Max(1, record.Revision) + 1;
+            record.SubmittedAtUtc = Now();
+            record.ModifiedAtUtc = record.SubmittedAtUtc;
+            record.LastChange = "Submitted for review";
+            Write(element, record);
+            return true;
+        }
+
+        /// <summary>
         /// Takes a status downloaded from the cloud. Refused for an element without a record, an
         /// unknown status, or a row older than the model's own revision.
         /// </summary>
