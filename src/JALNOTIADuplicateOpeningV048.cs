@@ -219,15 +219,32 @@ namespace JALNOTIA
                 }
                 var window=new DuplicateReviewWindow(rows,items.Count,view.Name);
                 window.ShowDialog();
-                if(window.SelectedGroup.HasValue)
+                return ApplyReview(uidoc,rows,window.SelectedGroup,window.DeleteRequested,ref message);
+            }
+            catch(Exception ex)
+            {
+                // Failures outside the deletion block return the full exception text.
+                message=ex.ToString();return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// What the review window asked for: show one group, or delete the checked copies.
+        /// </summary>
+        internal static Result ApplyReview(UIDocument uidoc,IList<DuplicateRow> rows,int? selectedGroup,bool deleteRequested,ref string message)
+        {
+            Document doc=uidoc.Document;
+            try
+            {
+                if(selectedGroup.HasValue)
                 {
-                    var ids=rows.Where(r=>r.Group==window.SelectedGroup.Value).Select(r=>new ElementId(r.ElementId)).ToList();
+                    var ids=rows.Where(r=>r.Group==selectedGroup.Value).Select(r=>new ElementId(r.ElementId)).ToList();
                     uidoc.Selection.SetElementIds(ids);
                     // A failure to show the elements still leaves them selected.
                     try{uidoc.ShowElements(ids);}catch{}
                     return Result.Succeeded;
                 }
-                if(!window.DeleteRequested)return Result.Succeeded;
+                if(!deleteRequested)return Result.Succeeded;
                 var selected=rows.Where(r=>r.Delete).ToList();
                 if(selected.Count==0)return Result.Cancelled;
                 // A group fails if every one of its rows is checked.

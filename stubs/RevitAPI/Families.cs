@@ -60,6 +60,10 @@ namespace Autodesk.Revit.DB
         public Element Host { get; }
         public XYZ HandOrientation { get { return hand; } }
         public XYZ FacingOrientation { get { return facing; } }
+        public bool FacingFlipped { get { return false; } }
+        /// <summary>Deleting the host deletes the instances it hosts.</summary>
+        internal override bool DependsOn(Element other) { return ReferenceEquals(Host, other); }
+        public bool HandFlipped { get { return false; } }
 
         public override Location Location
         {

@@ -55,6 +55,13 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
 
+        /// <summary>The host zooms the active view to the elements; the stand-in has no window to zoom.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds)
+        {
+            if (elementIds.Any(id => Document.GetElement(id) == null))
+                throw new Exceptions.ArgumentException("An element does not exist in the document.");
+        }
+
         public View ActiveView
         {
             get { return Document.ActiveView; }
