@@ -192,19 +192,7 @@ namespace JALNOTIA
                 if (!ModelDisciplineWorkflow.EditMappings(data.Application, doc,
                     ModelDisciplineService.LoadMappings(doc), null, out mappings))
                     return Result.Cancelled;
-                using (var transaction = new Transaction(doc, "JALNOTIA configure model disciplines"))
-                {
-                    transaction.Start();
-                    ModelDisciplineService.SaveMappings(doc, mappings);
-                    // If Revit refuses the commit, the command fails without showing the saved
-                    // message.
-                    if (transaction.Commit() != TransactionStatus.Committed)
-                        return Result.Failed;
-                }
-                TaskDialog.Show("JALNOTIA - Model Disciplines", "Model mapping saved. New automatic "
-                    + "openings will fill an empty Related Discipline.\nUse Fill Discipline to "
-                    + "apply it to existing automatic openings.");
-                return Result.Succeeded;
+                return Save(doc, mappings);
             }
             catch (Exception ex)
             {
@@ -212,6 +200,24 @@ namespace JALNOTIA
                 JalnotiaLogService.Error("ConfigureModelDisciplines", ex);
                 return Result.Failed;
             }
+        }
+
+        /// <summary>The work after the window: saves the mappings it returned, replacing the stored ones.</summary>
+        internal static Result Save(Document doc, Dictionary<string, string> mappings)
+        {
+            using (var transaction = new Transaction(doc, "JALNOTIA configure model disciplines"))
+            {
+                transaction.Start();
+                ModelDisciplineService.SaveMappings(doc, mappings);
+                // If Revit refuses the commit, the command fails without showing the saved
+                // message.
+                if (transaction.Commit() != TransactionStatus.Committed)
+                    return Result.Failed;
+            }
+            TaskDialog.Show("JALNOTIA - Model Disciplines", "Model mapping saved. New automatic "
+                + "openings will fill an empty Related Discipline.\nUse Fill Discipline to "
+                + "apply it to existing automatic openings.");
+            return Result.Succeeded;
         }
     }
 
@@ -229,85 +235,7 @@ namespace JALNOTIA
                     TaskDialog.Show("JALNOTIA - Fill Discipline", reason);
                     return Result.Cancelled;
                 }
-                var uiDoc = data.Application.ActiveUIDocument;
-                var doc = uiDoc.Document;
-                var selection = uiDoc.Selection.GetElementIds();
-                bool selected = selection.Count > 0;
-                // With a selection, only selected elements are considered. Otherwise the active
-                // view is scanned. Either way only pipes and ducts with a non-blank source key are
-                // kept. An id that returns null from GetElement fails the type test and is
-                // dropped.
-                var openings = (selected
-                    ? selection.Select(doc.GetElement)
-                    : new FilteredElementCollector(doc, doc.ActiveView.Id)
-                        .WhereElementIsNotElementType().ToElements())
-                    .Where(e => (e is Plumbing.Pipe || e is Mechanical.Duct)
-                        && !string.IsNullOrWhiteSpace(ModelDisciplineService.GetSourceKey(e)))
-                    .ToList();
-                if (openings.Count == 0)
-                {
-                    TaskDialog.Show("JALNOTIA - Fill Discipline", selected
-                        ? "No automatic JALNOTIA opening markers with source data are selected. "
-                          + "Select the opening elements themselves."
-                        : "No automatic JALNOTIA opening markers with source data were found in "
-                          + "the active view.");
-                    return Result.Cancelled;
-                }
-
-                var mappings = ModelDisciplineService.LoadMappings(doc);
-                var requiredKeys = ModelDisciplineWorkflow.RequiredModelKeys(doc,
-                    openings.Select(ModelDisciplineService.GetSourceKey));
-                // An existing key whose value is blank still counts as mapped here, so it does not
-                // reopen the dialog.
-                bool missingMapping = requiredKeys.Any(k => !mappings.ContainsKey(k));
-                // The dialog opens only when a required model key has no stored entry, and it
-                // lists only those required models. Cancelling returns before anything is written.
-                if (missingMapping && !ModelDisciplineWorkflow.EditMappings(
-                    data.Application, doc, mappings, requiredKeys, out mappings))
-                    return Result.Cancelled;
-
-                var dialog = new TaskDialog("JALNOTIA - Fill Discipline")
-                {
-                    TitleAutoPrefix = false,
-                    MainInstruction = "Fill empty Related Discipline on "
-                        + openings.Count + " automatic openings?",
-                    MainContent = "Scope: " + (selected ? "selected opening elements" : "active view") + ".\n"
-                        + "The source model mapping will be used. Existing values are preserved. "
-                        + "No geometry, numbering or source model will be changed. The operation can be undone.",
-                    CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
-                    DefaultButton = TaskDialogResult.No
-                };
-                if (dialog.Show() != TaskDialogResult.Yes)
-                    return Result.Cancelled;
-
-                var summary = new ModelDisciplineSummary();
-                // Marks the following writes as internal. The finally block always ends the mark,
-                // even on an exception or an early Failed return, so later user edits are not
-                // treated as internal.
-                OpeningChangeMonitor.BeginInternalUpdate();
-                try
-                {
-                    using (var transaction = new Transaction(doc, "JALNOTIA fill opening disciplines"))
-                    {
-                        transaction.Start();
-                        // Mappings edited in the dialog are saved in the same transaction as the
-                        // fills, so a single undo reverts both. When nothing was missing, the
-                        // stored mappings are left untouched.
-                        if (missingMapping)
-                            ModelDisciplineService.SaveMappings(doc, mappings);
-                        foreach (var opening in openings)
-                            summary.Add(opening, ModelDisciplineWorkflow.ApplySafely(
-                                opening, ModelDisciplineService.GetSourceKey(opening), mappings));
-                        if (transaction.Commit() != TransactionStatus.Committed)
-                            return Result.Failed;
-                    }
-                }
-                finally
-                {
-                    OpeningChangeMonitor.EndInternalUpdate();
-                }
-                TaskDialog.Show("JALNOTIA - Fill Discipline", summary.ToString());
-                return Result.Succeeded;
+                return Fill(data);
             }
             catch (Exception ex)
             {
@@ -315,6 +243,90 @@ namespace JALNOTIA
                 JalnotiaLogService.Error("FillOpeningDisciplines", ex);
                 return Result.Failed;
             }
+        }
+
+        /// <summary>The work after the licence and document check (CanEdit).</summary>
+        internal static Result Fill(ExternalCommandData data)
+        {
+            var uiDoc = data.Application.ActiveUIDocument;
+            var doc = uiDoc.Document;
+            var selection = uiDoc.Selection.GetElementIds();
+            bool selected = selection.Count > 0;
+            // With a selection, only selected elements are considered. Otherwise the active
+            // view is scanned. Either way only pipes and ducts with a non-blank source key are
+            // kept. An id that returns null from GetElement fails the type test and is
+            // dropped.
+            var openings = (selected
+                ? selection.Select(doc.GetElement)
+                : new FilteredElementCollector(doc, doc.ActiveView.Id)
+                    .WhereElementIsNotElementType().ToElements())
+                .Where(e => (e is Plumbing.Pipe || e is Mechanical.Duct)
+                    && !string.IsNullOrWhiteSpace(ModelDisciplineService.GetSourceKey(e)))
+                .ToList();
+            if (openings.Count == 0)
+            {
+                TaskDialog.Show("JALNOTIA - Fill Discipline", selected
+                    ? "No automatic JALNOTIA opening markers with source data are selected. "
+                      + "Select the opening elements themselves."
+                    : "No automatic JALNOTIA opening markers with source data were found in "
+                      + "the active view.");
+                return Result.Cancelled;
+            }
+
+            var mappings = ModelDisciplineService.LoadMappings(doc);
+            var requiredKeys = ModelDisciplineWorkflow.RequiredModelKeys(doc,
+                openings.Select(ModelDisciplineService.GetSourceKey));
+            // An existing key whose value is blank still counts as mapped here, so it does not
+            // reopen the dialog.
+            bool missingMapping = requiredKeys.Any(k => !mappings.ContainsKey(k));
+            // The dialog opens only when a required model key has no stored entry, and it
+            // lists only those required models. Cancelling returns before anything is written.
+            if (missingMapping && !ModelDisciplineWorkflow.EditMappings(
+                data.Application, doc, mappings, requiredKeys, out mappings))
+                return Result.Cancelled;
+
+            var dialog = new TaskDialog("JALNOTIA - Fill Discipline")
+            {
+                TitleAutoPrefix = false,
+                MainInstruction = "Fill empty Related Discipline on "
+                    + openings.Count + " automatic openings?",
+                MainContent = "Scope: " + (selected ? "selected opening elements" : "active view") + ".\n"
+                    + "The source model mapping will be used. Existing values are preserved. "
+                    + "No geometry, numbering or source model will be changed. The operation can be undone.",
+                CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
+                DefaultButton = TaskDialogResult.No
+            };
+            if (dialog.Show() != TaskDialogResult.Yes)
+                return Result.Cancelled;
+
+            var summary = new ModelDisciplineSummary();
+            // Marks the following writes as internal. The finally block always ends the mark,
+            // even on an exception or an early Failed return, so later user edits are not
+            // treated as internal.
+            OpeningChangeMonitor.BeginInternalUpdate();
+            try
+            {
+                using (var transaction = new Transaction(doc, "JALNOTIA fill opening disciplines"))
+                {
+                    transaction.Start();
+                    // Mappings edited in the dialog are saved in the same transaction as the
+                    // fills, so a single undo reverts both. When nothing was missing, the
+                    // stored mappings are left untouched.
+                    if (missingMapping)
+                        ModelDisciplineService.SaveMappings(doc, mappings);
+                    foreach (var opening in openings)
+                        summary.Add(opening, ModelDisciplineWorkflow.ApplySafely(
+                            opening, ModelDisciplineService.GetSourceKey(opening), mappings));
+                    if (transaction.Commit() != TransactionStatus.Committed)
+                        return Result.Failed;
+                }
+            }
+            finally
+            {
+                OpeningChangeMonitor.EndInternalUpdate();
+            }
+            TaskDialog.Show("JALNOTIA - Fill Discipline", summary.ToString());
+            return Result.Succeeded;
         }
     }
 

@@ -71,194 +71,7 @@ namespace JALNOTIA
                 var selected = window.ShowDialog();
                 if (selected != true) return Result.Cancelled;
                 var options = window.Options;
-                var optionsError = options.Validate(modelChoices);
-                if (optionsError != null) throw new InvalidOperationException(optionsError);
-                var selectionLabel = options.Describe(modelChoices);
-                var systems = new List<ShapeElement>();
-                var hosts = new List<ShapeElement>();
-                int skippedLinks = 0, ignoredArchitecturalFloors = 0;
-                Collect(doc, null, Transform.Identity, scope, options, systems, hosts, ref ignoredArchitecturalFloors);
-                foreach (var instance in new FilteredElementCollector(doc, view.Id).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
-                {
-                    if (!options.SourceModels.Contains(instance.UniqueId) && !options.HostModels.Contains(instance.UniqueId)) continue;
-                    var linked = instance.GetLinkDocument();
-                    if (linked == null) { skippedLinks++; continue; }
-                    Collect(linked, instance, instance.GetTotalTransform(), scope, options, systems, hosts, ref ignoredArchitecturalFloors);
-                }
-                var allPipes = new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>().ToList();
-                var allDucts = new FilteredElementCollector(doc).OfClass(typeof(Duct)).Cast<Duct>().ToList();
-                // Markers created by this command are excluded, so templates always come from
-                // manual elements.
-                var pipeTemplate = allPipes.FirstOrDefault(x => !(IsAutomatic(x)));
-                var ductTemplate = allDucts.FirstOrDefault(x => !(IsAutomatic(x)) && x.ConnectorManager.Connectors.Cast<Connector>().Any(c => c.Shape == ConnectorProfileType.Rectangular));
-                // Only pipes and ducts in the active model are indexed. Openings are always
-                // created as Pipe or Duct elements here.
-                var existing = IndexExisting(allPipes.Cast<MEPCurve>().Concat(allDucts));
-                var used = new HashSet<string>();
-                var raw = new List<Request>();
-                int intersections = 0, unsupported = 0, failures = 0, manualExisting = 0, manualDifferent = 0, skippedVerticalWallPipes = 0;
-                var differentManualIds = new List<string>();
-                foreach (var host in hosts)
-                {
-                    foreach (var sys in systems)
-                    {
-                        // The coarse outline test avoids costly Boolean operations on pairs that
-                        // cannot touch.
-                        if (!Intersects(host.Bounds, sys.Bounds)) continue;
-                        string baseKey = host.Source + ":" + host.Element.UniqueId + "|" + sys.Source + ":" + sys.Element.UniqueId;
-                        bool has = false;
-                        BoundingBoxXYZ union = null;
-                        foreach (var a in host.Solids)
-                        {
-                            foreach (var b in sys.Solids)
-                            {
-                                if (!Intersects(Bounds(a), Bounds(b))) continue;
-                                try
-                                {
-                                    var solid = BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Intersect);
-                                    // Near-zero volumes (below 1e-7 cubic feet) are treated as
-                                    // mere touching, not as a crossing.
-                                    if (solid == null || solid.Volume < 0.0000001) continue;
-                                    has = true;
-                                    var o = Bounds(solid);
-                                    if (union == null) union = new BoundingBoxXYZ { Min = o.MinimumPoint, Max = o.MaximumPoint };
-                                    else union = new BoundingBoxXYZ { Min = Min(union.Min, o.MinimumPoint), Max = Max(union.Max, o.MaximumPoint) };
-                                }
-                                catch (Autodesk.Revit.Exceptions.InvalidOperationException) { failures++; }
-                                catch (ArgumentException) { failures++; }
-                            }
-                        }
-                        if (!has) continue;
-                        intersections++;
-                        // The crossing is still counted as an intersection before the duplicate
-                        // check. A host/system pair yields at most one request, even though many
-                        // solid pairs may overlap.
-                        if (!used.Add(baseKey)) continue;
-                        // Only the inner loop is left here; the matching check after the loop
-                        // stops the outer loop. Crossings beyond 500 requests are dropped
-                        // silently.
-                        if (raw.Count >= MaxRequests) break;
-                        Request req = null;
-                        bool verticalWallPipe = false;
-                        try
-                        {
-                            // The out flag is assigned at the start of BuildRequest, so a vertical
-                            // wall pipe is reported as skipped rather than unsupported. An
-                            // exception thrown before that point leaves the flag false.
-                            req = BuildRequest(sys, host, baseKey, union, existing.ContainsKey(baseKey), options, out verticalWallPipe);
-                        }
-                        catch (Exception ex) { failures++; JalnotiaLogService.Error("BuildOpeningRequest", ex); }
-                        if (verticalWallPipe) skippedVerticalWallPipes++;
-                        else if (req == null) { unsupported++; }
-                        else raw.Add(req);
-                    }
-                    if (raw.Count >= MaxRequests) break;
-                }
-                var requests = MergeNearbyRequests(raw, existing);
-                var placeable = new List<Request>();
-                int skippedDuplicates = 0;
-                foreach (var request in requests)
-                {
-                    // Each covered key begins with "hostSource:hostUid", so splitting at the first
-                    // '|' gives the host part.
-                    var coveredHosts = request.CoveredKeys.Select(key => key.Split('|')[0]).Distinct().ToList();
-                    // An existing marker whose saved hosts are not all covered by this merged
-                    // request is left alone. This avoids shrinking an opening that spans hosts
-                    // outside the current crossings.
-                    if (request.CoveredKeys.Where(existing.ContainsKey).Select(key => existing[key]).Distinct()
-                        .Any(marker => !OpeningCreationOptions.CoversSavedHosts(OpeningHostClassificationService.GetSavedHostKeys(marker), coveredHosts)))
-                    { skippedDuplicates++; continue; }
-                    ElementId manualId = ElementId.InvalidElementId;
-                    // Existing automatic openings are never compared against manual ones; only new
-                    // requests are. A manual match of either size suppresses placement.
-                    ManualMatch manual = request.Existing ? ManualMatch.None : FindManualMatch(request, allPipes, allDucts, out manualId);
-                    if (manual != ManualMatch.None)
-                    {
-                        if (manual == ManualMatch.SameSize) manualExisting++;
-                        else { manualDifferent++; if (differentManualIds.Count < 10) differentManualIds.Add(manualId.Value.ToString()); }
-                        continue;
-                    }
-                    // New openings copy the type of a manual pipe (round) or a manual rectangular
-                    // duct. Without such a template the request cannot be created and is counted
-                    // as unsupported.
-                    if ((!request.Round && ductTemplate == null) || (request.Round && pipeTemplate == null)) unsupported++;
-                    else placeable.Add(request);
-                }
-                if (placeable.Count == 0)
-                {
-                    TaskDialog.Show("JALNOTIA - Create Openings", "View scope: " + scope.Description + "\n" + selectionLabel + "\nRequests: 0\nCrossings: " + intersections + "\nUnsupported profiles/sloped floor crossings: " + unsupported + "\nVertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + "\nNonstructural floors excluded by selection: " + ignoredArchitecturalFloors + "\nExisting merged openings kept for review: " + skippedDuplicates + "\nExisting manual openings nearby: " + manualExisting + "\nExisting openings with sizes to review: " + manualDifferent + "\nReview Element IDs: " + string.Join(", ", differentManualIds) + "\nGeometry failures: " + failures + "\nUnavailable links: " + skippedLinks);
-                    return Result.Succeeded;
-                }
-                var modelDisciplines = ModelDisciplineService.LoadMappings(doc);
-                var unmappedModelKeys = ModelDisciplineWorkflow.RequiredModelKeys(doc, placeable.Select(r => r.SourceSystem));
-                bool disciplineChanged = unmappedModelKeys.Any(key => !modelDisciplines.ContainsKey(key));
-                // Mappings are requested only for models that lack one. Cancelling that dialog
-                // cancels the whole command before anything is written.
-                if (disciplineChanged && !ModelDisciplineWorkflow.EditMappings(data.Application, doc, modelDisciplines, unmappedModelKeys, out modelDisciplines)) return Result.Cancelled;
-                int replacementCount = placeable.Sum(x => x.RedundantAutoIds.Count);
-                int placeCount = placeable.Count(x => !x.Existing);
-                int updateCount = placeable.Count - placeCount;
-                var confirmation = new TaskDialog("JALNOTIA - Create Openings");
-                confirmation.MainInstruction = "Place " + placeCount + ", update " + updateCount + ", remove " + replacementCount + " duplicate auto openings?";
-                confirmation.MainContent = "Active scope: " + scope.Description + ".\n" + selectionLabel + "\nSource systems are read from selected links only. Output uses the active model's manual Pipe/Duct types. Selected wall/floor categories only; floor requests extend 300 mm beyond both faces. Pipe insulation is included before the diameter clearance. Vertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + ". Existing markers at skipped crossings are retained. Manual openings already at a crossing are left untouched. Empty Related Discipline fields will be filled using the source model mapping; existing values are preserved. Existing openings spanning hosts outside these crossings (kept): " + skippedDuplicates + ". Existing sizes to review: " + manualDifferent + " (IDs: " + string.Join(", ", differentManualIds) + "). Unsupported profiles/sloped floor crossings: " + unsupported + ". Geometry failures: " + failures + ". Use Show details to review each proposed opening before Yes.";
-                confirmation.ExpandedContent = "Selected wall types:\n" + options.DescribeWallTypes(modelChoices) + "\n\nProposed openings:\n" + string.Join("\n", placeable.Take(30).Select((request, i) => PreviewLine(i + 1, request) + " | Discipline: " + ModelDisciplineWorkflow.Describe(doc, request.SourceSystem, modelDisciplines))) + (placeable.Count > 30 ? "\n...and " + (placeable.Count - 30) + " more in this area." : "");
-                confirmation.CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No;
-                confirmation.DefaultButton = TaskDialogResult.No;
-                if (confirmation.Show() != TaskDialogResult.Yes) return Result.Cancelled;
-                int count = 0, updated = 0, replaced = 0;
-                var summary = new ModelDisciplineSummary();
-                using (var tx = new Transaction(doc, "JALNOTIA place opening requests"))
-                {
-                    tx.Start();
-                    // The mappings are saved inside the same transaction as the openings, so a
-                    // failed commit discards both together.
-                    if (disciplineChanged) ModelDisciplineService.SaveMappings(doc, modelDisciplines);
-                    foreach (var r in placeable)
-                    {
-                        // Each opening gets its own sub-transaction, so one failed create, update
-                        // or delete rolls back only that opening while the rest still commit.
-                        using (var sub = new SubTransaction(doc))
-                        {
-                            sub.Start();
-                            try
-                            {
-                                MEPCurve curve;
-                                if (!existing.TryGetValue(r.Key, out curve)) curve = CreateNative(doc, r, pipeTemplate, ductTemplate);
-                                else UpdateNative(doc, curve, r);
-                                // The marker comment must be written for both created and updated
-                                // curves. IndexExisting relies on it to recognise the opening on
-                                // the next run.
-                                SetComment(curve, MarkerPrefix + r.Key);
-                                OpeningMetadataService.Write(curve, r.SourceSystemName, r.OpeningSize, r.Round ? "ROUND" : "RECTANGULAR", r.SourceSystem);
-                                OpeningHostClassificationService.WriteHostKeys(curve, r.CoveredKeys);
-                                OpeningLifecycleService.RegisterGeometry(curve, r.Existing ? "Automatic opening updated" : "Automatic opening created");
-                                var disciplineResult = ModelDisciplineWorkflow.ApplySafely(curve, r.SourceSystem, modelDisciplines);
-                                // Redundant markers are deleted only after the surviving opening
-                                // has been fully written, inside the same sub-transaction.
-                                foreach (var redundantId in r.RedundantAutoIds) doc.Delete(redundantId);
-                                if (sub.Commit() != TransactionStatus.Committed) { failures++; continue; }
-                                if (r.Existing) updated++; else count++; replaced += r.RedundantAutoIds.Count; summary.Add(curve, disciplineResult);
-                            }
-                            catch (Exception ex)
-                            {
-                                // Commit may already have been attempted when an exception is
-                                // raised, so a rollback is only issued while the sub-transaction
-                                // is still started.
-                                if (sub.GetStatus() == TransactionStatus.Started) sub.RollBack();
-                                failures++;
-                                JalnotiaLogService.Error("PlaceNativeOpening", ex);
-                            }
-                        }
-                    }
-                    // If the outer commit fails, every per-opening success counted above is void.
-                    if (tx.Commit() != TransactionStatus.Committed)
-                    {
-                        message = "Revit did not commit the opening update. No successful result is reported.";
-                        return Result.Failed;
-                    }
-                }
-                TaskDialog.Show("JALNOTIA - Create Openings", "View scope: " + scope.Description + "\n" + selectionLabel + "\nPlaced: " + count + "\nUpdated: " + updated + "\nRemoved duplicate auto openings: " + replaced + "\nGrouped crossings: " + (raw.Count - requests.Count) + "\nUnsupported profiles/sloped floor crossings: " + unsupported + "\nVertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + "\nNonstructural floors excluded by selection: " + ignoredArchitecturalFloors + "\nExisting merged openings kept for review: " + skippedDuplicates + "\nExisting manual openings nearby: " + manualExisting + "\nExisting openings with sizes to review: " + manualDifferent + "\nReview Element IDs: " + string.Join(", ", differentManualIds) + "\nGeometry failures: " + failures + "\nUnavailable links: " + skippedLinks + "\n\n" + summary + "\nOpenings are Pipe/Duct elements in this model; linked walls/floors are not cut.");
-                return Result.Succeeded;
+                return CreateOpenings(data, ref message, doc, view, scope, modelChoices, options);
             }
             catch (Exception ex)
             {
@@ -268,7 +81,203 @@ namespace JALNOTIA
             }
         }
 
-        private sealed class ScanScope
+        /// <summary>
+        /// The work after the options window: scans the chosen models in the view's scope and places,
+        /// updates or merges the opening markers the options ask for.
+        /// </summary>
+        internal static Result CreateOpenings(ExternalCommandData data, ref string message, Document doc, View view, ScanScope scope, List<OpeningCreationModelChoice> modelChoices, OpeningCreationOptions options)
+        {
+            var optionsError = options.Validate(modelChoices);
+            if (optionsError != null) throw new InvalidOperationException(optionsError);
+            var selectionLabel = options.Describe(modelChoices);
+            var systems = new List<ShapeElement>();
+            var hosts = new List<ShapeElement>();
+            int skippedLinks = 0, ignoredArchitecturalFloors = 0;
+            Collect(doc, null, Transform.Identity, scope, options, systems, hosts, ref ignoredArchitecturalFloors);
+            foreach (var instance in new FilteredElementCollector(doc, view.Id).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
+            {
+                if (!options.SourceModels.Contains(instance.UniqueId) && !options.HostModels.Contains(instance.UniqueId)) continue;
+                var linked = instance.GetLinkDocument();
+                if (linked == null) { skippedLinks++; continue; }
+                Collect(linked, instance, instance.GetTotalTransform(), scope, options, systems, hosts, ref ignoredArchitecturalFloors);
+            }
+            var allPipes = new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>().ToList();
+            var allDucts = new FilteredElementCollector(doc).OfClass(typeof(Duct)).Cast<Duct>().ToList();
+            // Markers created by this command are excluded, so templates always come from
+            // manual elements.
+            var pipeTemplate = allPipes.FirstOrDefault(x => !(IsAutomatic(x)));
+            var ductTemplate = allDucts.FirstOrDefault(x => !(IsAutomatic(x)) && x.ConnectorManager.Connectors.Cast<Connector>().Any(c => c.Shape == ConnectorProfileType.Rectangular));
+            // Only pipes and ducts in the active model are indexed. Openings are always
+            // created as Pipe or Duct elements here.
+            var existing = IndexExisting(allPipes.Cast<MEPCurve>().Concat(allDucts));
+            var used = new HashSet<string>();
+            var raw = new List<Request>();
+            int intersections = 0, unsupported = 0, failures = 0, manualExisting = 0, manualDifferent = 0, skippedVerticalWallPipes = 0;
+            var differentManualIds = new List<string>();
+            foreach (var host in hosts)
+            {
+                foreach (var sys in systems)
+                {
+                    // The coarse outline test avoids costly Boolean operations on pairs that
+                    // cannot touch.
+                    if (!Intersects(host.Bounds, sys.Bounds)) continue;
+                    string baseKey = host.Source + ":" + host.Element.UniqueId + "|" + sys.Source + ":" + sys.Element.UniqueId;
+                    bool has = false;
+                    BoundingBoxXYZ union = null;
+                    foreach (var a in host.Solids)
+                    {
+                        foreach (var b in sys.Solids)
+                        {
+                            if (!Intersects(Bounds(a), Bounds(b))) continue;
+                            try
+                            {
+                                var solid = BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Intersect);
+                                // Near-zero volumes (below 1e-7 cubic feet) are treated as
+                                // mere touching, not as a crossing.
+                                if (solid == null || solid.Volume < 0.0000001) continue;
+                                has = true;
+                                var o = Bounds(solid);
+                                if (union == null) union = new BoundingBoxXYZ { Min = o.MinimumPoint, Max = o.MaximumPoint };
+                                else union = new BoundingBoxXYZ { Min = Min(union.Min, o.MinimumPoint), Max = Max(union.Max, o.MaximumPoint) };
+                            }
+                            catch (Autodesk.Revit.Exceptions.InvalidOperationException) { failures++; }
+                            catch (ArgumentException) { failures++; }
+                        }
+                    }
+                    if (!has) continue;
+                    intersections++;
+                    // The crossing is still counted as an intersection before the duplicate
+                    // check. A host/system pair yields at most one request, even though many
+                    // solid pairs may overlap.
+                    if (!used.Add(baseKey)) continue;
+                    // Only the inner loop is left here; the matching check after the loop
+                    // stops the outer loop. Crossings beyond 500 requests are dropped
+                    // silently.
+                    if (raw.Count >= MaxRequests) break;
+                    Request req = null;
+                    bool verticalWallPipe = false;
+                    try
+                    {
+                        // The out flag is assigned at the start of BuildRequest, so a vertical
+                        // wall pipe is reported as skipped rather than unsupported. An
+                        // exception thrown before that point leaves the flag false.
+                        req = BuildRequest(sys, host, baseKey, union, existing.ContainsKey(baseKey), options, out verticalWallPipe);
+                    }
+                    catch (Exception ex) { failures++; JalnotiaLogService.Error("BuildOpeningRequest", ex); }
+                    if (verticalWallPipe) skippedVerticalWallPipes++;
+                    else if (req == null) { unsupported++; }
+                    else raw.Add(req);
+                }
+                if (raw.Count >= MaxRequests) break;
+            }
+            var requests = MergeNearbyRequests(raw, existing);
+            var placeable = new List<Request>();
+            int skippedDuplicates = 0;
+            foreach (var request in requests)
+            {
+                // Each covered key begins with "hostSource:hostUid", so splitting at the first
+                // '|' gives the host part.
+                var coveredHosts = request.CoveredKeys.Select(key => key.Split('|')[0]).Distinct().ToList();
+                // An existing marker whose saved hosts are not all covered by this merged
+                // request is left alone. This avoids shrinking an opening that spans hosts
+                // outside the current crossings.
+                if (request.CoveredKeys.Where(existing.ContainsKey).Select(key => existing[key]).Distinct()
+                    .Any(marker => !OpeningCreationOptions.CoversSavedHosts(OpeningHostClassificationService.GetSavedHostKeys(marker), coveredHosts)))
+                { skippedDuplicates++; continue; }
+                ElementId manualId = ElementId.InvalidElementId;
+                // Existing automatic openings are never compared against manual ones; only new
+                // requests are. A manual match of either size suppresses placement.
+                ManualMatch manual = request.Existing ? ManualMatch.None : FindManualMatch(request, allPipes, allDucts, out manualId);
+                if (manual != ManualMatch.None)
+                {
+                    if (manual == ManualMatch.SameSize) manualExisting++;
+                    else { manualDifferent++; if (differentManualIds.Count < 10) differentManualIds.Add(manualId.Value.ToString()); }
+                    continue;
+                }
+                // New openings copy the type of a manual pipe (round) or a manual rectangular
+                // duct. Without such a template the request cannot be created and is counted
+                // as unsupported.
+                if ((!request.Round && ductTemplate == null) || (request.Round && pipeTemplate == null)) unsupported++;
+                else placeable.Add(request);
+            }
+            if (placeable.Count == 0)
+            {
+                TaskDialog.Show("JALNOTIA - Create Openings", "View scope: " + scope.Description + "\n" + selectionLabel + "\nRequests: 0\nCrossings: " + intersections + "\nUnsupported profiles/sloped floor crossings: " + unsupported + "\nVertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + "\nNonstructural floors excluded by selection: " + ignoredArchitecturalFloors + "\nExisting merged openings kept for review: " + skippedDuplicates + "\nExisting manual openings nearby: " + manualExisting + "\nExisting openings with sizes to review: " + manualDifferent + "\nReview Element IDs: " + string.Join(", ", differentManualIds) + "\nGeometry failures: " + failures + "\nUnavailable links: " + skippedLinks);
+                return Result.Succeeded;
+            }
+            var modelDisciplines = ModelDisciplineService.LoadMappings(doc);
+            var unmappedModelKeys = ModelDisciplineWorkflow.RequiredModelKeys(doc, placeable.Select(r => r.SourceSystem));
+            bool disciplineChanged = unmappedModelKeys.Any(key => !modelDisciplines.ContainsKey(key));
+            // Mappings are requested only for models that lack one. Cancelling that dialog
+            // cancels the whole command before anything is written.
+            if (disciplineChanged && !ModelDisciplineWorkflow.EditMappings(data.Application, doc, modelDisciplines, unmappedModelKeys, out modelDisciplines)) return Result.Cancelled;
+            int replacementCount = placeable.Sum(x => x.RedundantAutoIds.Count);
+            int placeCount = placeable.Count(x => !x.Existing);
+            int updateCount = placeable.Count - placeCount;
+            var confirmation = new TaskDialog("JALNOTIA - Create Openings");
+            confirmation.MainInstruction = "Place " + placeCount + ", update " + updateCount + ", remove " + replacementCount + " duplicate auto openings?";
+            confirmation.MainContent = "Active scope: " + scope.Description + ".\n" + selectionLabel + "\nSource systems are read from selected links only. Output uses the active model's manual Pipe/Duct types. Selected wall/floor categories only; floor requests extend 300 mm beyond both faces. Pipe insulation is included before the diameter clearance. Vertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + ". Existing markers at skipped crossings are retained. Manual openings already at a crossing are left untouched. Empty Related Discipline fields will be filled using the source model mapping; existing values are preserved. Existing openings spanning hosts outside these crossings (kept): " + skippedDuplicates + ". Existing sizes to review: " + manualDifferent + " (IDs: " + string.Join(", ", differentManualIds) + "). Unsupported profiles/sloped floor crossings: " + unsupported + ". Geometry failures: " + failures + ". Use Show details to review each proposed opening before Yes.";
+            confirmation.ExpandedContent = "Selected wall types:\n" + options.DescribeWallTypes(modelChoices) + "\n\nProposed openings:\n" + string.Join("\n", placeable.Take(30).Select((request, i) => PreviewLine(i + 1, request) + " | Discipline: " + ModelDisciplineWorkflow.Describe(doc, request.SourceSystem, modelDisciplines))) + (placeable.Count > 30 ? "\n...and " + (placeable.Count - 30) + " more in this area." : "");
+            confirmation.CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No;
+            confirmation.DefaultButton = TaskDialogResult.No;
+            if (confirmation.Show() != TaskDialogResult.Yes) return Result.Cancelled;
+            int count = 0, updated = 0, replaced = 0;
+            var summary = new ModelDisciplineSummary();
+            using (var tx = new Transaction(doc, "JALNOTIA place opening requests"))
+            {
+                tx.Start();
+                // The mappings are saved inside the same transaction as the openings, so a
+                // failed commit discards both together.
+                if (disciplineChanged) ModelDisciplineService.SaveMappings(doc, modelDisciplines);
+                foreach (var r in placeable)
+                {
+                    // Each opening gets its own sub-transaction, so one failed create, update
+                    // or delete rolls back only that opening while the rest still commit.
+                    using (var sub = new SubTransaction(doc))
+                    {
+                        sub.Start();
+                        try
+                        {
+                            MEPCurve curve;
+                            if (!existing.TryGetValue(r.Key, out curve)) curve = CreateNative(doc, r, pipeTemplate, ductTemplate);
+                            else UpdateNative(doc, curve, r);
+                            // The marker comment must be written for both created and updated
+                            // curves. IndexExisting relies on it to recognise the opening on
+                            // the next run.
+                            SetComment(curve, MarkerPrefix + r.Key);
+                            OpeningMetadataService.Write(curve, r.SourceSystemName, r.OpeningSize, r.Round ? "ROUND" : "RECTANGULAR", r.SourceSystem);
+                            OpeningHostClassificationService.WriteHostKeys(curve, r.CoveredKeys);
+                            OpeningLifecycleService.RegisterGeometry(curve, r.Existing ? "Automatic opening updated" : "Automatic opening created");
+                            var disciplineResult = ModelDisciplineWorkflow.ApplySafely(curve, r.SourceSystem, modelDisciplines);
+                            // Redundant markers are deleted only after the surviving opening
+                            // has been fully written, inside the same sub-transaction.
+                            foreach (var redundantId in r.RedundantAutoIds) doc.Delete(redundantId);
+                            if (sub.Commit() != TransactionStatus.Committed) { failures++; continue; }
+                            if (r.Existing) updated++; else count++; replaced += r.RedundantAutoIds.Count; summary.Add(curve, disciplineResult);
+                        }
+                        catch (Exception ex)
+                        {
+                            // Commit may already have been attempted when an exception is
+                            // raised, so a rollback is only issued while the sub-transaction
+                            // is still started.
+                            if (sub.GetStatus() == TransactionStatus.Started) sub.RollBack();
+                            failures++;
+                            JalnotiaLogService.Error("PlaceNativeOpening", ex);
+                        }
+                    }
+                }
+                // If the outer commit fails, every per-opening success counted above is void.
+                if (tx.Commit() != TransactionStatus.Committed)
+                {
+                    message = "Revit did not commit the opening update. No successful result is reported.";
+                    return Result.Failed;
+                }
+            }
+            TaskDialog.Show("JALNOTIA - Create Openings", "View scope: " + scope.Description + "\n" + selectionLabel + "\nPlaced: " + count + "\nUpdated: " + updated + "\nRemoved duplicate auto openings: " + replaced + "\nGrouped crossings: " + (raw.Count - requests.Count) + "\nUnsupported profiles/sloped floor crossings: " + unsupported + "\nVertical wall-pipe crossings skipped: " + skippedVerticalWallPipes + "\nNonstructural floors excluded by selection: " + ignoredArchitecturalFloors + "\nExisting merged openings kept for review: " + skippedDuplicates + "\nExisting manual openings nearby: " + manualExisting + "\nExisting openings with sizes to review: " + manualDifferent + "\nReview Element IDs: " + string.Join(", ", differentManualIds) + "\nGeometry failures: " + failures + "\nUnavailable links: " + skippedLinks + "\n\n" + summary + "\nOpenings are Pipe/Duct elements in this model; linked walls/floors are not cut.");
+            return Result.Succeeded;
+        }
+
+        internal sealed class ScanScope
         {
             public BoundingBoxXYZ Box;
             public Outline WorldBounds;
@@ -292,7 +301,7 @@ namespace JALNOTIA
             }
         }
 
-        private static bool TryCreateScope(Document doc, View view, out ScanScope scope, out string error)
+        internal static bool TryCreateScope(Document doc, View view, out ScanScope scope, out string error)
         {
             scope = null; error = null;
             if (view == null || view.IsTemplate) { error = "Open a project view before running Create Openings."; return false; }
@@ -380,7 +389,7 @@ namespace JALNOTIA
             return bottom < top && bottom != double.MaxValue && top != double.MinValue;
         }
 
-        private static List<OpeningCreationModelChoice> GetModelChoices(Document doc, View view)
+        internal static List<OpeningCreationModelChoice> GetModelChoices(Document doc, View view)
         {
             // Only links visible in the active view can be chosen. Links present in the model but
             // hidden from the view are listed as unavailable.

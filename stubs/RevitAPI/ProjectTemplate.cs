@@ -1,6 +1,7 @@
 // Stand-in of the host's API (RevitAPI): what a new project holds from its template, and the
 // document's project information, active view and regeneration.
 using System.Linq;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 
@@ -18,7 +19,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The stand-in keeps every derived value current, so there is nothing left to compute.</summary>
         public void Regenerate() { RequireTransaction(); }
 
-        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct and system types, a wall type and a floor type.</summary>
+        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct, tray, conduit, insulation and system types, a wall type, a floor type and a 3D view type.</summary>
         internal void AddTemplateContent()
         {
             AddWithoutUndo(new ProjectInfo()).InitName("Project Name");
@@ -33,6 +34,10 @@ namespace Autodesk.Revit.DB
             AddWithoutUndo(new MechanicalSystemType { Classification = "Supply Air" }).InitName("Supply Air");
             AddWithoutUndo(new WallType { Category = Category.Of(BuiltInCategory.OST_Walls) }).InitName("Generic - 200mm");
             AddWithoutUndo(new FloorType { Category = Category.Of(BuiltInCategory.OST_Floors) }).InitName("Generic 200mm");
+            AddWithoutUndo(new CableTrayType { Shape = ConnectorProfileType.Rectangular, Category = Category.Of(BuiltInCategory.OST_CableTray) }).InitName("Ladder Cable Tray");
+            AddWithoutUndo(new ConduitType { Category = Category.Of(BuiltInCategory.OST_Conduit) }).InitName("Conduit");
+            AddWithoutUndo(new PipeInsulationType()).InitName("Fibreglass");
+            AddWithoutUndo(new ViewFamilyType { ViewFamily = ViewFamily.ThreeDimensional }).InitName("3D View");
         }
     }
 }
