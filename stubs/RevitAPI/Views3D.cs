@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Elevation }
+    public enum ViewFamily { Invalid, ThreeDimensional }
 
     public class ViewFamilyType : ElementType
     {

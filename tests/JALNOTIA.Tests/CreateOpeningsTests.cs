@@ -29,6 +29,7 @@ namespace JALNOTIA.Tests
             categories.Insert(Category.GetCategory(host.Doc, BuiltInCategory.OST_PipeCurves));
             categories.Insert(Category.GetCategory(host.Doc, BuiltInCategory.OST_DuctCurves));
             host.Edit(() => host.Doc.ParameterBindings.Insert(definition, host.App.Create.NewInstanceBinding(categories), GroupTypeId.IdentityData));
+            File.Delete(path);
             return host;
         }
 
