@@ -81,6 +81,8 @@ namespace Autodesk.Revit.DB
             set { var old = cropBoxActive; Document.Change(this, () => cropBoxActive = old); cropBoxActive = value; }
         }
 
+        internal void InitCropBox(BoundingBoxXYZ box) { cropBox = box; }
+
         private static BoundingBoxXYZ Copy(BoundingBoxXYZ box)
         {
             return new BoundingBoxXYZ { Min = box.Min, Max = box.Max, Transform = new Transform(box.Transform), Enabled = box.Enabled };
@@ -195,6 +197,9 @@ namespace Autodesk.Revit.DB
         {
             GenLevel = level;
             viewRange.LevelId = level.Id;
+            // Every plan has a crop box (inactive until the user turns cropping on); this
+            // stand-in's default spans 1000 ft square around the origin.
+            InitCropBox(BoundingBoxXYZ.Of(new XYZ(-500, -500, -10), new XYZ(500, 500, 10)));
         }
 
         public Level GenLevel { get; }
