@@ -20,15 +20,21 @@ namespace JALNOTIA
 
         internal static Result Run(ExternalCommandData data, ref string message, bool allInView)
         {
-            var operation = new Operation(data.Application.MainWindowHandle);
-            operation.Step("start mode=" + (allInView ? "ArrangeView" : "AlignSelected"));
-            try
-            {
                 if (!ModelDisciplineWorkflow.CanEdit(data.Application, out message))
                 {
                     TaskDialog.Show("JALNOTIA - Arrange Tags", message);
                     return Result.Cancelled;
                 }
+            return Arrange(data, ref message, allInView);
+        }
+
+        /// <summary>The work after the licence check in Run.</summary>
+        internal static Result Arrange(ExternalCommandData data, ref string message, bool allInView)
+        {
+            var operation = new Operation(data.Application.MainWindowHandle);
+            operation.Step("start mode=" + (allInView ? "ArrangeView" : "AlignSelected"));
+            try
+            {
                 var uidoc = data.Application.ActiveUIDocument;
                 var doc = uidoc.Document;
                 var view = uidoc.ActiveView;

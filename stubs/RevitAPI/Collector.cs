@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FilteredElementCollector : IEnumerable<Element>
+    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private IEnumerable<Element> items;
 
@@ -47,6 +47,7 @@ namespace Autodesk.Revit.DB
 
         public IEnumerator<Element> GetEnumerator() { return items.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        public void Dispose() { }
     }
 
     public abstract class ElementFilter : IDisposable
