@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     public partial class View
     {
         /// <summary>The annotation crop offset on each side, in paper feet (4 mm).</summary>
-        internal double AnnotationCropOffset { get; set; } = 4 / 304.8;
+        internal double AnnotationCropOffset { get; } = 4 / 304.8;
 
         /// <summary>Adds the crop parameters while the view is built.</summary>
         private void InitCrop()
