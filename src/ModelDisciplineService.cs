@@ -85,18 +85,20 @@ namespace JALNOTIA
                 return new DisciplineWriteResult(DisciplineWriteStatus.MissingParameter, "The opening has no Related Discipline parameter.");
             if (parameter.StorageType != StorageType.String)
                 return new DisciplineWriteResult(DisciplineWriteStatus.InvalidParameter, "Related Discipline is not a text parameter.");
-            string modelKey;
-            if (!TryGetModelKey(opening.Document, sourceKey, out modelKey))
-                return new DisciplineWriteResult(DisciplineWriteStatus.SourceUnavailable, "The source model link is no longer available.");
-            string discipline;
-            if (!mappings.TryGetValue(modelKey, out discipline) || string.IsNullOrWhiteSpace(discipline))
-                return new DisciplineWriteResult(DisciplineWriteStatus.Unmapped, "The source model has no Related Discipline mapping.");
-            discipline = discipline.Trim();
+            string modelKey, discipline;
+            bool mapped = TryGetModelKey(opening.Document, sourceKey, out modelKey)
+                && mappings.TryGetValue(modelKey, out discipline) && !string.IsNullOrWhiteSpace(discipline);
+            discipline = mapped ? mappings[modelKey].Trim() : "";
+            // A value already there is kept whatever the mapping says.
             var current = parameter.AsString() ?? "";
             if (!string.IsNullOrWhiteSpace(current))
-                return string.Equals(current.Trim(), discipline, StringComparison.Ordinal)
+                return mapped && string.Equals(current.Trim(), discipline, StringComparison.Ordinal)
                     ? new DisciplineWriteResult(DisciplineWriteStatus.Unchanged, "Already " + discipline + ".")
                     : new DisciplineWriteResult(DisciplineWriteStatus.Preserved, "Existing value kept: " + current + ".");
+            if (modelKey.Length == 0)
+                return new DisciplineWriteResult(DisciplineWriteStatus.SourceUnavailable, "The source model link is no longer available.");
+            if (!mapped)
+                return new DisciplineWriteResult(DisciplineWriteStatus.Unmapped, "The source model has no Related Discipline mapping.");
             if (parameter.IsReadOnly)
                 return new DisciplineWriteResult(DisciplineWriteStatus.ReadOnly, "Related Discipline is read-only.");
             return parameter.Set(discipline)
