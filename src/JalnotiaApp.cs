@@ -8,7 +8,7 @@ using Autodesk.Revit.UI;
 
 namespace JALNOTIA
 {
-    internal static class JalnotiaDimensionStyleProfile
+    internal static partial class JalnotiaDimensionStyleProfile
     {
         private const double MillimetresPerFoot = 304.8;
         /// <summary>

@@ -1,7 +1,7 @@
 // Stand-in of the host's API (RevitAPI): dimension styles.
 namespace Autodesk.Revit.DB
 {
-    public class DimensionType : ElementType
+    public partial class DimensionType : ElementType
     {
         public string Prefix { get; set; } = "";
         public string Suffix { get; set; } = "";

@@ -53,6 +53,13 @@ namespace Autodesk.Revit.DB
         VIEWPORT_DETAIL_NUMBER,
         VIEW_PHASE,
         VIEW_TEMPLATE_APPLIED_DEPENDENCY_ID,
+        DIM_STYLE_ALTERNATE_UNITS,
+        DIM_STYLE_TICK_MARK,
+        DIM_WITNS_LINE_CNTRL_PARAM,
+        LINEAR_DIM_TYPE,
+        TEXT_DIST_TO_LINE,
+        WITNS_LINE_EXTENSION,
+        WITNS_LINE_GAP_TO_ELMT,
     }
 
     public enum BuiltInCategory
@@ -72,5 +79,8 @@ namespace Autodesk.Revit.DB
         OST_PipeCurves,
         OST_TitleBlocks,
         OST_Walls,
+        OST_Columns,
+        OST_Grids,
+        OST_StructuralColumns,
     }
 }

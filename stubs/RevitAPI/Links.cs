@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class RevitLinkType : ElementType
+    public partial class RevitLinkType : ElementType
     {
         private Document linked;
 
@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class RevitLinkInstance : Element
+    public partial class RevitLinkInstance : Element
     {
         private Transform transform = Transform.Identity;
 

@@ -33,6 +33,8 @@ namespace Autodesk.Revit.DB
             AddWithoutUndo(new MechanicalSystemType { Classification = "Supply Air" }).InitName("Supply Air");
             AddWithoutUndo(new WallType { Category = Category.Of(BuiltInCategory.OST_Walls) }).InitName("Generic - 200mm");
             AddWithoutUndo(new FloorType { Category = Category.Of(BuiltInCategory.OST_Floors) }).InitName("Generic 200mm");
+            AddPhases();
+            AddDimensionTypes();
         }
     }
 }

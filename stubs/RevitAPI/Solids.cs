@@ -345,8 +345,8 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement get_Geometry(Options options)
         {
-            var solids = Solids().ToList();
-            return solids.Count == 0 ? null : new GeometryElement(solids);
+            var items = Solids().Cast<GeometryObject>().Concat(ExtraGeometry(options)).ToList();
+            return items.Count == 0 ? null : new GeometryElement(items);
         }
 
         /// <summary>Resolves "face:i" and "edge:i" tokens against the element's solid.</summary>

@@ -71,11 +71,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Transaction : TransactionBase
+    public partial class Transaction : TransactionBase
     {
         public Transaction(Document document) : base(document, "", TransactionScope.ScopeKind.Transaction) { }
         public Transaction(Document document, string name) : base(document, name, TransactionScope.ScopeKind.Transaction) { }
-        public TransactionStatus Commit() { return End(true); }
+        public TransactionStatus Commit() { return CommitProcessingFailures(); }
     }
 
     public class SubTransaction : TransactionBase

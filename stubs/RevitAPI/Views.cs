@@ -49,6 +49,7 @@ namespace Autodesk.Revit.DB
             RightDirection = right.Normalize();
             UpDirection = up.Normalize();
             ViewDirection = RightDirection.CrossProduct(UpDirection);
+            AddPhaseParameter();
         }
 
         public ViewType ViewType { get; }
