@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
-    /// <summary>A line of a dimension's graphics, or a text with its box (bottom centre at Position).</summary>
+    /// <summary>A text of a dimension with its box (Position is the middle of its bottom edge).</summary>
     internal sealed class DimensionText
     {
         internal string Text;
@@ -187,13 +187,14 @@ namespace Autodesk.Revit.DB
             set
             {
                 RequireSingle();
-                var old = textPositions[0]; Document.Change(this, () => textPositions[0] = old); textPositions[0] = value;
+                var old = textPositions; Document.Change(this, () => textPositions = old);
+                textPositions = new[] { value };
             }
         }
 
         public void ResetTextPosition()
         {
-            var old = textPositions.ToArray();
+            var old = textPositions;
             Document.Change(this, () => textPositions = old);
             textPositions = new XYZ[Spans];
         }
@@ -236,7 +237,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Moving a dimension moves its line (and any text placed by hand); the references stay.</summary>
         internal override void MoveBy(Transform change)
         {
-            var oldPoint = linePoint; var oldDirection = direction; var oldTexts = textPositions.ToArray();
+            var oldPoint = linePoint; var oldDirection = direction; var oldTexts = textPositions;
             Document.Change(this, () => { linePoint = oldPoint; direction = oldDirection; textPositions = oldTexts; }, true);
             linePoint = change.OfPoint(linePoint);
             direction = change.OfVector(direction).Normalize();

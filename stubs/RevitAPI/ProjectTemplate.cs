@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The stand-in keeps every derived value current, so there is nothing left to compute.</summary>
         public void Regenerate() { RequireTransaction(); }
 
-        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct and system types, a wall type and a floor type.</summary>
+        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct and system types, a wall type, a floor type, the phases and a linear dimension style.</summary>
         internal void AddTemplateContent()
         {
             AddWithoutUndo(new ProjectInfo()).InitName("Project Name");
