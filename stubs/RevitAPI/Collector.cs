@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private IEnumerable<Element> items;
 

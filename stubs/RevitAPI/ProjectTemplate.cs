@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The stand-in keeps every derived value current, so there is nothing left to compute.</summary>
         public void Regenerate() { RequireTransaction(); }
 
-        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct, tray, conduit, insulation and system types, a wall type, a floor type and a 3D view type.</summary>
+        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct, tray, conduit, insulation and system types, a wall type, a floor type, a 3D view type, the phases and a linear dimension style.</summary>
         internal void AddTemplateContent()
         {
             AddWithoutUndo(new ProjectInfo()).InitName("Project Name");
@@ -38,6 +38,8 @@ namespace Autodesk.Revit.DB
             AddWithoutUndo(new ConduitType { Category = Category.Of(BuiltInCategory.OST_Conduit) }).InitName("Conduit");
             AddWithoutUndo(new PipeInsulationType()).InitName("Fibreglass");
             AddWithoutUndo(new ViewFamilyType { ViewFamily = ViewFamily.ThreeDimensional }).InitName("3D View");
+            AddPhases();
+            AddDimensionTypes();
         }
     }
 }

@@ -50,6 +50,7 @@ namespace Autodesk.Revit.DB
             UpDirection = up.Normalize();
             ViewDirection = RightDirection.CrossProduct(UpDirection);
             InitCrop();
+            AddPhaseParameter();
         }
 
         public ViewType ViewType { get; }
