@@ -237,7 +237,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        private readonly Dictionary<Definition, Parameter> boundParameters = new Dictionary<Definition, Parameter>();
+        private Dictionary<Definition, Parameter> boundParameters = new Dictionary<Definition, Parameter>();
 
         /// <summary>The parameters the document's bindings give this element (created on first use).</summary>
         private IEnumerable<Parameter> BoundParameters()

@@ -59,10 +59,15 @@ namespace Autodesk.Revit.DB
 
         internal void RemoveParameter(Parameter parameter) { parameters.Remove(parameter); }
 
-        /// <summary>Gives a cloned element its own copies of the stored parameters (types have no computed ones).</summary>
+        /// <summary>
+        /// Gives a cloned element its own copies of the stored and bound parameters and stored
+        /// entities (the classes that are cloned, types and annotations, have no computed parameters).
+        /// </summary>
         private void ResetParametersFrom(Element source)
         {
             parameters = source.parameters.Where(p => !p.IsComputed).Select(p => p.CopyFor(this)).ToList();
+            boundParameters = source.boundParameters.ToDictionary(p => p.Key, p => p.Value.CopyFor(this));
+            entities = new Dictionary<Guid, ExtensibleStorage.Entity>(source.entities);
         }
 
         /// <summary>True when deleting <paramref name="other"/> must delete this element too.</summary>

@@ -171,7 +171,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        private readonly Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
+        private Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
 
         public Entity GetEntity(Schema schema)
         {

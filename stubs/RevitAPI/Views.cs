@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
             hiddenElements.ExceptWith(removed);
         }
 
-        public bool GetCategoryHidden(ElementId categoryId) { return hiddenCategories.Contains(categoryId.Value); }
+        public bool GetCategoryHidden(ElementId categoryId) { return (Template ?? this).hiddenCategories.Contains(categoryId.Value); }
 
         public void SetCategoryHidden(ElementId categoryId, bool hide)
         {
@@ -154,7 +154,10 @@ namespace Autodesk.Revit.DB
         internal bool IsElementHidden(Element element)
         {
             if (hiddenElements.Contains(element.Id.Value)) return true;
-            return element.Category != null && hiddenCategories.Contains(element.Category.Id.Value);
+            if (element.Category == null) return false;
+            // A view that takes a template takes the template's category visibility.
+            var categories = Template == null ? hiddenCategories : Template.hiddenCategories;
+            return categories.Contains(element.Category.Id.Value);
         }
 
         internal bool IsTemporarilyHidden(Element element)
@@ -190,7 +193,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         private readonly PlanViewRange viewRange = new PlanViewRange();
 

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
         public ViewFamily ViewFamily { get; internal set; }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         private BoundingBoxXYZ sectionBox;
         private bool sectionBoxActive;
@@ -29,6 +29,11 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsSectionBoxActive { get { return sectionBoxActive; } }
+
+        internal override View NewOfSameKind()
+        {
+            return new View3D(Name) { sectionBox = sectionBox, sectionBoxActive = sectionBoxActive };
+        }
 
         /// <summary>The section box in model coordinates (through its Transform); a copy.</summary>
         public BoundingBoxXYZ GetSectionBox()
