@@ -81,224 +81,11 @@ namespace JALNOTIA
                     InitiallyVisible = visibleLinkIds.Contains(link.Id.Value) && !link.IsHidden(source)
                 }).ToList();
 
-                var window = new OpeningHostMappingWindow(wallTypes, mappings, backgroundLinkChoices, mode);
-                new WindowInteropHelper(window).Owner = data.Application.MainWindowHandle;
-                // Null from ShowDialog counts as a cancel; only an explicit true continues.
-                if (window.ShowDialog() != true) return Result.Cancelled;
-                mappings = window.Mappings;
-
-                var classified = openings.Select(opening => new ClassifiedOpening
-                {
-                    Element = opening,
-                    Result = OpeningHostClassificationService.Classify(opening, mappings)
-                }).ToList();
-                var groups = BuildGroups(classified, mode);
-                int legacy = classified.Count(x => x.Result.IsLegacyPrimaryHost);
-                // Counts openings that fall in no group the chosen mode keeps. For example, 40
-                // openings with 25 architectural gives 15 excluded in Architectural mode.
-                int excluded = openings.Count - groups.Sum(x => x.Openings.Count);
-                if (groups.Count == 0)
-                {
-                    TaskDialog.Show(DialogTitle, "No openings belong to the selected group. Openings in the other group remain in the source view.");
+                HashSet<long> architecturalLinks, structuralLinks;
+                if (!ChooseMappings(data, wallTypes, backgroundLinkChoices, mode, ref mappings, out architecturalLinks, out structuralLinks))
                     return Result.Cancelled;
-                }
-                string groupDescription = DescribeGroups(groups);
-
-                var confirm = new TaskDialog(DialogTitle)
-                {
-                    TitleAutoPrefix = false,
-                    MainInstruction = "Create " + groups.Count + " separate opening views?",
-                    MainContent = "Source view: " + source.Name
-                        + "\nLocal openings found: " + openings.Count
-                        + "\n\n" + groupDescription
-                        + (excluded > 0 ? "\nOpenings in the other group remaining in the source view: " + excluded : "")
-                        + "\n\nViews are duplicated with detailing at the same scale. The source view is preserved. Background visibility follows your selected links and local wall classifications. Execution copies hide section/elevation markers, furniture and unrelated background categories; their source template is detached. A link containing both block and concrete walls is shown or hidden as a whole. Tags referencing multiple groups remain for review. One Undo reverses the operation. These views reflect current openings. Recreate them from the complete source view after adding openings."
-                        + (legacy > 0 ? "\n\n" + legacy + " legacy openings use only their primary host. Review openings crossing multiple wall layers; older records do not contain all intersections." : ""),
-                    ExpandedContent = DescribeReview(classified),
-                    CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
-                    DefaultButton = TaskDialogResult.No
-                };
-                if (confirm.Show() != TaskDialogResult.Yes) return Result.Cancelled;
-
-                var openingIds = new HashSet<long>(openings.Select(x => x.Id.Value));
-                var warnings = new List<string>();
-                var created = new List<string>();
-                JalnotiaLogService.Info("OpeningHostViews", "JALNOTIA_HOST_V42 source=" + source.Id.Value
-                    + " primary=" + source.GetPrimaryViewId().Value
-                    + " scale=" + source.Scale + " crop=" + source.CropBoxActive
-                    + " template=" + source.ViewTemplateId.Value + " mode=" + mode + " openings=" + openingIds.Count);
-                // Suspends the opening change monitor while views are duplicated and hidden, so
-                // the command's own edits are not treated as user changes; the finally block ends
-                // it even when the group rolls back.
-                OpeningChangeMonitor.BeginInternalUpdate();
-                try
-                {
-                    using (var transactionGroup = new TransactionGroup(doc, "JALNOTIA split opening views by host"))
-                    {
-                        transactionGroup.Start();
-                        try
-                        {
-                            // All existing view names are collected once, case-insensitively, and
-                            // MakeUniqueName adds each new name to this set. Groups created in the
-                            // same run therefore never share a name either.
-                            var viewNames = new HashSet<string>(new FilteredElementCollector(doc)
-                                .OfClass(typeof(View)).Cast<View>().Select(x => x.Name), StringComparer.OrdinalIgnoreCase);
-                            var duplicateStage = new List<KeyValuePair<OpeningGroup, View>>();
-                            using (var transaction = new Transaction(doc, "JALNOTIA duplicate opening views"))
-                            {
-                                transaction.Start();
-                                foreach (var group in groups)
-                                {
-                                    var duplicateId = source.Duplicate(ViewDuplicateOption.WithDetailing);
-                                    var duplicate = doc.GetElement(duplicateId) as View;
-                                    // A dependent view reports its parent through
-                                    // GetPrimaryViewId. Only an independent copy with no primary
-                                    // view is accepted; anything else aborts the whole group
-                                    // before a view is kept.
-                                    if (duplicate == null || duplicate.GetPrimaryViewId() != ElementId.InvalidElementId)
-                                        throw new InvalidOperationException("Revit did not create an independent opening view.");
-                                    duplicate.Name = MakeUniqueName(source.Name, group.Suffix, viewNames);
-                                    // The copy must keep the source scale because the views are
-                                    // meant to line up at the same scale as the source. A mismatch
-                                    // rolls everything back instead of leaving a view at another
-                                    // scale.
-                                    if (duplicate.Scale != source.Scale)
-                                        throw new InvalidOperationException("The copied view has a different scale. No views were retained.");
-                                    duplicateStage.Add(new KeyValuePair<OpeningGroup, View>(group, duplicate));
-                                    created.Add(duplicate.Name + " — " + group.Openings.Count + " openings");
-                                }
-                                CommitOrThrow(transaction);
-                            }
-
-                            var plans = new List<ViewIsolationPlan>();
-                            using (var transaction = new Transaction(doc, "JALNOTIA isolate opening groups"))
-                            {
-                                transaction.Start();
-                                foreach (var pair in duplicateStage)
-                                {
-                                    var group = pair.Key;
-                                    var duplicate = pair.Value;
-                                    // The expected set is this group's openings. The copy is
-                                    // collected again because duplication may not reproduce the
-                                    // source scope exactly; Compare splits the copy into missing,
-                                    // additional and excluded IDs against the source set.
-                                    var expected = new HashSet<long>(group.Openings.Select(x => x.Element.Id.Value));
-                                    var actual = CollectOpeningIds(doc, duplicate);
-                                    var duplicateScope = OpeningHostViewScope.Compare(openingIds, expected, actual);
-                                    LogScope(doc, duplicate, "after duplication", expected.Count, actual.Count, duplicateScope);
-                                    // The plan starts with the excluded openings and any tags that
-                                    // point only at them. ConfigureBackground then overwrites
-                                    // HideIds with its own set, which still holds those IDs and
-                                    // adds background walls, floors and links.
-                                    var plan = BuildIsolationPlan(doc, duplicate, duplicateScope.ExcludedIds, warnings);
-                                    plan.IncludedOpeningIds = expected;
-                                    plan.ExcludedOpeningIds = duplicateScope.ExcludedIds;
-                                    NoteAdditionalScope(duplicate, duplicateScope, warnings);
-                                    // The review group has no Mode, so its copy keeps the source
-                                    // background, links and categories. Only the openings of other
-                                    // groups and their tags are hidden in it.
-                                    if (group.Mode.HasValue)
-                                    {
-                                        ConfigureBackground(doc, duplicate, plan, backgroundWalls, backgroundLinks, group.Mode.Value == OpeningHostViewMode.Architectural ? window.ArchitecturalLinks : window.StructuralLinks, group.Mode.Value, mappings, warnings);
-                                    }
-                                    if (group.Mode.HasValue)
-                                    {
-                                        CleanExecutionView(doc, duplicate, group.Openings.Select(x => x.Element), warnings);
-                                    }
-                                    plans.Add(plan);
-                                }
-                                // Isolation runs after every plan is built, in the same
-                                // transaction, so hiding in one copy never changes what another
-                                // copy collects while its plan is still being built.
-                                ApplyIsolation(doc, plans);
-                                CommitOrThrow(transaction);
-                            }
-
-                            // Hiding elements can change what the collector returns. This pass
-                            // collects each view again and, in its own transaction, hides any
-                            // extra openings that appeared. If a required opening disappeared, it
-                            // throws instead.
-                            NormalizeAdditionalScope(doc, plans, openingIds, warnings);
-                            foreach (var plan in plans)
-                            {
-                                // This is the final strict check: any missing or additional
-                                // opening now throws, which rolls back the whole group.
-                                VerifyDuplicatedScope(doc, plan.View, openingIds, plan.IncludedOpeningIds, "final verification");
-                                // Each hidden ID is read back, because HideElements can succeed
-                                // while the element still shows, for example under category or
-                                // template rules.
-                                foreach (var id in plan.RequiredHiddenIds)
-                                {
-                                    var element = doc.GetElement(new ElementId(id));
-                                    if (element == null || !element.IsHidden(plan.View))
-                                        throw new InvalidOperationException("Cannot verify that element is hidden: " + id + ". View creation was rolled back to avoid mixed opening groups.");
-                                }
-                                // A selected link counts as visible only when it is not hidden and
-                                // the view-scoped collector also returns it. The collector check
-                                // catches a link cut off by the crop or by categories even when
-                                // IsHidden is false.
-                                var collected = new FilteredElementCollector(doc, plan.View.Id)
-                                    .OfClass(typeof(RevitLinkInstance))
-                                    .Where(x => !x.IsHidden(plan.View))
-                                    .Select(x => x.Id.Value)
-                                    .ToHashSet();
-                                foreach (var id in plan.RequiredVisibleLinks)
-                                {
-                                    var link = doc.GetElement(new ElementId(id));
-                                    if (link == null || link.IsHidden(plan.View) || !collected.Contains(id))
-                                        throw new InvalidOperationException("Link " + id + " selected as background is not visible in view " + plan.View.Name + ". Check link loading, crop, categories and view template. No views were created.");
-                                }
-                            }
-
-                            // Mappings are saved last, inside the group, so a cancel or failure at
-                            // any earlier step never persists the mapping choices from the dialog.
-                            using (var transaction = new Transaction(doc, "JALNOTIA save host mappings"))
-                            {
-                                transaction.Start();
-                                OpeningHostClassificationService.SaveMappings(doc, mappings);
-                                CommitOrThrow(transaction);
-                            }
-                            // Assimilate merges the four transactions into one Undo entry, which
-                            // the confirmation dialog promises. Any other status is treated as
-                            // failure so that no partial set of views is kept.
-                            if (transactionGroup.Assimilate() != TransactionStatus.Committed)
-                                throw new InvalidOperationException("Revit did not complete the opening views.");
-                        }
-                        catch
-                        {
-                            // Rolls back only a group that is still started, so an exception
-                            // thrown after Assimilate has settled it does not roll back twice. The
-                            // rethrow reaches the outer catch, which turns it into Result.Failed.
-                            if (transactionGroup.GetStatus() == TransactionStatus.Started) transactionGroup.RollBack();
-                            throw;
-                        }
-                    }
-                }
-                finally
-                {
-                    OpeningChangeMonitor.EndInternalUpdate();
-                }
-
-                // The same note can be added by more than one pass, for example the scope notes
-                // from duplication and from normalization, so duplicates are dropped before
-                // counting and display.
-                warnings = warnings.Distinct().ToList();
-                var result = new TaskDialog(DialogTitle)
-                {
-                    TitleAutoPrefix = false,
-                    MainInstruction = "Opening views created",
-                    MainContent = string.Join("\n", created)
-                        + "\n\nThe source view and scale are preserved. Open the new views in Project Browser and run Arrange View there."
-                        + "\n\nThe view separation reflects the current model. Future openings are not filtered automatically. After adding openings, recreate these views from the complete source view. Review copied dimensions and notes referring to hidden background elements."
-                        + (warnings.Count > 0 ? "\n\n" + warnings.Count + " tag or background notes require review. Expand the details." : ""),
-                    ExpandedContent = DescribeReview(classified)
-                        + (legacy > 0 ? "\n\n" + legacy + " legacy openings use only their primary host. Review openings crossing multiple wall layers. IDs: " + string.Join(", ", classified.Where(x => x.Result.IsLegacyPrimaryHost).Take(30).Select(x => x.Element.Id.Value)) : "")
-                        + (warnings.Count > 0 ? "\n\nReview notes:\n" + string.Join("\n", warnings.Take(30)) + (warnings.Count > 30 ? "\nAdditional details were written to the JALNOTIA log." : "") : ""),
-                    CommonButtons = TaskDialogCommonButtons.Ok
-                };
-                foreach (var warning in warnings) JalnotiaLogService.Warning("OpeningHostViews", warning);
-                result.Show();
-                return Result.Succeeded;
+                return Split(doc, source, openings, backgroundWalls, backgroundLinks, mode,
+                    mappings, architecturalLinks, structuralLinks);
             }
             catch (Exception ex)
             {
@@ -307,6 +94,247 @@ namespace JALNOTIA
                 TaskDialog.Show(DialogTitle, "Opening view creation failed.\n" + ex.Message);
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Shows the mapping window (WPF, kept out of Run so that Run runs where WPF does not).
+        /// </summary>
+        private static bool ChooseMappings(ExternalCommandData data, List<OpeningHostTypeChoice> wallTypes,
+            List<OpeningBackgroundLinkChoice> backgroundLinkChoices, OpeningHostViewMode mode, ref Dictionary<string, string> mappings,
+            out HashSet<long> architecturalLinks, out HashSet<long> structuralLinks)
+        {
+            architecturalLinks = structuralLinks = null;
+            var window = new OpeningHostMappingWindow(wallTypes, mappings, backgroundLinkChoices, mode);
+            new WindowInteropHelper(window).Owner = data.Application.MainWindowHandle;
+            // Null from ShowDialog counts as a cancel; only an explicit true continues.
+            if (window.ShowDialog() != true) return false;
+            mappings = window.Mappings;
+            architecturalLinks = window.ArchitecturalLinks;
+            structuralLinks = window.StructuralLinks;
+            return true;
+        }
+
+        /// <summary>
+        /// The work after the mapping window: classifies the openings with the mappings it returned
+        /// and makes one view per group, each hiding the other groups' openings and their tags.
+        /// </summary>
+        internal static Result Split(Document doc, View source, List<Element> openings, List<Element> backgroundWalls,
+            List<RevitLinkInstance> backgroundLinks, OpeningHostViewMode mode, Dictionary<string, string> mappings,
+            HashSet<long> architecturalLinks, HashSet<long> structuralLinks)
+        {
+
+            var classified = openings.Select(opening => new ClassifiedOpening
+            {
+                Element = opening,
+                Result = OpeningHostClassificationService.Classify(opening, mappings)
+            }).ToList();
+            var groups = BuildGroups(classified, mode);
+            int legacy = classified.Count(x => x.Result.IsLegacyPrimaryHost);
+            // Counts openings that fall in no group the chosen mode keeps. For example, 40
+            // openings with 25 architectural gives 15 excluded in Architectural mode.
+            int excluded = openings.Count - groups.Sum(x => x.Openings.Count);
+            if (groups.Count == 0)
+            {
+                TaskDialog.Show(DialogTitle, "No openings belong to the selected group. Openings in the other group remain in the source view.");
+                return Result.Cancelled;
+            }
+            string groupDescription = DescribeGroups(groups);
+
+            var confirm = new TaskDialog(DialogTitle)
+            {
+                TitleAutoPrefix = false,
+                MainInstruction = "Create " + groups.Count + " separate opening views?",
+                MainContent = "Source view: " + source.Name
+                    + "\nLocal openings found: " + openings.Count
+                    + "\n\n" + groupDescription
+                    + (excluded > 0 ? "\nOpenings in the other group remaining in the source view: " + excluded : "")
+                    + "\n\nViews are duplicated with detailing at the same scale. The source view is preserved. Background visibility follows your selected links and local wall classifications. Execution copies hide section/elevation markers, furniture and unrelated background categories; their source template is detached. A link containing both block and concrete walls is shown or hidden as a whole. Tags referencing multiple groups remain for review. One Undo reverses the operation. These views reflect current openings. Recreate them from the complete source view after adding openings."
+                    + (legacy > 0 ? "\n\n" + legacy + " legacy openings use only their primary host. Review openings crossing multiple wall layers; older records do not contain all intersections." : ""),
+                ExpandedContent = DescribeReview(classified),
+                CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
+                DefaultButton = TaskDialogResult.No
+            };
+            if (confirm.Show() != TaskDialogResult.Yes) return Result.Cancelled;
+
+            var openingIds = new HashSet<long>(openings.Select(x => x.Id.Value));
+            var warnings = new List<string>();
+            var created = new List<string>();
+            JalnotiaLogService.Info("OpeningHostViews", "JALNOTIA_HOST_V42 source=" + source.Id.Value
+                + " primary=" + source.GetPrimaryViewId().Value
+                + " scale=" + source.Scale + " crop=" + source.CropBoxActive
+                + " template=" + source.ViewTemplateId.Value + " mode=" + mode + " openings=" + openingIds.Count);
+            // Suspends the opening change monitor while views are duplicated and hidden, so
+            // the command's own edits are not treated as user changes; the finally block ends
+            // it even when the group rolls back.
+            OpeningChangeMonitor.BeginInternalUpdate();
+            try
+            {
+                using (var transactionGroup = new TransactionGroup(doc, "JALNOTIA split opening views by host"))
+                {
+                    transactionGroup.Start();
+                    try
+                    {
+                        // All existing view names are collected once, case-insensitively, and
+                        // MakeUniqueName adds each new name to this set. Groups created in the
+                        // same run therefore never share a name either.
+                        var viewNames = new HashSet<string>(new FilteredElementCollector(doc)
+                            .OfClass(typeof(View)).Cast<View>().Select(x => x.Name), StringComparer.OrdinalIgnoreCase);
+                        var duplicateStage = new List<KeyValuePair<OpeningGroup, View>>();
+                        using (var transaction = new Transaction(doc, "JALNOTIA duplicate opening views"))
+                        {
+                            transaction.Start();
+                            foreach (var group in groups)
+                            {
+                                var duplicateId = source.Duplicate(ViewDuplicateOption.WithDetailing);
+                                var duplicate = doc.GetElement(duplicateId) as View;
+                                // A dependent view reports its parent through
+                                // GetPrimaryViewId. Only an independent copy with no primary
+                                // view is accepted; anything else aborts the whole group
+                                // before a view is kept.
+                                if (duplicate == null || duplicate.GetPrimaryViewId() != ElementId.InvalidElementId)
+                                    throw new InvalidOperationException("Revit did not create an independent opening view.");
+                                duplicate.Name = MakeUniqueName(source.Name, group.Suffix, viewNames);
+                                // The copy must keep the source scale because the views are
+                                // meant to line up at the same scale as the source. A mismatch
+                                // rolls everything back instead of leaving a view at another
+                                // scale.
+                                if (duplicate.Scale != source.Scale)
+                                    throw new InvalidOperationException("The copied view has a different scale. No views were retained.");
+                                duplicateStage.Add(new KeyValuePair<OpeningGroup, View>(group, duplicate));
+                                created.Add(duplicate.Name + " — " + group.Openings.Count + " openings");
+                            }
+                            CommitOrThrow(transaction);
+                        }
+
+                        var plans = new List<ViewIsolationPlan>();
+                        using (var transaction = new Transaction(doc, "JALNOTIA isolate opening groups"))
+                        {
+                            transaction.Start();
+                            foreach (var pair in duplicateStage)
+                            {
+                                var group = pair.Key;
+                                var duplicate = pair.Value;
+                                // The expected set is this group's openings. The copy is
+                                // collected again because duplication may not reproduce the
+                                // source scope exactly; Compare splits the copy into missing,
+                                // additional and excluded IDs against the source set.
+                                var expected = new HashSet<long>(group.Openings.Select(x => x.Element.Id.Value));
+                                var actual = CollectOpeningIds(doc, duplicate);
+                                var duplicateScope = OpeningHostViewScope.Compare(openingIds, expected, actual);
+                                LogScope(doc, duplicate, "after duplication", expected.Count, actual.Count, duplicateScope);
+                                // The plan starts with the excluded openings and any tags that
+                                // point only at them. ConfigureBackground then overwrites
+                                // HideIds with its own set, which still holds those IDs and
+                                // adds background walls, floors and links.
+                                var plan = BuildIsolationPlan(doc, duplicate, duplicateScope.ExcludedIds, warnings);
+                                plan.IncludedOpeningIds = expected;
+                                plan.ExcludedOpeningIds = duplicateScope.ExcludedIds;
+                                NoteAdditionalScope(duplicate, duplicateScope, warnings);
+                                // The review group has no Mode, so its copy keeps the source
+                                // background, links and categories. Only the openings of other
+                                // groups and their tags are hidden in it.
+                                if (group.Mode.HasValue)
+                                {
+                                    ConfigureBackground(doc, duplicate, plan, backgroundWalls, backgroundLinks, group.Mode.Value == OpeningHostViewMode.Architectural ? architecturalLinks : structuralLinks, group.Mode.Value, mappings, warnings);
+                                }
+                                if (group.Mode.HasValue)
+                                {
+                                    CleanExecutionView(doc, duplicate, group.Openings.Select(x => x.Element), warnings);
+                                }
+                                plans.Add(plan);
+                            }
+                            // Isolation runs after every plan is built, in the same
+                            // transaction, so hiding in one copy never changes what another
+                            // copy collects while its plan is still being built.
+                            ApplyIsolation(doc, plans);
+                            CommitOrThrow(transaction);
+                        }
+
+                        // Hiding elements can change what the collector returns. This pass
+                        // collects each view again and, in its own transaction, hides any
+                        // extra openings that appeared. If a required opening disappeared, it
+                        // throws instead.
+                        NormalizeAdditionalScope(doc, plans, openingIds, warnings);
+                        foreach (var plan in plans)
+                        {
+                            // This is the final strict check: any missing or additional
+                            // opening now throws, which rolls back the whole group.
+                            VerifyDuplicatedScope(doc, plan.View, openingIds, plan.IncludedOpeningIds, "final verification");
+                            // Each hidden ID is read back, because HideElements can succeed
+                            // while the element still shows, for example under category or
+                            // template rules.
+                            foreach (var id in plan.RequiredHiddenIds)
+                            {
+                                var element = doc.GetElement(new ElementId(id));
+                                if (element == null || !element.IsHidden(plan.View))
+                                    throw new InvalidOperationException("Cannot verify that element is hidden: " + id + ". View creation was rolled back to avoid mixed opening groups.");
+                            }
+                            // A selected link counts as visible only when it is not hidden and
+                            // the view-scoped collector also returns it. The collector check
+                            // catches a link cut off by the crop or by categories even when
+                            // IsHidden is false.
+                            var collected = new FilteredElementCollector(doc, plan.View.Id)
+                                .OfClass(typeof(RevitLinkInstance))
+                                .Where(x => !x.IsHidden(plan.View))
+                                .Select(x => x.Id.Value)
+                                .ToHashSet();
+                            foreach (var id in plan.RequiredVisibleLinks)
+                            {
+                                var link = doc.GetElement(new ElementId(id));
+                                if (link == null || link.IsHidden(plan.View) || !collected.Contains(id))
+                                    throw new InvalidOperationException("Link " + id + " selected as background is not visible in view " + plan.View.Name + ". Check link loading, crop, categories and view template. No views were created.");
+                            }
+                        }
+
+                        // Mappings are saved last, inside the group, so a cancel or failure at
+                        // any earlier step never persists the mapping choices from the dialog.
+                        using (var transaction = new Transaction(doc, "JALNOTIA save host mappings"))
+                        {
+                            transaction.Start();
+                            OpeningHostClassificationService.SaveMappings(doc, mappings);
+                            CommitOrThrow(transaction);
+                        }
+                        // Assimilate merges the four transactions into one Undo entry, which
+                        // the confirmation dialog promises. Any other status is treated as
+                        // failure so that no partial set of views is kept.
+                        if (transactionGroup.Assimilate() != TransactionStatus.Committed)
+                            throw new InvalidOperationException("Revit did not complete the opening views.");
+                    }
+                    catch
+                    {
+                        // Rolls back only a group that is still started, so an exception
+                        // thrown after Assimilate has settled it does not roll back twice. The
+                        // rethrow reaches the outer catch, which turns it into Result.Failed.
+                        if (transactionGroup.GetStatus() == TransactionStatus.Started) transactionGroup.RollBack();
+                        throw;
+                    }
+                }
+            }
+            finally
+            {
+                OpeningChangeMonitor.EndInternalUpdate();
+            }
+
+            // The same note can be added by more than one pass, for example the scope notes
+            // from duplication and from normalization, so duplicates are dropped before
+            // counting and display.
+            warnings = warnings.Distinct().ToList();
+            var result = new TaskDialog(DialogTitle)
+            {
+                TitleAutoPrefix = false,
+                MainInstruction = "Opening views created",
+                MainContent = string.Join("\n", created)
+                    + "\n\nThe source view and scale are preserved. Open the new views in Project Browser and run Arrange View there."
+                    + "\n\nThe view separation reflects the current model. Future openings are not filtered automatically. After adding openings, recreate these views from the complete source view. Review copied dimensions and notes referring to hidden background elements."
+                    + (warnings.Count > 0 ? "\n\n" + warnings.Count + " tag or background notes require review. Expand the details." : ""),
+                ExpandedContent = DescribeReview(classified)
+                    + (legacy > 0 ? "\n\n" + legacy + " legacy openings use only their primary host. Review openings crossing multiple wall layers. IDs: " + string.Join(", ", classified.Where(x => x.Result.IsLegacyPrimaryHost).Take(30).Select(x => x.Element.Id.Value)) : "")
+                    + (warnings.Count > 0 ? "\n\nReview notes:\n" + string.Join("\n", warnings.Take(30)) + (warnings.Count > 30 ? "\nAdditional details were written to the JALNOTIA log." : "") : ""),
+                CommonButtons = TaskDialogCommonButtons.Ok
+            };
+            foreach (var warning in warnings) JalnotiaLogService.Warning("OpeningHostViews", warning);
+            result.Show();
+            return Result.Succeeded;
         }
 
         private static bool IsSupported(View view)

@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
 
     public enum LeaderEndCondition { Attached, Free }
 
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         /// <summary>The parameter of the tagged element that the JALNOTIA tag families' label shows.</summary>
         internal const string LabelParameter = "JALNOTIA_OPENING_NUMBER";
