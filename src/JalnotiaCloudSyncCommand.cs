@@ -47,13 +47,8 @@ namespace JALNOTIA
                 switch (dialog.Show())
                 {
                     case TaskDialogResult.CommandLink1:
-                        var window = new JalnotiaCloudSetupWindow(
-                            string.IsNullOrWhiteSpace(settings.ProjectKey) ? JalnotiaCloudDocumentStorage.DefaultProjectKey(doc) : settings.ProjectKey,
-                            string.IsNullOrWhiteSpace(settings.ProjectName) ? JalnotiaCloudDocumentStorage.DefaultProjectName(doc) : settings.ProjectName,
-                            settings.Discipline);
-                        new System.Windows.Interop.WindowInteropHelper(window).Owner = commandData.Application.MainWindowHandle;
-                        if (window.ShowDialog() != true) return Result.Cancelled;
-                        report = Connect(doc, token, window.ProjectKey, window.ProjectName, window.Discipline);
+                        report = ConnectThroughSetupWindow(commandData, doc, token, settings);
+                        if (report == null) return Result.Cancelled;
                         break;
                     case TaskDialogResult.CommandLink2:
                         report = Upload(doc, token);
@@ -74,6 +69,21 @@ namespace JALNOTIA
                 JalnotiaErrorService.Handle("Cloud Sync", "JALNOTIA-CS-001", ex);
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// The setup window, then Connect with its values; null when the user cancels. A method of its
+        /// own, so that Execute runs where the window's assemblies are not loaded until it is shown.
+        /// </summary>
+        private static string ConnectThroughSetupWindow(ExternalCommandData commandData, Document doc, string token, JalnotiaCloudDocumentSettings settings)
+        {
+            var window = new JalnotiaCloudSetupWindow(
+                string.IsNullOrWhiteSpace(settings.ProjectKey) ? JalnotiaCloudDocumentStorage.DefaultProjectKey(doc) : settings.ProjectKey,
+                string.IsNullOrWhiteSpace(settings.ProjectName) ? JalnotiaCloudDocumentStorage.DefaultProjectName(doc) : settings.ProjectName,
+                settings.Discipline);
+            new System.Windows.Interop.WindowInteropHelper(window).Owner = commandData.Application.MainWindowHandle;
+            if (window.ShowDialog() != true) return null;
+            return Connect(doc, token, window.ProjectKey, window.ProjectName, window.Discipline);
         }
 
         /// <summary>Connects the model with the values of the setup window and stores the project id in the model.</summary>

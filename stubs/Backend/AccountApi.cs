@@ -61,6 +61,12 @@ namespace JALNOTIA.Backend
             return organization.Id;
         }
 
+        /// <summary>The organisations the user belongs to (the sync API keeps projects per organisation).</summary>
+        internal List<string> OrganizationIdsOf(string userId)
+        {
+            return memberships.Where(m => m.UserId == userId).Select(m => m.Organization.Id).ToList();
+        }
+
         private BackendReply Handle(BackendRequest request)
         {
             string userId = server.Auth.UserIdOf(request.BearerToken);

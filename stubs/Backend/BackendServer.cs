@@ -57,12 +57,14 @@ namespace JALNOTIA.Backend
             listener.Prefixes.Add(Url + "/");
             Auth = new AuthApi(this);
             Accounts = new AccountApi(this);
+            CloudSync = new SyncApi(this);
         }
 
         /// <summary>The address to put in JALNOTIA_BACKEND_URL.</summary>
         public string Url { get; }
         public AuthApi Auth { get; }
         public AccountApi Accounts { get; }
+        public SyncApi CloudSync { get; }
 
         /// <summary>Held while a request (or a test's set-up call) works on the in-memory store.</summary>
         internal object Sync { get; } = new object();
