@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         REFERENCE_TYPE_SUBELEMENT
     }
 
-    public class Reference
+    public partial class Reference
     {
         public Reference(Element element) : this(element, "", ElementReferenceType.REFERENCE_TYPE_NONE) { }
 

@@ -48,7 +48,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; Selection = new Selection.Selection(); }
 
@@ -72,7 +72,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public class Selection
+    public partial class Selection
     {
         private List<ElementId> ids = new List<ElementId>();
         public ICollection<ElementId> GetElementIds() { return ids.ToList(); }
