@@ -60,7 +60,6 @@ namespace JALNOTIA
             PrintSheetOptions previous = null;
             View sourceView = null;
             ViewSheet reference = null;
-            ViewSheet seedSheet = null;
             Frame frame = null;
             List<JalnotiaPrintSheetLayout.Item> items = null;
             List<JalnotiaPrintSheetLayout.Region> approved = null;
@@ -126,6 +125,25 @@ namespace JALNOTIA
                 approved = preview.Regions;
                 break;
             }
+            return CreateSheet(uidoc, sourceView, reference, previous, frame, items, approved, run);
+            }
+            catch (OperationCanceledException ex)
+            {
+                run.Log("cancelled " + ex.Message);
+                TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained.");
+                return Result.Cancelled;
+            }
+            catch (Exception ex) { message = ex.Message; JalnotiaLogService.Error("PrepareOpeningSheet", ex); TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained."); return Result.Failed; }
+        }
+        /// <summary>
+        /// The work after the preview: creates the sheet, the region views (and the key map) and
+        /// their viewports from the approved regions, as one undo step.
+        /// </summary>
+        internal static Result CreateSheet(UIDocument uidoc, View sourceView, ViewSheet reference, PrintSheetOptions previous, Frame frame,
+            List<JalnotiaPrintSheetLayout.Item> items, List<JalnotiaPrintSheetLayout.Region> approved, RunContext run)
+        {
+            var doc = uidoc.Document;
+            ViewSheet seedSheet = null;
             // Regions edited in the preview are validated against the captured items before any
             // document change.
             JalnotiaPrintSheetLayout.ValidateRegions(items, approved);
@@ -294,20 +312,12 @@ namespace JALNOTIA
             try { uidoc.RequestViewChange(seedSheet); } catch (Exception ex) { run.Log("navigation.warning " + ex.GetType().Name); }
             TaskDialog.Show(Title, "Created " + seedSheet.SheetNumber + " with " + approved.Count + " numbered regions at 1:25. The original view and reference sheet were preserved. One Undo reverses creation.\n\nReview region boundaries, opening tags, sheet issue/status fields and the orientation map before printing. Set the printer/PDF custom paper size to match this sheet and print at 100%. JALNOTIA does not configure printer drivers.");
             return Result.Succeeded;
-            }
-            catch (OperationCanceledException ex)
-            {
-                run.Log("cancelled " + ex.Message);
-                TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained.");
-                return Result.Cancelled;
-            }
-            catch (Exception ex) { message = ex.Message; JalnotiaLogService.Error("PrepareOpeningSheet", ex); TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained."); return Result.Failed; }
         }
         /// <summary>
         /// Only floor, ceiling and engineering plans are offered as sources.
         /// </summary>
         static bool Supported(View v) { return v.ViewType == ViewType.FloorPlan || v.ViewType == ViewType.CeilingPlan || v.ViewType == ViewType.EngineeringPlan; }
-        sealed class RunContext
+        internal sealed class RunContext
         {
             internal readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
             /// <summary>
@@ -329,7 +339,7 @@ namespace JALNOTIA
         /// one writable Length parameter on the instance or type, and positive paper width and
         /// height. Sizes are returned in millimetres, sorted by display name.
         /// </summary>
-        static List<PrintReferenceSheet> ReadSheets(Document doc, Action check, RunContext run)
+        internal static List<PrintReferenceSheet> ReadSheets(Document doc, Action check, RunContext run)
         {
             var refs = new List<PrintReferenceSheet>();
             run.Log("sheet-titleblocks.begin");
@@ -380,7 +390,7 @@ namespace JALNOTIA
             if (matches.Count != 1) throw new InvalidOperationException("The sheet must have exactly one title block.");
             return matches[0];
         }
-        sealed class Frame
+        internal sealed class Frame
         {
             internal View View;
             /// <summary>
@@ -412,7 +422,7 @@ namespace JALNOTIA
         /// padded by 2 mm, as paper-millimetre boxes. Openings come first, because tag boxes are
         /// merged with their hosts' boxes.
         /// </summary>
-        static List<JalnotiaPrintSheetLayout.Item> Capture(Document doc, View source, Frame frame, RunContext run)
+        internal static List<JalnotiaPrintSheetLayout.Item> Capture(Document doc, View source, Frame frame, RunContext run)
         {
             var result = new List<JalnotiaPrintSheetLayout.Item>();
             var openingBoxes = new Dictionary<long, JalnotiaPrintSheetLayout.Box>();

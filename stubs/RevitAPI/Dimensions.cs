@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
 {
     public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, LinearFixed, Diameter }
 
-    public enum ElementTypeGroup { LinearDimensionType }
+    public enum ElementTypeGroup { LinearDimensionType, TextNoteType }
 
     public partial class DimensionType
     {

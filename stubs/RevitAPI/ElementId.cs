@@ -82,5 +82,9 @@ namespace Autodesk.Revit.DB
         OST_Columns,
         OST_Grids,
         OST_StructuralColumns,
+        OST_Viewports,
+        OST_TextNotes,
+        OST_Lines,
+        OST_ScheduleGraphics,
     }
 }

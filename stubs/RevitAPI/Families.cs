@@ -1,7 +1,8 @@
 // Stand-in of the host's API (RevitAPI): loading families from files and placing family instances.
-// A family file is not read: LoadFamily makes a family of the file's name with one type, a tag
-// family when the name ends in TAG (pipe, duct or generic-model tag by name), else a generic model
-// whose type has Width, Height and Depth. An instance's box is that size around its location.
+// A family file is not read: LoadFamily makes a family of the file's name with one type, a title
+// block when the name contains TITLEBLOCK or TITLE BLOCK (see Sheets.cs), a tag family when the
+// name ends in TAG (pipe, duct or generic-model tag by name), else a generic model whose type has
+// Width, Height and Depth. An instance's box is that size around its location.
 using System;
 using System.IO;
 using System.Linq;
@@ -19,7 +20,8 @@ namespace Autodesk.Revit.DB
             if (AllElements.OfType<Family>().Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)))
                 return false;
             var upper = name.ToUpperInvariant();
-            var category = !upper.EndsWith("TAG") ? BuiltInCategory.OST_GenericModel
+            var category = TitleBlockFamily.Matches(upper) ? BuiltInCategory.OST_TitleBlocks
+                : !upper.EndsWith("TAG") ? BuiltInCategory.OST_GenericModel
                 : upper.Contains("PIPE") ? BuiltInCategory.OST_PipeTags
                 : upper.Contains("DUCT") ? BuiltInCategory.OST_DuctTags
                 : BuiltInCategory.OST_GenericModelTags;
@@ -34,6 +36,7 @@ namespace Autodesk.Revit.DB
                 symbol.UserParameter("Height", StorageType.Double, 1.0, SpecTypeId.Length);
                 symbol.UserParameter("Depth", StorageType.Double, 1.0, SpecTypeId.Length);
             }
+            if (category == BuiltInCategory.OST_TitleBlocks) TitleBlockFamily.InitType(symbol, upper);
             AddElement(symbol);
             return true;
         }

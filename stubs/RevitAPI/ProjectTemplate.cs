@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The stand-in keeps every derived value current, so there is nothing left to compute.</summary>
         public void Regenerate() { RequireTransaction(); }
 
-        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct, tray, conduit, insulation and system types, a wall type, a floor type, a 3D view type, the phases and a linear dimension style.</summary>
+        /// <summary>A level with its floor plan, a solid fill pattern, pipe, duct, tray, conduit, insulation and system types, a wall type, a floor type, a 3D view type, the phases, a linear dimension style and a text note type.</summary>
         internal void AddTemplateContent()
         {
             AddWithoutUndo(new ProjectInfo()).InitName("Project Name");
@@ -40,6 +40,7 @@ namespace Autodesk.Revit.DB
             AddWithoutUndo(new ViewFamilyType { ViewFamily = ViewFamily.ThreeDimensional }).InitName("3D View");
             AddPhases();
             AddDimensionTypes();
+            AddTextNoteType();
         }
     }
 }
