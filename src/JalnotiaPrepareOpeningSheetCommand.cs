@@ -28,8 +28,25 @@ namespace JALNOTIA
                 TaskDialog.Show(Title, message);
                 return Result.Cancelled;
             }
+            return Prepare(data.Application.ActiveUIDocument, run);
+            }
+            catch (OperationCanceledException ex)
+            {
+                run.Log("cancelled " + ex.Message);
+                TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained.");
+                return Result.Cancelled;
+            }
+            catch (Exception ex) { message = ex.Message; JalnotiaLogService.Error("PrepareOpeningSheet", ex); TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained."); return Result.Failed; }
+        }
 
-            var uidoc = data.Application.ActiveUIDocument;
+        /// <summary>
+        /// The work after the licence check: the 1:25 sources and reference sheets, the settings
+        /// window and the preview (each in a method of its own, the only places WPF is named), then
+        /// CreateSheet.
+        /// </summary>
+        internal static Result Prepare(UIDocument uidoc, RunContext run)
+        {
+            {
             var doc = uidoc.Document;
             var metadataClock = System.Diagnostics.Stopwatch.StartNew();
             // One 30-second budget spans both the source-plan scan and the reference-sheet scan,
@@ -66,11 +83,8 @@ namespace JALNOTIA
             long retainedSourceId = -1;
             while (true)
             {
-                var shell = new JalnotiaPrintSheetWindow(sources, references, uidoc.ActiveView.Id.Value, previous);
-                new System.Windows.Interop.WindowInteropHelper(shell).Owner = run.Window;
-                run.Log("settings.show");
-                if (!shell.ShowDialog().GetValueOrDefault()) return Result.Cancelled;
-                previous = shell.Options;
+                previous = ShowSettings(sources, references, uidoc.ActiveView.Id.Value, previous, run);
+                if (previous == null) return Result.Cancelled;
                 sourceView = (View)doc.GetElement(new ElementId(previous.Source.Id));
                 reference = (ViewSheet)doc.GetElement(new ElementId(previous.Reference.Id));
                 // These checks run before capture so an unusable source is rejected before any
@@ -113,27 +127,41 @@ namespace JALNOTIA
                     }
                 run.Log("plan.end regions=" + approved.Count + " rotated=" + approved.Count(x => x.RotateOnSheet));
                 for (int ordinal = 0; ordinal < approved.Count; ordinal++) run.Log("plan.region index=" + (ordinal + 1) + " openings=" + approved[ordinal].OpeningCount + " paperWidth=" + approved[ordinal].PaperWidth + " paperHeight=" + approved[ordinal].PaperHeight + " context=" + approved[ordinal].Context + " rotated=" + approved[ordinal].RotateOnSheet);
-                var preview = new JalnotiaPrintSheetPreview(items, approved, previous);
-                new System.Windows.Interop.WindowInteropHelper(preview).Owner = run.Window;
-                if (!preview.ShowDialog().GetValueOrDefault())
+                bool editSettings;
+                var previewed = ShowPreview(items, approved, previous, run, out editSettings);
+                if (previewed == null)
                 {
                     // Closing the preview without approval returns to settings only when editing
                     // was requested; otherwise the command ends with nothing created.
-                    if (preview.EditSettings) continue;
+                    if (editSettings) continue;
                     return Result.Cancelled;
                 }
-                approved = preview.Regions;
+                approved = previewed;
                 break;
             }
             return CreateSheet(uidoc, sourceView, reference, previous, frame, items, approved, run);
             }
-            catch (OperationCanceledException ex)
-            {
-                run.Log("cancelled " + ex.Message);
-                TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained.");
-                return Result.Cancelled;
-            }
-            catch (Exception ex) { message = ex.Message; JalnotiaLogService.Error("PrepareOpeningSheet", ex); TaskDialog.Show(Title, ex.Message + "\nNo new sheet or views were retained."); return Result.Failed; }
+        }
+
+        /// <summary>The settings window; null when the user cancels.</summary>
+        private static PrintSheetOptions ShowSettings(List<PrintSheetChoice> sources, List<PrintReferenceSheet> references, long activeViewId,
+            PrintSheetOptions previous, RunContext run)
+        {
+            var shell = new JalnotiaPrintSheetWindow(sources, references, activeViewId, previous);
+            new System.Windows.Interop.WindowInteropHelper(shell).Owner = run.Window;
+            run.Log("settings.show");
+            return shell.ShowDialog().GetValueOrDefault() ? shell.Options : null;
+        }
+
+        /// <summary>The preview; the approved regions, or null with whether the user asked to edit the settings.</summary>
+        private static List<JalnotiaPrintSheetLayout.Region> ShowPreview(List<JalnotiaPrintSheetLayout.Item> items,
+            List<JalnotiaPrintSheetLayout.Region> approved, PrintSheetOptions previous, RunContext run, out bool editSettings)
+        {
+            var preview = new JalnotiaPrintSheetPreview(items, approved, previous);
+            new System.Windows.Interop.WindowInteropHelper(preview).Owner = run.Window;
+            bool ok = preview.ShowDialog().GetValueOrDefault();
+            editSettings = preview.EditSettings;
+            return ok ? preview.Regions : null;
         }
         /// <summary>
         /// The work after the preview: creates the sheet, the region views (and the key map) and

@@ -226,5 +226,17 @@ namespace JALNOTIA.Tests
             Assert.Equal("0,0,1000,841", Mm2(TitleBlock(m, reference).get_BoundingBox(reference)));
             Assert.False(OpeningChangeMonitor.IsInternalUpdate);
         }
+
+        [Fact]
+        public void APlanAtAnotherScale_IsRefusedBeforeAnyWindow()
+        {
+            var m = new TestModel();
+            Reference(m, "JALNOTIA_TEST_TITLEBLOCK");
+            m.Edit(() => m.View.Scale = 50);
+
+            Assert.Equal(Result.Cancelled, Cmd.Prepare(m.UiApp.ActiveUIDocument, new Cmd.RunContext()));
+
+            Assert.StartsWith("A plan at 1:25 and a reference sheet with one variable-length title block are required.", TaskDialog.TakeShown().Single().Text);
+        }
     }
 }
