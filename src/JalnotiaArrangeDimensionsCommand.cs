@@ -24,10 +24,23 @@ public sealed class JalnotiaArrangeDimensionsCommand : IExternalCommand
         ref string message,
         ElementSet elements)
     {
+          // CanEdit fills message, which is shown here and also handed back to Revit through the
+          // ref parameter.
+          if (!ModelDisciplineWorkflow.CanEdit(data.Application, out message))
+          {
+            TaskDialog.Show("JALNOTIA - Arrange Dimensions", message);
+            return Result.Cancelled;
+          }
+        return Run(data, ref message);
+    }
+
+    /// <summary>The work after the licence check in Execute.</summary>
+    internal static Result Run(ExternalCommandData data, ref string message)
+    {
         Stopwatch timer = Stopwatch.StartNew();
         // The first 8 hex characters of a GUID tag every log line of one run. This lets
         // interleaved runs be told apart.
-        string run = System.Guid.NewGuid().ToString("N")[..8];
+        string run = System.Guid.NewGuid().ToString("N").Substring(0, 8);
         bool measurementSaved = false;
         long nextKeyCheck = 0;
         void Trace(string text)
@@ -58,13 +71,6 @@ public sealed class JalnotiaArrangeDimensionsCommand : IExternalCommand
         try
         {
           Trace("start");
-          // CanEdit fills message, which is shown here and also handed back to Revit through the
-          // ref parameter.
-          if (!ModelDisciplineWorkflow.CanEdit(data.Application, out message))
-          {
-            TaskDialog.Show("JALNOTIA - Arrange Dimensions", message);
-            return Result.Cancelled;
-          }
           UIDocument uiDocument = data.Application.ActiveUIDocument;
           if (uiDocument == null)
           {

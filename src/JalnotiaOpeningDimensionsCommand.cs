@@ -600,8 +600,6 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
         HashSet<long> selected = null;
         Document doc = null;
         JalnotiaDimensionOptions options = null;
-        Frame frame = null;
-        HashSet<long> reviewKeys = null;
         JalnotiaPhysicalOpeningHosts hostCache = null;
         try
         {
@@ -672,6 +670,65 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
                 return Result.Cancelled;
             }
             options = optionsWindow.Options;
+            return Create(uiDocument, targets, selected, options, operation, ref committed, ref hostCache);
+        }
+        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+        {
+            operation.Stage("cancelled committed=" + committed);
+            if (committed)
+            {
+                TaskDialog.Show("JALNOTIA - Automatic Dimensions", "Verified dimensions were retained. Arrangement was cancelled and can be run again.");
+            }
+            return committed ? Result.Succeeded : Result.Cancelled;
+        }
+        catch (OperationCanceledException cancelled)
+        {
+            operation.Stage("cancelled");
+            TaskDialog.Show("JALNOTIA - Automatic Dimensions", cancelled.Message + (committed
+                ? "\nVerified dimensions were retained. Arrangement can be run again."
+                : "\nThe current creation operation was rolled back."));
+            return committed ? Result.Succeeded : Result.Cancelled;
+        }
+        catch (Autodesk.Revit.Exceptions.RegenerationFailedException exception)
+        {
+            message = committed
+                ? "Verified dimensions were saved. Revit could not regenerate the arrangement; its current operation was aborted."
+                : "Revit could not regenerate the dimensions. The creation operation was aborted.";
+            JalnotiaLogService.Error("OpeningDimensionsRegeneration", exception);
+            if (committed)
+            {
+                TaskDialog.Show("JALNOTIA - Automatic Dimensions", message);
+            }
+            return committed ? Result.Succeeded : Result.Failed;
+        }
+        catch (Exception exception)
+        {
+            message = exception.Message;
+            JalnotiaLogService.Error("OpeningDimensions", exception);
+            TaskDialog.Show("JALNOTIA - Automatic Dimensions", (committed
+                ? "Verified dimensions were saved, but arrangement or reporting did not finish.\n"
+                : "The dimension operation failed. Uncommitted changes were rolled back.\n")
+                + exception.Message);
+            return committed ? Result.Succeeded : Result.Failed;
+        }
+        finally
+        {
+            hostCache?.Dispose();
+            operation.Stage("command-return");
+        }
+    }
+
+    /// <summary>
+    /// The work after the options window in Execute, with what the window returned. Execute
+    /// handles its failures, so committed and hostCache are Execute's own.
+    /// </summary>
+    internal static Result Create(UIDocument uiDocument, List<Element> targets, HashSet<long> selected,
+        JalnotiaDimensionOptions options, Operation operation, ref bool committed, ref JalnotiaPhysicalOpeningHosts hostCache)
+    {
+            var doc = uiDocument.Document;
+            var view = uiDocument.ActiveView;
+            Frame frame = null;
+            HashSet<long> reviewKeys = null;
             var queue = targets.Where(element => !options.SelectedOnly || selected.Contains(element.Id.Value)).ToList();
             frame = new Frame
             {
@@ -1100,51 +1157,6 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
             // Succeeded when anything was committed or found already complete; otherwise
             // Cancelled, so Revit records no change.
             return committed || complete > 0 ? Result.Succeeded : Result.Cancelled;
-        }
-        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
-        {
-            operation.Stage("cancelled committed=" + committed);
-            if (committed)
-            {
-                TaskDialog.Show("JALNOTIA - Automatic Dimensions", "Verified dimensions were retained. Arrangement was cancelled and can be run again.");
-            }
-            return committed ? Result.Succeeded : Result.Cancelled;
-        }
-        catch (OperationCanceledException cancelled)
-        {
-            operation.Stage("cancelled");
-            TaskDialog.Show("JALNOTIA - Automatic Dimensions", cancelled.Message + (committed
-                ? "\nVerified dimensions were retained. Arrangement can be run again."
-                : "\nThe current creation operation was rolled back."));
-            return committed ? Result.Succeeded : Result.Cancelled;
-        }
-        catch (Autodesk.Revit.Exceptions.RegenerationFailedException exception)
-        {
-            message = committed
-                ? "Verified dimensions were saved. Revit could not regenerate the arrangement; its current operation was aborted."
-                : "Revit could not regenerate the dimensions. The creation operation was aborted.";
-            JalnotiaLogService.Error("OpeningDimensionsRegeneration", exception);
-            if (committed)
-            {
-                TaskDialog.Show("JALNOTIA - Automatic Dimensions", message);
-            }
-            return committed ? Result.Succeeded : Result.Failed;
-        }
-        catch (Exception exception)
-        {
-            message = exception.Message;
-            JalnotiaLogService.Error("OpeningDimensions", exception);
-            TaskDialog.Show("JALNOTIA - Automatic Dimensions", (committed
-                ? "Verified dimensions were saved, but arrangement or reporting did not finish.\n"
-                : "The dimension operation failed. Uncommitted changes were rolled back.\n")
-                + exception.Message);
-            return committed ? Result.Succeeded : Result.Failed;
-        }
-        finally
-        {
-            hostCache?.Dispose();
-            operation.Stage("command-return");
-        }
     }
 
     private static void LogLayoutConfiguration(Operation operation, View view, Frame frame,
@@ -2560,7 +2572,7 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
     /// Holds cancellation and logging for one run. An external checkpoint and log replace the Esc
     /// polling and the log service.
     /// </summary>
-    private sealed class Operation
+    internal sealed class Operation
     {
         private readonly IntPtr window;
         private readonly Action externalCheck;

@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
         public ViewCropRegionShapeManager GetCropRegionShapeManager() { return new ViewCropRegionShapeManager(this); }
     }
 
-    public class ViewCropRegionShapeManager : IDisposable
+    public partial class ViewCropRegionShapeManager : IDisposable
     {
         private readonly View view;
 

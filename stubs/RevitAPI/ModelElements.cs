@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Level : Element
+    public partial class Level : Element
     {
         private double elevation;
 

@@ -257,7 +257,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() { return (Red << 16) | (Green << 8) | Blue; }
     }
 
-    public class OverrideGraphicSettings
+    public partial class OverrideGraphicSettings
     {
         public OverrideGraphicSettings() { }
 
