@@ -101,6 +101,8 @@ namespace JALNOTIA.Tests
             Assert.EndsWith(scene.ToSecond.Id.Value + ": Dimension text is outside the annotation crop.", report.ExpandedContent);
             Assert.Equal(first, Measured(scene.ToFirst));
             Assert.Equal(second, Measured(scene.ToSecond));
+            // The tag sits on the first value; 5 paper mm (0.5 m at 1:100) towards the wall the line
+            // would cross it, 5 mm away everything is clear.
             Assert.Equal(-1500, scene.ToFirst.Origin.Y / Mm, 6);
             Assert.Equal(-1000, scene.ToSecond.Origin.Y / Mm, 6);
         }
