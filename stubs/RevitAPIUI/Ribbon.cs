@@ -35,9 +35,12 @@ namespace Autodesk.Revit.UI
 
     public class RibbonButton : RibbonItem
     {
+        // Kept as objects so that the host can load buttons where WPF is missing (Mono).
+        private object image, largeImage;
+
         internal RibbonButton(string name) : base(name) { }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        public ImageSource Image { get { return (ImageSource)image; } set { image = value; } }
+        public ImageSource LargeImage { get { return (ImageSource)largeImage; } set { largeImage = value; } }
     }
 
     public class PushButton : RibbonButton
