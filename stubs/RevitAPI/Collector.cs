@@ -37,12 +37,10 @@ namespace Autodesk.Revit.DB
         }
 
         public FilteredElementCollector WhereElementIsNotElementType() { return Narrow(e => !(e is ElementType)); }
-        public FilteredElementCollector WhereElementIsElementType() { return Narrow(e => e is ElementType); }
         public FilteredElementCollector WherePasses(ElementFilter filter) { return Narrow(filter.Passes); }
 
         public IList<Element> ToElements() { return items.ToList(); }
         public ICollection<ElementId> ToElementIds() { return items.Select(e => e.Id).ToList(); }
-        public Element FirstElement() { return items.FirstOrDefault(); }
         public int GetElementCount() { return items.Count(); }
 
         public IEnumerator<Element> GetEnumerator() { return items.ToList().GetEnumerator(); }

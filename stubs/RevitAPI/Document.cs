@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; }
         public string Title { get; internal set; }
-        public string PathName { get; internal set; } = "";
         public bool IsFamilyDocument { get; internal set; }
         public bool IsReadOnly { get; set; }
         public bool IsLinked { get; internal set; }
@@ -163,7 +162,6 @@ namespace Autodesk.Revit.DB
 
         internal ScopeKind Kind { get; }
         internal string Name { get; }
-        internal bool HasChanges { get { return undo.Count > 0; } }
 
         internal void Record(Action step) { if (step != null) undo.Add(step); }
 
@@ -189,9 +187,5 @@ namespace Autodesk.Revit.DB
             foreach (var pair in inner.Changes) Note(new ElementId(pair.Key), pair.Value);
         }
 
-        internal IEnumerable<ElementId> Ids(params ChangeKind[] kinds)
-        {
-            return Changes.Where(p => kinds.Contains(p.Value)).Select(p => new ElementId(p.Key)).ToList();
-        }
     }
 }

@@ -57,7 +57,6 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
-        internal void RemoveParameter(Parameter parameter) { parameters.Remove(parameter); }
 
         /// <summary>
         /// Gives a cloned element its own copies of the stored and bound parameters and stored

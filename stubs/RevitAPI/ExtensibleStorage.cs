@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
 
         public Field GetField(string fieldName) { return fields.FirstOrDefault(f => f.FieldName == fieldName); }
-        public IList<Field> ListFields() { return fields.ToList(); }
 
         internal void Add(Field field) { fields.Add(field); }
 
@@ -68,7 +67,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetDocumentation(string documentation) { return this; }
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) { return this; }
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { return this; }
-        public SchemaBuilder SetVendorId(string vendorId) { return this; }
 
         public void AddSimpleField(string fieldName, Type fieldType) { Add(fieldName, ContainerType.Simple, fieldType, null); }
         public void AddArrayField(string fieldName, Type fieldType) { Add(fieldName, ContainerType.Array, fieldType, null); }
@@ -189,14 +187,6 @@ namespace Autodesk.Revit.DB
             entities[key] = new Entity(entity);
         }
 
-        public bool DeleteEntity(Schema schema)
-        {
-            Entity old;
-            if (schema == null || !entities.TryGetValue(schema.GUID, out old)) return false;
-            Document.Change(this, () => entities[schema.GUID] = old);
-            entities.Remove(schema.GUID);
-            return true;
-        }
 
         public IList<Guid> GetEntitySchemaGuids() { return entities.Keys.ToList(); }
     }

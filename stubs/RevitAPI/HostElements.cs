@@ -61,7 +61,6 @@ namespace Autodesk.Revit.DB
 
         public WallType WallType { get { return Type as WallType; } }
         public double Width { get { return WallType == null ? 0 : WallType.Width; } }
-        public bool Flipped { get { return flipped; } }
 
         /// <summary>The exterior side: left of the location line, turned round when flipped.</summary>
         public XYZ Orientation

@@ -43,7 +43,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus GetStatus() { return status; }
         public bool HasStarted() { return status != TransactionStatus.Uninitialized; }
-        public bool HasEnded() { return status == TransactionStatus.Committed || status == TransactionStatus.RolledBack; }
         public string GetName() { return Name ?? ""; }
 
         internal TransactionStatus End(bool commit)

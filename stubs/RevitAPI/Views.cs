@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB
         private readonly HashSet<long> hiddenElements = new HashSet<long>();
         private readonly HashSet<long> hiddenCategories = new HashSet<long>();
         private HashSet<long> temporaryIsolated;
-        private HashSet<long> temporaryHidden;
         private int scale = 100;
         private BoundingBoxXYZ cropBox;
         private bool cropBoxActive;
@@ -129,26 +128,18 @@ namespace Autodesk.Revit.DB
             if (hide) hiddenCategories.Add(key); else hiddenCategories.Remove(key);
         }
 
-        public bool IsTemporaryHideIsolateActive() { return temporaryIsolated != null || temporaryHidden != null; }
+        public bool IsTemporaryHideIsolateActive() { return temporaryIsolated != null; }
 
         /// <summary>Temporary modes are view state, not model changes: no transaction is needed.</summary>
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
         {
             temporaryIsolated = new HashSet<long>(elementIds.Select(x => x.Value));
-            temporaryHidden = null;
-        }
-
-        public void HideElementsTemporary(ICollection<ElementId> elementIds)
-        {
-            temporaryHidden = new HashSet<long>(elementIds.Select(x => x.Value));
-            temporaryIsolated = null;
         }
 
         public void DisableTemporaryViewMode(TemporaryViewMode mode)
         {
             if (mode != TemporaryViewMode.TemporaryHideIsolate) return;
             temporaryIsolated = null;
-            temporaryHidden = null;
         }
 
         internal bool IsElementHidden(Element element)
@@ -162,8 +153,7 @@ namespace Autodesk.Revit.DB
 
         internal bool IsTemporarilyHidden(Element element)
         {
-            if (temporaryIsolated != null && !temporaryIsolated.Contains(element.Id.Value)) return true;
-            return temporaryHidden != null && temporaryHidden.Contains(element.Id.Value);
+            return temporaryIsolated != null && !temporaryIsolated.Contains(element.Id.Value);
         }
 
         /// <summary>
@@ -286,7 +276,6 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
     }
 
     public class FillPattern
