@@ -37,7 +37,7 @@ namespace JALNOTIA.Tests
             string text;
             model.Run(new ScanOpeningsCommand(), out text);
 
-            Assert.Contains("Openings in view: 3\n\nDucts: 1\nGeneric Models: 1\nPipes: 1\n\nManaged (lifecycle record): 1\nNumbered: 0", text);
+            Assert.Contains("Openings in view: 3\n\nDucts: 1\nGeneric Models: 1\nPipes: 1\n\nNumbered: 0\nManaged (lifecycle record): 1", text);
             Assert.Equal(new[] { pipe.Id, duct.Id, generic.Id }, model.UiApp.ActiveUIDocument.Selection.GetElementIds());
             Assert.Contains("No openings found in active view.", RunOn(new TestModel(), new ScanOpeningsCommand()));
         }
