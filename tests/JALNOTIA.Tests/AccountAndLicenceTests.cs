@@ -178,9 +178,10 @@ namespace JALNOTIA.Tests
         public void GateRefusesCachesOfAnotherComputerAClockSetBackAnExpiredLicenceOrPastTheGracePeriod()
         {
             string device = JalnotiaAuthStorage.GetOrCreateDeviceId();
-            DateTime now = DateTime.UtcNow, expired = now.AddMinutes(-1);
-            // Each cache fails one check before its licence's end (where it has one) could fail it,
-            // so none is ever one the gate accepts.
+            DateTime now = DateTime.UtcNow, expired = now.AddMinutes(-11);
+            // Each cache fails one check before its licence's end (where it has one) could fail it;
+            // an end more than the 10-minute clock tolerance before the last check leaves no clock
+            // time at which the first three pass.
             AssertRefused("JALNOTIA license is not activated for this computer.",
                 new JalnotiaLicenseCache { Allowed = true, DeviceId = Guid.NewGuid().ToString("N"), ValidatedUtc = now, LicenseExpiresUtc = expired });
             AssertRefused("The computer clock is earlier than the last license check. Correct the date and time, then connect to the JALNOTIA license server.",
