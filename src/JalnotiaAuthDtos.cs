@@ -126,7 +126,5 @@ namespace JALNOTIA
     [DataContract]
     internal sealed class JalnotiaDeviceDto
     {
-        [DataMember(Name = "id")]
-        public string Id { get; set; }
     }
 }

@@ -103,6 +103,7 @@ namespace JALNOTIA
             if (!response.Ok || response.Project == null || string.IsNullOrWhiteSpace(response.Project.Id))
                 return "Could not connect: " + (response.Error ?? "the server returned no project.");
 
+            if (settings.ProjectId != response.Project.Id) settings.LastPullUtc = "";
             settings.ProjectId = response.Project.Id;
             settings.ProjectKey = response.Project.ProjectKey ?? projectKey;
             settings.ProjectName = response.Project.Name ?? projectName;
@@ -206,7 +207,7 @@ namespace JALNOTIA
         }
 
         /// <summary>Runs the request off the UI thread, so its continuation cannot deadlock on it.</summary>
-        private static T Wait<T>(Func<Task<T>> call)
+        internal static T Wait<T>(Func<Task<T>> call)
         {
             return Task.Run(call).GetAwaiter().GetResult();
         }

@@ -13,8 +13,8 @@ namespace JALNOTIA
     /// <summary>
     /// Arranges committed JALNOTIA dimensions in a view. Each dimension's lines and values, as the
     /// host draws them, are tried at their place and then moved sideways in paper steps of 5 mm up
-    /// to 50 mm either way, until they clear the other dimensions, the tags, the openings and the
-    /// annotation crop. A move must leave the references, values and segment positions as they
+    /// to 50 mm either way, until they clear the other dimensions, the tags, the openings, the text
+    /// notes and the annotation crop. A move must leave the references, values and segment positions as they
     /// were; a dimension with no clear place is left where it is and reported.
     /// </summary>
     internal static class JalnotiaDimensionArrangement
@@ -66,8 +66,8 @@ namespace JALNOTIA
                 if (targets.Count == 0)
                     return result;
 
-                // Obstacles: tag heads and leaders, the openings the view shows, every dimension
-                // of the view as drawn, and the annotation crop when it is on.
+                // Obstacles: tag heads and leaders, the openings and text notes the view shows, every
+                // dimension of the view as drawn, and the annotation crop when it is on.
                 var tags = new FilteredElementCollector(doc, view.Id).OfClass(typeof(IndependentTag))
                     .Cast<IndependentTag>().Where(tag => !tag.IsHidden(view)).ToList();
                 var areas = new List<Area>();
@@ -91,6 +91,12 @@ namespace JALNOTIA
                     var bounds = opening.get_BoundingBox(view);
                     if (bounds != null)
                         areas.Add(new Area { Key = opening.UniqueId, Bounds = box(bounds), Kind = "an opening", Opening = true });
+                }
+                foreach (TextNote note in new FilteredElementCollector(doc, view.Id).OfClass(typeof(TextNote)))
+                {
+                    var bounds = note.IsHidden(view) ? null : note.get_BoundingBox(view);
+                    if (bounds != null)
+                        areas.Add(new Area { Key = note.UniqueId, Bounds = box(bounds), Kind = "a text note" });
                 }
                 Rect2? crop = null;
                 Func<Rect2, bool> contains = null;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -49,7 +48,7 @@ namespace JALNOTIA
                 List<OpeningManagerRow> rows;
                 if (JalnotiaStructuralReviewService.IsStructuralReview(JalnotiaCloudDocumentStorage.Read(doc)))
                 {
-                    string token = Task.Run(JalnotiaAccountService.GetValidAccessTokenAsync).GetAwaiter().GetResult();
+                    string token = JalnotiaCloudSyncCommand.Wait(JalnotiaAccountService.GetValidAccessTokenAsync);
                     if (string.IsNullOrWhiteSpace(token))
                     {
                         TaskDialog.Show(DialogTitle, "Sign in with your JALNOTIA account (Account) to list the cloud project's openings.");
@@ -103,7 +102,7 @@ namespace JALNOTIA
         /// <summary>The reviewer's list: the cloud project's rows, each placed in the loaded link that holds it; null when the pull fails.</summary>
         internal static List<OpeningManagerRow> ReviewerRows(Document doc, string token, out string error)
         {
-            JalnotiaCloudResponseDto pulled = Task.Run(() => JalnotiaStructuralReviewService.PullAllAsync(token, JalnotiaCloudDocumentStorage.Read(doc))).GetAwaiter().GetResult();
+            JalnotiaCloudResponseDto pulled = JalnotiaCloudSyncCommand.Wait(() => JalnotiaStructuralReviewService.PullAllAsync(token, JalnotiaCloudDocumentStorage.Read(doc)));
             error = pulled.Ok ? "" : pulled.Error;
             if (!pulled.Ok) return null;
             Dictionary<string, JalnotiaLinkedOpeningLocation> linked = JalnotiaStructuralReviewService.IndexLinkedOpenings(doc);

@@ -39,26 +39,23 @@ namespace JALNOTIA.Backend
         }
 
         /// <summary>
-        /// What the server's administrator does: makes an organisation with a licence
-        /// (status trial, active, expired, cancelled or suspended) and adds a signed-up user to it.
-        /// Returns the organisation's id.
+        /// What the server's administrator does: adds a signed-up user to the organisation of that
+        /// name, made where there is none, with its licence (status trial, active, expired,
+        /// cancelled or suspended) set as given. Returns the organisation's id.
         /// </summary>
         public string AddOrganization(string email, string name, string role, string licenseStatus, DateTime? licenseExpiresUtc)
         {
             string userId = server.Auth.UserIdOfEmail(email);
             if (userId == null) throw new ArgumentException("No user signed up as " + email + ".");
-            var organization = new Organization
-            {
-                Id = Guid.NewGuid().ToString(),
-                Name = name,
-                LicenseId = Guid.NewGuid().ToString(),
-                PlanCode = "JALNOTIA",
-                LicenseStatus = licenseStatus,
-                LicenseExpiresUtc = licenseExpiresUtc
-            };
             lock (server.Sync)
+            {
+                var organization = memberships.Select(m => m.Organization).FirstOrDefault(o => o.Name == name)
+                    ?? new Organization { Id = Guid.NewGuid().ToString(), Name = name, LicenseId = Guid.NewGuid().ToString(), PlanCode = "JALNOTIA" };
+                organization.LicenseStatus = licenseStatus;
+                organization.LicenseExpiresUtc = licenseExpiresUtc;
                 memberships.Add(new Membership { UserId = userId, Organization = organization, Role = role });
-            return organization.Id;
+                return organization.Id;
+            }
         }
 
         /// <summary>The organisations the user belongs to (the sync API keeps projects per organisation).</summary>

@@ -46,11 +46,10 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId dataType, Guid guid, DefinitionGroup group)
-            : base(name, dataType) { GUID = guid; OwnerGroup = group; }
+        internal ExternalDefinition(string name, ForgeTypeId dataType, Guid guid)
+            : base(name, dataType) { GUID = guid; }
 
         public Guid GUID { get; }
-        public DefinitionGroup OwnerGroup { get; }
 
         internal override bool Matches(Definition other)
         {
@@ -80,7 +79,7 @@ namespace Autodesk.Revit.DB
                 var cells = line.Split('\t');
                 if (cells[0] != "PARAM" || cells.Length < 6) continue;
                 var group = Groups.ById(int.Parse(cells[5]));
-                group?.Definitions.Load(new ExternalDefinition(cells[2], new ForgeTypeId(cells[3]), new Guid(cells[1]), group));
+                group?.Definitions.Load(new ExternalDefinition(cells[2], new ForgeTypeId(cells[3]), new Guid(cells[1])));
             }
         }
 
@@ -145,7 +144,7 @@ namespace Autodesk.Revit.DB
             if (this[options.Name] != null) throw new Exceptions.ArgumentException("The definition already exists.");
             var guid = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
             file.Append(string.Join("\t", "PARAM", guid.ToString(), options.Name, options.Type.TypeId, "", group.Id.ToString(), "1", "", "1", "0"));
-            return Load(new ExternalDefinition(options.Name, options.Type, guid, group));
+            return Load(new ExternalDefinition(options.Name, options.Type, guid));
         }
 
         internal ExternalDefinition Load(ExternalDefinition definition) { items.Add(definition); return definition; }

@@ -29,10 +29,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> Registered = new Dictionary<Guid, Schema>();
         private readonly List<Field> fields = new List<Field>();
 
-        internal Schema(Guid guid, string name) { GUID = guid; SchemaName = name; }
+        internal Schema(Guid guid) { GUID = guid; }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -58,12 +57,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class SchemaBuilder
     {
         private readonly Guid guid;
-        private string name = "";
         private readonly List<Tuple<string, ContainerType, Type, Type>> fields = new List<Tuple<string, ContainerType, Type, Type>>();
 
         public SchemaBuilder(Guid guid) { this.guid = guid; }
 
-        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetSchemaName(string schemaName) { return this; }
         public SchemaBuilder SetDocumentation(string documentation) { return this; }
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) { return this; }
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { return this; }
@@ -80,7 +78,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Schema Finish()
         {
-            var schema = new Schema(guid, name);
+            var schema = new Schema(guid);
             foreach (var f in fields) schema.Add(new Field(schema, f.Item1, f.Item2, f.Item3, f.Item4));
             return Schema.Register(schema);
         }

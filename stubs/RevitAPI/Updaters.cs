@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         public AddInId(Guid value) { Value = value; }
         public Guid Value { get; }
-        public Guid GetGUID() { return Value; }
     }
 
     public class UpdaterId
@@ -19,7 +18,6 @@ namespace Autodesk.Revit.DB
         public UpdaterId(AddInId addInId, Guid updaterGuid) { AddInId = addInId; Guid = updaterGuid; }
         internal AddInId AddInId { get; }
         internal Guid Guid { get; }
-        public Guid GetGUID() { return Guid; }
     }
 
     public enum ChangePriority { Annotations, DoorsOpeningsWindows, FloorsRoofsStructuralWalls, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, Rebar, RoomsSpacesZones, Structure, Views }

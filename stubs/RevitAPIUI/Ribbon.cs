@@ -17,11 +17,10 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
         {
-            Text = text; AssemblyName = assemblyName; ClassName = className;
+            Text = text; ClassName = className;
         }
 
         public string Text { get; }
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; } = "";
     }

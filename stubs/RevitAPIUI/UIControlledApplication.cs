@@ -16,6 +16,5 @@ namespace Autodesk.Revit.UI
 
         public ControlledApplication ControlledApplication { get; }
         public AddInId ActiveAddInId { get; }
-        public IntPtr MainWindowHandle { get { return IntPtr.Zero; } }
     }
 }

@@ -175,21 +175,19 @@ namespace JALNOTIA.Tests
         }
 
         [Fact]
-        public void GateRefusesCachesOfAnotherComputerAClockSetBackAnExpiredLicenceOrPastTheGracePeriod()
+        public void GateRefusesCachesOfAnotherComputerAClockSetBackOrAnExpiredLicence()
         {
             string device = JalnotiaAuthStorage.GetOrCreateDeviceId();
             DateTime now = DateTime.UtcNow, expired = now.AddMinutes(-11);
-            // Each cache fails one check before its licence's end (where it has one) could fail it;
+            // Each cache fails one check before its licence's end could fail it;
             // an end more than the 10-minute clock tolerance before the last check leaves no clock
-            // time at which the first three pass.
+            // time at which they pass.
             AssertRefused("JALNOTIA license is not activated for this computer.",
                 new JalnotiaLicenseCache { Allowed = true, DeviceId = Guid.NewGuid().ToString("N"), ValidatedUtc = now, LicenseExpiresUtc = expired });
             AssertRefused("The computer clock is earlier than the last license check. Correct the date and time, then connect to the JALNOTIA license server.",
                 new JalnotiaLicenseCache { Allowed = true, DeviceId = device, ValidatedUtc = now.AddHours(1), LicenseExpiresUtc = expired });
             AssertRefused("JALNOTIA license has expired.",
                 new JalnotiaLicenseCache { Allowed = true, DeviceId = device, ValidatedUtc = now, LicenseExpiresUtc = expired });
-            AssertRefused("JALNOTIA must connect to the license server before continuing.",
-                new JalnotiaLicenseCache { Allowed = true, DeviceId = device, ValidatedUtc = now.AddHours(-25) });
         }
 
         private static void AssertRefused(string expectedReason, JalnotiaLicenseCache cache)

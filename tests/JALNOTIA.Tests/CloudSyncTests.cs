@@ -14,11 +14,26 @@ namespace JALNOTIA.Tests
 
         internal CloudSession()
         {
-            JalnotiaAccountService.CreateAccountAsync("dana@example.com", "correct horse", "Dana").Wait();
+            SignUp("dana@example.com", "Dana");
+        }
+
+        /// <summary>The access token of the user signed in last.</summary>
+        internal string Token { get; private set; }
+
+        /// <summary>Signs a user up and in, as a member of the organisation where one is named.</summary>
+        internal void SignUp(string email, string name, string organization = null)
+        {
+            JalnotiaAccountService.CreateAccountAsync(email, "correct horse", name).Wait();
+            if (organization != null)
+                Backend.Server.Accounts.AddOrganization(email, organization, "member", "active", null);
             Token = JalnotiaAccountService.GetValidAccessTokenAsync().Result;
         }
 
-        internal string Token { get; }
+        internal void SignIn(string email)
+        {
+            JalnotiaAccountService.SignInAsync(email, "correct horse").Wait();
+            Token = JalnotiaAccountService.GetValidAccessTokenAsync().Result;
+        }
 
         public void Dispose() { Backend.Dispose(); }
 
@@ -117,7 +132,7 @@ namespace JALNOTIA.Tests
         }
 
         [Fact]
-        public void Download_FetchesEveryPageCountsRowsTheModelLacksAsMissingAndThenOnlyNewChanges()
+        public void Download_FetchesEveryPageCountsRowsTheModelLacksAsMissingThenOnlyNewChangesAndAllAfterAReconnect()
         {
             cloud.Backend.Server.CloudSync.PageSize = 1;
             var coordinator = new TestModel();
@@ -129,6 +144,11 @@ namespace JALNOTIA.Tests
 
             Assert.Contains("Pages: 2\nRows: 2\nUpdated: 1\nNot in this model: 1", CloudSession.Sync(coordinator, TaskDialogResult.CommandLink3));
             Assert.Contains("Pages: 1\nRows: 0", CloudSession.Sync(coordinator, TaskDialogResult.CommandLink3));
+
+            // Connected to another project and back, the model downloads every row again.
+            JalnotiaCloudSyncCommand.Connect(coordinator.Doc, cloud.Token, "P-200", "Podium", "openings");
+            cloud.Connect(coordinator, "openings");
+            Assert.Contains("Pages: 2\nRows: 2", CloudSession.Sync(coordinator, TaskDialogResult.CommandLink3));
         }
 
         [Fact]

@@ -108,6 +108,22 @@ namespace JALNOTIA.Tests
         }
 
         [Fact]
+        public void Arrange_DoesNotMoveAValueOntoATextNote()
+        {
+            var scene = new Scene();
+            scene.Tag(scene.First, P(1250, -800, 0));
+            // The note covers 900..1700 x -1575..-1200 mm, where the tag would push the first value.
+            scene.M.Edit(() => TextNote.Create(scene.M.Doc, scene.M.View.Id, P(900, -1200, 0), "NOTE",
+                scene.M.Doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)));
+
+            var result = JalnotiaDimensionArrangement.Arrange(scene.M.Doc, scene.M.View, new List<ElementId> { scene.ToFirst.Id }, null, null);
+
+            // Not 5 paper mm down onto the note, but 10.
+            Assert.Equal(1, result.Arranged);
+            Assert.Equal(-2000, scene.ToFirst.Origin.Y / Mm, 6);
+        }
+
+        [Fact]
         public void Arrange_UndoesItsMovesWhenCancelled_AndLeavesAPinnedDimensionAsProtected()
         {
             var scene = new Scene();

@@ -73,13 +73,14 @@ namespace JALNOTIA.Tests
         }
 
         [Fact]
-        public void Initialize_GivesExistingMarkersARecordWithoutMovingThemAndOnlyOnce()
+        public void Initialize_GivesExistingMarkersARecordWithoutMovingThemKeepingTheirSourceKeyAndOnlyOnce()
         {
             var model = new TestModel();
             var pipe = model.Pipe(P(0, 0, 1000), P(0, 1000, 1000), 150);
             var duct = model.Duct(P(1000, 0, 1000), P(1000, 1000, 1000));
             var generic = model.GenericOpening(P(2000, 0, 1000));
             var before = ((LocationCurve)pipe.Location).Curve.GetEndPoint(1);
+            model.Edit(() => OpeningMetadataService.Write(duct, "", "", "", "abc-link:def-element"));
 
             Assert.Contains("Markers found: 2\nInitialized: 2\nAlready initialized: 0", RunOn(model, new InitializeExistingOpeningsCommand()));
 
@@ -89,6 +90,7 @@ namespace JALNOTIA.Tests
             Assert.Equal("ROUND", OpeningMetadataService.Read(pipe).Shape);
             Assert.Equal("Ø150 mm", OpeningMetadataService.Read(pipe).OpeningSize);
             Assert.Equal("RECTANGULAR", OpeningMetadataService.Read(duct).Shape);
+            Assert.Equal("abc-link:def-element", OpeningMetadataService.Read(duct).SourceKey);
             var id = OpeningLifecycleService.Read(pipe).OpeningId;
             Assert.Contains("Initialized: 0\nAlready initialized: 2", RunOn(model, new InitializeExistingOpeningsCommand()));
             Assert.Equal(id, OpeningLifecycleService.Read(pipe).OpeningId);

@@ -68,7 +68,7 @@ namespace JALNOTIA.Tests
 
             var text = Run(model, TaskDialogResult.CommandLink3, TaskDialogResult.CommandLink3);
 
-            Assert.Contains("JALNOTIA - Split Opening Views", text);
+            Assert.Contains("JALNOTIA - Split Opening Views\nSign in to JALNOTIA and activate a license.", text);
             Assert.Equal(views, model.Elements<View>().Count);
         }
 

@@ -10,7 +10,8 @@ namespace JALNOTIA.Tests
 {
     /// <summary>
     /// The reviewer's model links the coordinator's model and is connected to the same cloud project;
-    /// the coordinator has uploaded a submitted opening (server revision 1) and has an unmanaged pipe.
+    /// the coordinator (Dana) has uploaded a submitted opening (server revision 1) and has an unmanaged
+    /// pipe. Coordinator and reviewer (Lee, signed in after the build) are two users of one organisation.
     /// </summary>
     public class StructuralReviewTests : IDisposable
     {
@@ -25,6 +26,7 @@ namespace JALNOTIA.Tests
 
         private void Build(string reviewerDiscipline = "structure")
         {
+            cloud.Backend.Server.Accounts.AddOrganization("dana@example.com", "Acme", "owner", "active", null);
             coordinator = new TestModel();
             opening = CloudSession.Submitted(coordinator, 0);
             var unmanaged = coordinator.Pipe(P(500, 0, 1000), P(500, 1000, 1000));
@@ -41,6 +43,7 @@ namespace JALNOTIA.Tests
             });
             linkedOpening = copies[0];
             linkedUnmanaged = copies[1];
+            cloud.SignUp("lee@example.com", "Lee", "Acme");
             reviewer = new TestModel(coordinator.App);
             link = reviewer.Edit(() => RevitLinkInstance.Create(reviewer.Doc, RevitLinkType.Create(reviewer.Doc, saved.Doc).Id));
             cloud.Connect(reviewer, reviewerDiscipline);
@@ -71,7 +74,8 @@ namespace JALNOTIA.Tests
             var row = cloud.ServerRow(reviewer, opening);
             Assert.Equal(OpeningLifecycleStatus.Approved, row.Status);
             Assert.Equal(2, row.ServerRevision);
-            Assert.Equal("Dana", row.ReviewedByName);
+            Assert.Equal("Lee", row.ReviewedByName);
+            cloud.SignIn("dana@example.com");
             Assert.Contains("Updated: 1", CloudSession.Sync(coordinator, TaskDialogResult.CommandLink3));
             Assert.Equal(OpeningLifecycleStatus.Approved, OpeningLifecycleService.Read(opening).Status);
         }
@@ -106,12 +110,14 @@ namespace JALNOTIA.Tests
         public void Review_OfAnOpeningChangedAndUploadedSinceTheLinkedCopyIsAConflictThatLeavesTheServerRow()
         {
             Build();
+            cloud.SignIn("dana@example.com");
             coordinator.Edit(() =>
             {
                 ElementTransformUtils.MoveElement(coordinator.Doc, opening.Id, P(50, 0, 0));
                 OpeningLifecycleService.RegisterGeometry(opening, "Moved");
             });
             CloudSession.Sync(coordinator, TaskDialogResult.CommandLink2);
+            cloud.SignIn("lee@example.com");
 
             Assert.Contains("APPROVED: 0\nConflicts: 1\n" + CloudSession.Id(opening) + ": based on server revision 1, the server holds 2 (SUBMITTED)",
                 Run(new ApproveOpeningsCommand(), linkedOpening));
