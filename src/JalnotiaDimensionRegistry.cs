@@ -305,7 +305,8 @@ namespace JALNOTIA
                      JalnotiaDimensionReferenceIdentity.EqualStable(
                         opening.Document, entry.DatumStableKey, datumStable)) &&
                     string.Equals(entry.DirectionKey, directionKey, StringComparison.Ordinal) &&
-                    (!entry.IsChain || HasCompleteChainReferences(entry, checkpoint)))
+                    (entry.IsChain ? HasCompleteChainReferences(entry, checkpoint)
+                        : CanonicalizeStoredReferences(entry, checkpoint)))
                     return entry;
             }
             // Fall back to a linear, non-chain dimension with two adjacent native

@@ -56,9 +56,13 @@ namespace JALNOTIA
             create.Click += (s, args) =>
             {
                 // Runs before DialogResult is set, so if validation throws the dialog stays open
-                // and no sheet is created.
-                JalnotiaPrintSheetLayout.ValidateRegions(items, Regions);
-                DialogResult = true;
+                // with the message and no sheet is created.
+                try {
+                    JalnotiaPrintSheetLayout.ValidateRegions(items, Regions);
+                    DialogResult = true;
+                } catch (Exception ex) {
+                    MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             };
 
             var side = new StackPanel { Width = 270, Margin = new Thickness(0, 0, 15, 0) };

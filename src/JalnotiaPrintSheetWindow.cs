@@ -109,7 +109,7 @@ namespace JALNOTIA
                 reference.SelectedItem = sheets.FirstOrDefault(x => x.Id == previous.Reference.Id);
                 // A length entry matches only when both Id and OnType agree. This keeps a type
                 // parameter and an instance parameter with the same Id apart.
-                length.SelectedItem = ((PrintReferenceSheet)reference.SelectedItem).Lengths.FirstOrDefault(
+                length.SelectedItem = (reference.SelectedItem as PrintReferenceSheet)?.Lengths.FirstOrDefault(
                     x => x.Id == previous.Length.Id && x.OnType == previous.Length.OnType);
                 // Numbers are written with the invariant culture. Number() falls back to invariant
                 // parsing, so the restored text reads back even where the current culture uses a

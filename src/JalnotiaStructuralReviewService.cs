@@ -70,6 +70,8 @@ namespace JALNOTIA
                     until = page.ServerTime;
                 if (page.Openings != null)
                     aggregate.Openings.AddRange(page.Openings);
+                if (page.Conflicts != null)
+                    aggregate.Conflicts.AddRange(page.Conflicts);
                 if (!page.HasMore)
                     break;
                 // Paging stops when the server reports more pages but gives no next offset, which

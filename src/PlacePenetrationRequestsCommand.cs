@@ -163,7 +163,7 @@ namespace JALNOTIA
                         // exception thrown before that point leaves the flag false.
                         req = BuildRequest(sys, host, baseKey, union, existing.ContainsKey(baseKey), options, out verticalWallPipe);
                     }
-                    catch (Exception ex) { failures++; JalnotiaLogService.Error("BuildOpeningRequest", ex); }
+                    catch (Exception ex) { failures++; JalnotiaLogService.Error("BuildOpeningRequest", ex); continue; }
                     if (verticalWallPipe) skippedVerticalWallPipes++;
                     else if (req == null) { unsupported++; }
                     else raw.Add(req);
@@ -195,9 +195,9 @@ namespace JALNOTIA
                     continue;
                 }
                 // New openings copy the type of a manual pipe (round) or a manual rectangular
-                // duct. Without such a template the request cannot be created and is counted
-                // as unsupported.
-                if ((!request.Round && ductTemplate == null) || (request.Round && pipeTemplate == null)) unsupported++;
+                // duct. Without such a template a new request cannot be created and is counted
+                // as unsupported; an update keeps its marker's type.
+                if (!request.Existing && ((!request.Round && ductTemplate == null) || (request.Round && pipeTemplate == null))) unsupported++;
                 else placeable.Add(request);
             }
             if (placeable.Count == 0)

@@ -258,8 +258,7 @@ namespace JALNOTIA
             {
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(
-                        oldSharedParameterFile))
+                    if (oldSharedParameterFile != null)
                     {
                         app.SharedParametersFilename =
                             oldSharedParameterFile;

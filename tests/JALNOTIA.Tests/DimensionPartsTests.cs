@@ -168,6 +168,12 @@ namespace JALNOTIA.Tests
             Assert.Equal(2500, written.Value.Value / Mm, 6);
             Assert.Same(entry, Registry.Match(entries, opening, datumKey, new[] { centerKey }, "X"));
             Assert.Null(Registry.Match(entries.Where(e => e != entry), opening, datumKey, new string[0], "X"));
+            // The same metadata on a dimension whose native centre is another opening's no longer
+            // names its references, so it is not matched.
+            var moved = Dimension(m, datum, m.GenericOpening(P(4500, 0, 1000), wall), out _);
+            m.Edit(() => moved.SetEntity(written.GetEntity(Schema.Lookup(written.GetEntitySchemaGuids().Single()))));
+            Assert.Null(Registry.Match(Registry.Read(m.Doc, m.View).Where(e => e.Dimension.Id == moved.Id),
+                opening, datumKey, new[] { centerKey }, "X"));
 
             var other = entries.Single(e => e.Dimension.Id == foreign.Id);
             Assert.False(other.IsJalnotia);
