@@ -1522,11 +1522,11 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
                         Along = c.Work.Center.Point.DotProduct(direction),
                         Perpendicular = c.Work.Center.Point.DotProduct(tangent),
                     }).ToList(), Tolerance, offsetPaperMm * frame.Unit, 32,
-                out var lanes, out var groupongReason, operation.Check))
+                out var lanes, out var groupingReason, operation.Check))
             {
-                notices.Add("Chain grouping retained its singles: " + groupongReason);
+                notices.Add("Chain grouping retained its singles: " + groupingReason);
                 operation.Stage("chain.group.rejected members=" + grouped.Count
-                    + " reason=" + LogText(groupongReason));
+                    + " reason=" + LogText(groupingReason));
                 continue;
             }
             operation.Stage("chain.group members=" + grouped.Count
@@ -2023,7 +2023,7 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
                         // below twice the short-curve tolerance.
                         var halfLength = Math.Max(Math.Abs(paperMeasured) * frame.Unit / 2,
                             doc.Application.ShortCurveTolerance * 2);
-                        var reactionLine = Line.CreateBound(middleWorld - normal * halfLength,
+                        var dimensionLine = Line.CreateBound(middleWorld - normal * halfLength,
                             middleWorld + normal * halfLength);
                         var references = new ReferenceArray();
                         references.Append(axis.Datum.Reference);
@@ -2031,7 +2031,7 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
                         operation.Stage("native-attempt.begin opening=" + item.Opening.Id.Value
                             + " attempt=" + budget.Count + " candidate=" + candidateNumber
                             + " initialOffsetPaperMm=" + Number(offset));
-                        var created = doc.Create.NewDimension(view, reactionLine, references,
+                        var created = doc.Create.NewDimension(view, dimensionLine, references,
                             doc.GetElement(typeId) as DimensionType);
                         if (created == null) throw new InvalidOperationException("Revit returned no dimension.");
                         doc.Regenerate();
@@ -2790,11 +2790,11 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
                 attempts++;
                 return true;
             }
-            var finalReason = reason;
+            var limitReason = reason;
             reason = FailureSummary(reason);
-            if (reason != finalReason)
+            if (reason != limitReason)
             {
-                reason += " (" + finalReason + ")";
+                reason += " (" + limitReason + ")";
             }
             return false;
         }
