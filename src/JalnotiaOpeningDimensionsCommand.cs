@@ -727,10 +727,8 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
     {
             var doc = uiDocument.Document;
             var view = uiDocument.ActiveView;
-            Frame frame = null;
-            HashSet<long> reviewKeys = null;
             var queue = targets.Where(element => !options.SelectedOnly || selected.Contains(element.Id.Value)).ToList();
-            frame = new Frame
+            var frame = new Frame
             {
                 Origin = DimensionPlaneOrigin(view),
                 Right = view.RightDirection.Normalize(),
@@ -1134,7 +1132,7 @@ public sealed class JalnotiaOpeningDimensionsCommand : IExternalCommand
             }
             // Issues carry the "elementId: reason" prefix written by Issue; the prefix is parsed
             // back to select openings for review.
-            reviewKeys = new HashSet<long>();
+            var reviewKeys = new HashSet<long>();
             foreach (var issueText in issues)
             {
                 var separator = issueText.IndexOf(':');
