@@ -1082,10 +1082,9 @@ internal static class JalnotiaDimensionLayout
         if (!line.Bounds.Intersects(rect)) return false;
         // The bounds test first is only a quick rejection; the clip then gives the exact hit, so a
         // diagonal segment whose bounding box touches a rect corner is not counted as a hit.
-        double delta = line.B.X - line.A.X;
         double low = 0.0;
         double high = 1.0;
-        return ClipAxis(line.A.X, delta, rect.MinX, rect.MaxX, ref low, ref high) &&
+        return ClipAxis(line.A.X, line.B.X - line.A.X, rect.MinX, rect.MaxX, ref low, ref high) &&
                ClipAxis(line.A.Y, line.B.Y - line.A.Y, rect.MinY, rect.MaxY,
                    ref low, ref high);
     }
@@ -1124,8 +1123,7 @@ internal static class JalnotiaDimensionLayout
         Segment2 second,
         double gap)
     {
-        Rect2 inflated = first.Bounds;
-        inflated = inflated.Expand(gap);
+        Rect2 inflated = first.Bounds.Expand(gap);
         if (!inflated.Intersects(second.Bounds)) return false;
 
         double c1 = Cross(Subtract(first.B, first.A),
