@@ -1021,11 +1021,11 @@ internal static class JalnotiaDimensionLayout
         }
         if (Length(Subtract(a.WitnessOrigins[ai], b.WitnessOrigins[bi])) > Epsilon)
             return false;
-        Point2 one;
-        Point2 two;
-        return TryWitnessRay(a.WitnessOrigins[ai], a.WitnessLines[ai], out one) &&
-               TryWitnessRay(b.WitnessOrigins[bi], b.WitnessLines[bi], out two) &&
-               Math.Abs(Dot(one, two)) <= Epsilon;
+        Point2 aDirection;
+        Point2 bDirection;
+        return TryWitnessRay(a.WitnessOrigins[ai], a.WitnessLines[ai], out aDirection) &&
+               TryWitnessRay(b.WitnessOrigins[bi], b.WitnessLines[bi], out bDirection) &&
+               Math.Abs(Dot(aDirection, bDirection)) <= Epsilon;
     }
 
     /// <summary>
