@@ -95,7 +95,6 @@ public sealed class JalnotiaArrangeDimensionsCommand : IExternalCommand
           {
             return Explain("Dimensions are hidden in this view. Enable them before arranging.");
           }
-          // Phase 1: Discovery
           CheckCancel();
           // Distinct guards against the registry listing one dimension more than once. A duplicate
           // would be consolidated and counted twice.
@@ -138,7 +137,7 @@ public sealed class JalnotiaArrangeDimensionsCommand : IExternalCommand
             " cancelled=" + consolidation.Cancelled.ToString() +
             " annotations=" + targets.Count.ToString());
 
-          // Phase 3: Arrangement (Uses the finalized list of annotations)
+          // The arrangement uses the finalized list of annotations.
           JalnotiaDimensionArrangement.Result result = consolidation.Cancelled
             ? new JalnotiaDimensionArrangement.Result
             {
