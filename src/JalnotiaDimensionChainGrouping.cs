@@ -108,10 +108,10 @@ namespace JALNOTIA
             foreach (var group in pending)
             {
                 if (checkpoint != null) checkpoint();
-                var glassTop = group.MaximumPerpendicular + offsetFeet;
+                var baseline = group.MaximumPerpendicular + offsetFeet;
                 // A small offset on a large coordinate can round back to the same value, which
                 // would put the baseline on a member rather than outside it.
-                if (!Finite(glassTop) || glassTop <= group.MaximumPerpendicular) {
+                if (!Finite(baseline) || baseline <= group.MaximumPerpendicular) {
                     reason = "A finite baseline outside the group could not be represented.";
                     return false;
                 }
