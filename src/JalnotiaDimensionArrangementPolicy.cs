@@ -43,7 +43,7 @@ internal static class JalnotiaDimensionArrangementPolicy
         // The normal is the direction rotated 90 degrees counterclockwise; a positive offset moves
         // everything toward it and raises the baseline by the same amount, which holds because the
         // direction is a unit vector.
-        Point2 normal = new Point2(-source.Direction.Y, source.Direction.X), shift1 = Mul(normal, offset);
+        Point2 normal = new Point2(-source.Direction.Y, source.Direction.X), shift = Mul(normal, offset);
         Drawing result = new Drawing { Key = source.Key, Direction = source.Direction, Baseline = source.Baseline + offset }; int work = 0;
         foreach (Stroke original in source.Strokes)
         {
@@ -64,10 +64,10 @@ internal static class JalnotiaDimensionArrangementPolicy
                 // lies on.
                 double sign = Math.Sign(distance); stroke.Line = new Segment2(Add(original.Anchor, Mul(normal, sign * original.StartGap)), Add(original.Anchor, Mul(normal, distance + sign * original.Overrun)));
             }
-            else stroke.Line = new Segment2(Add(original.Line.A, shift1), Add(original.Line.B, shift1));
+            else stroke.Line = new Segment2(Add(original.Line.A, shift), Add(original.Line.B, shift));
             result.Strokes.Add(stroke);
         }
-        foreach (Rect2 r in source.Text) result.Text.Add(new Rect2(r.MinX + shift1.X, r.MinY + shift1.Y, r.MaxX + shift1.X, r.MaxY + shift1.Y)); result.TextOpaque.AddRange(source.TextOpaque); foreach (Rect2? m in source.TextMasks) result.TextMasks.Add(m.HasValue ? (Rect2?)new Rect2(m.Value.MinX + shift1.X, m.Value.MinY + shift1.Y, m.Value.MaxX + shift1.X, m.Value.MaxY + shift1.Y) : null); foreach (Point2 p in source.TextPositions) result.TextPositions.Add(Add(p, shift1));
+        foreach (Rect2 r in source.Text) result.Text.Add(new Rect2(r.MinX + shift.X, r.MinY + shift.Y, r.MaxX + shift.X, r.MaxY + shift.Y)); result.TextOpaque.AddRange(source.TextOpaque); foreach (Rect2? m in source.TextMasks) result.TextMasks.Add(m.HasValue ? (Rect2?)new Rect2(m.Value.MinX + shift.X, m.Value.MinY + shift.Y, m.Value.MaxX + shift.X, m.Value.MaxY + shift.Y) : null); foreach (Point2 p in source.TextPositions) result.TextPositions.Add(Add(p, shift));
         return Valid(result) ? result : null;
     }
     /// <summary>
