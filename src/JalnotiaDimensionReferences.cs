@@ -78,9 +78,9 @@ namespace JALNOTIA
                 // The box is built in family coordinates, so its midpoint is the family's own
                 // centre; mapping it back with the transform gives the model point. A model-axis
                 // box would shift the midpoint for a rotated family.
-                var modelCenter = (bounds.Min + bounds.Max) * 0.5; var familyCenter = transform.OfPoint(modelCenter);
-                if (!Finite(familyCenter)) { reason = "The family's physical centre is invalid."; return false; }
-                center = new Center { Point = familyCenter, FamilyTransform = transform, Axis = null, IsLinearMep = false }; reason = ""; return true;
+                var familyCenter = (bounds.Min + bounds.Max) * 0.5; var modelCenter = transform.OfPoint(familyCenter);
+                if (!Finite(modelCenter)) { reason = "The family's physical centre is invalid."; return false; }
+                center = new Center { Point = modelCenter, FamilyTransform = transform, Axis = null, IsLinearMep = false }; reason = ""; return true;
             }
             catch (Exception ex) when (Recoverable(ex)) { reason = "Could not read the opening's physical centre: " + ex.Message; return false; }
         }
@@ -160,9 +160,9 @@ namespace JALNOTIA
                 }
                 else
                 {
-                    var family = opening as FamilyInstance; Host hostFromFace = null; bool hasNativeHost = false;
-                    if (family != null && TryReadNativeHost(family, out hostFromFace, out hasNativeHost, out reason))
-                        hosts.Add(hostFromFace);
+                    var family = opening as FamilyInstance; Host nativeHost = null; bool hasNativeHost = false;
+                    if (family != null && TryReadNativeHost(family, out nativeHost, out hasNativeHost, out reason))
+                        hosts.Add(nativeHost);
                     else
                     {
                         // A native host that exists but cannot be read stops here, so the
@@ -365,8 +365,8 @@ namespace JALNOTIA
             if (document == null || view == null || picked == null) return false;
             try
             {
-                var picked0 = document.GetElement(picked.ElementId);
-                var link = picked0 as RevitLinkInstance; var hostDoc = document;
+                var pickedElement = document.GetElement(picked.ElementId);
+                var link = pickedElement as RevitLinkInstance; var hostDoc = document;
                 Transform transform = Transform.Identity; Reference reference = picked;
                 if (link != null)
                 {
@@ -374,15 +374,15 @@ namespace JALNOTIA
                     if (hostDoc == null) { reason = "The selected Revit link is unloaded."; return false; }
                     if (picked.LinkedElementId == ElementId.InvalidElementId)
                     { reason = "Select a grid or a face inside the link, not the whole link."; return false; }
-                    picked0 = hostDoc.GetElement(picked.LinkedElementId);
+                    pickedElement = hostDoc.GetElement(picked.LinkedElementId);
                     // Face lookup inside the link needs a reference relative to the linked
                     // document; it is turned back into a host reference further down.
                     reference = picked.CreateReferenceInLink();
                     transform = link.GetTotalTransform();
                 }
-                if (picked0 == null) return false;
+                if (pickedElement == null) return false;
                 XYZ origin; XYZ normal; Reference dimensionRef; string label;
-                if (picked0 is Grid grid)
+                if (pickedElement is Grid grid)
                 {
                     var line = grid.Curve as Line;
                     if (line == null) { reason = "Curved grids are not supported for linear centre dimensions."; return false; }
@@ -399,13 +399,13 @@ namespace JALNOTIA
                 else
                 {
                     PlanarFace face; Transform resolvedTransform;
-                    if (!TryFindNativeFace(picked0, reference, out face, out resolvedTransform))
+                    if (!TryFindNativeFace(pickedElement, reference, out face, out resolvedTransform))
                     { reason = "The selected reference is not a readable native planar face."; return false; }
                     // The link transform is applied after the nested-instance transform, since the
                     // face's coordinates are inside the instance.
                     var faceTransform = transform.Multiply(resolvedTransform);
                     origin = faceTransform.OfPoint(face.Origin); normal = Unit(faceTransform.OfVector(face.FaceNormal));
-                    dimensionRef = face.Reference; label = (picked0.Category == null ? "Face" : picked0.Category.Name) + " - " + picked0.Name;
+                    dimensionRef = face.Reference; label = (pickedElement.Category == null ? "Face" : pickedElement.Category.Name) + " - " + pickedElement.Name;
                 }
                 if (normal == null || !Finite(origin) || Math.Abs(normal.DotProduct(view.ViewDirection.Normalize())) > AngularTolerance)
                 { reason = "The reference plane must be perpendicular to this view plane; choose another face or grid."; return false; }
