@@ -75,13 +75,13 @@ namespace JALNOTIA
                 return false;
             }
             var pending = new List<PendingGroup>();
-            var chainEnds = new SortedSet<PendingGroup>(Comparer<PendingGroup>.Create((Comparison<PendingGroup>)((a, b) =>
+            var chainEnds = new SortedSet<PendingGroup>(Comparer<PendingGroup>.Create((a, b) =>
             {
                 // The comparator is a valid total order: coordinate, then creation.
                 // Duplicate coordinates therefore attach deterministically.
                 var p = a.LastAlong.CompareTo(b.LastAlong);
                 return p != 0 ? p : a.Order.CompareTo(b.Order);
-            })));
+            }));
             // Equal chain ends remain in creation order; a full chain is never extended.
             foreach (var index in order)
             {
