@@ -241,7 +241,7 @@ namespace JALNOTIA
             // Widen the band to the host floors' padded bounds, capped around
             // the point. No fixed floor thickness is assumed.
             foreach (JalnotiaDimensionReferences.Host host in context.Hosts)
-                if (host.Element as Floor != null)
+                if (host.Element is Floor)
                 {
                     Bounds bounds = ElementBounds(host.Element, host.ToHost);
                     if (bounds != null)
