@@ -98,9 +98,9 @@ namespace JALNOTIA
                 // Re-queried after commit, so the "still without a tag" count reflects the
                 // document rather than the loop's own bookkeeping.
                 HashSet<long> finalTagged = GetAlreadyTaggedIds(doc, view);
-                List<long> stillTaggedIds = openings.Where(o => o != null && !finalTagged.Contains(o.Id.Value)).Select(o => o.Id.Value).ToList();
-                summary += "\nStill without a tag: " + stillTaggedIds.Count;
-                if (stillTaggedIds.Count > 0) { summary += "\nMissing Element IDs: " + string.Join(", ", stillTaggedIds.Take(30)); if (stillTaggedIds.Count > 30) summary += "\n...and " + (stillTaggedIds.Count - 30) + " more."; }
+                List<long> untaggedIds = openings.Where(o => o != null && !finalTagged.Contains(o.Id.Value)).Select(o => o.Id.Value).ToList();
+                summary += "\nStill without a tag: " + untaggedIds.Count;
+                if (untaggedIds.Count > 0) { summary += "\nMissing Element IDs: " + string.Join(", ", untaggedIds.Take(30)); if (untaggedIds.Count > 30) summary += "\n...and " + (untaggedIds.Count - 30) + " more."; }
                 if (fallbackIds.Count > 0) { summary += "\n\nThese openings received tags but need manual layout (Element IDs):\n" + string.Join(", ", fallbackIds.Take(30)); if (fallbackIds.Count > 30) summary += "\n...and " + (fallbackIds.Count - 30) + " more."; }
                 if (failures.Count > 0) { summary += "\n\nFailures:"; foreach (string detail in failures.Take(8)) summary += "\n• " + detail; }
                 TaskDialog.Show("JALNOTIA - Place Tags", summary);
@@ -164,20 +164,20 @@ namespace JALNOTIA
         private static XYZ GetOpeningPoint(Element opening, View view)
         {
             if (opening == null) return null;
-            LocationCurve rawLocationCurve = opening.Location as LocationCurve;
-            if (rawLocationCurve != null && rawLocationCurve.Curve != null) return rawLocationCurve.Curve.Evaluate(0.5, true);
-            BoundingBoxXYZ visibleBox = null;
-            try { visibleBox = opening.get_BoundingBox(null); } catch { }
-            if (visibleBox != null)
+            LocationCurve locationCurve = opening.Location as LocationCurve;
+            if (locationCurve != null && locationCurve.Curve != null) return locationCurve.Curve.Evaluate(0.5, true);
+            BoundingBoxXYZ modelBox = null;
+            try { modelBox = opening.get_BoundingBox(null); } catch { }
+            if (modelBox != null)
             {
                 // For boxes longer than 20 ft, a point location is preferred over the box centre,
                 // since the centre of a large extent may be far from the element's placement.
-                if ((visibleBox.Max - visibleBox.Min).GetLength() > 20.0)
+                if ((modelBox.Max - modelBox.Min).GetLength() > 20.0)
                 {
-                    LocationPoint liveLocationPoint = opening.Location as LocationPoint;
-                    if (liveLocationPoint != null) return liveLocationPoint.Point;
+                    LocationPoint locationPoint = opening.Location as LocationPoint;
+                    if (locationPoint != null) return locationPoint.Point;
                 }
-                return new XYZ((visibleBox.Min.X + visibleBox.Max.X) / 2.0, (visibleBox.Min.Y + visibleBox.Max.Y) / 2.0, (visibleBox.Min.Z + visibleBox.Max.Z) / 2.0);
+                return new XYZ((modelBox.Min.X + modelBox.Max.X) / 2.0, (modelBox.Min.Y + modelBox.Max.Y) / 2.0, (modelBox.Min.Z + modelBox.Max.Z) / 2.0);
             }
             LocationPoint pointLocation = opening.Location as LocationPoint;
             if (pointLocation != null) return pointLocation.Point;
@@ -303,7 +303,7 @@ namespace JALNOTIA
                 if (movingTagIds != null && movingTagIds.Contains(tag.Id.Value)) continue;
                 try
                 {
-                    XYZ opening = null, axis = null;
+                    XYZ anchor = null, axis = null;
                     string group = null;
                     ICollection<ElementId> taggedIds = null;
                     try { taggedIds = tag.GetTaggedLocalElementIds(); } catch { }
@@ -312,14 +312,14 @@ namespace JALNOTIA
                     if (taggedIds != null && taggedIds.Count == 1)
                     {
                         Element taggedElement = doc.GetElement(taggedIds.First());
-                        opening = SafeOpeningPoint(taggedElement, view);
-                        if (opening != null && taggedElement != null)
+                        anchor = SafeOpeningPoint(taggedElement, view);
+                        if (anchor != null && taggedElement != null)
                         {
                             axis = GetLayoutAxis(taggedElement, view);
-                            group = GetLayoutGroup(taggedElement, opening, view);
+                            group = GetLayoutGroup(taggedElement, anchor, view);
                         }
                     }
-                    layout.Reserve(tag.TagHeadPosition, opening, TagLayout.EstimateWidth(tag), axis, group);
+                    layout.Reserve(tag.TagHeadPosition, anchor, TagLayout.EstimateWidth(tag), axis, group);
                 }
                 catch { }
             }
@@ -640,16 +640,16 @@ namespace JALNOTIA
                 // mm because the tag is only 12 mm tall.
                 foreach (XYZ direction in new XYZ[] { view.RightDirection, view.RightDirection * -1.0, view.UpDirection, view.UpDirection * -1.0 })
                 {
-                    double base0 = Math.Abs(direction.DotProduct(view.RightDirection)) > 0.5 ? width / 2.0 + 10.0 : 18.0;
+                    double baseOffset = Math.Abs(direction.DotProduct(view.RightDirection)) > 0.5 ? width / 2.0 + 10.0 : 18.0;
                     foreach (double extra in new double[] { 0, 14, 30, 48 })
                     {
-                        XYZ head = anchor + direction * ((base0 + extra) * unit);
+                        XYZ head = anchor + direction * ((baseOffset + extra) * unit);
                         if (!Free(head, width) || CrossesLeaders(anchor, head) || CrossesTagHeads(anchor, head, null)) continue;
                         // Cost is the leader length plus 18 when the direction departs from the
                         // element's layout axis, plus 12 when it points against the side already
                         // chosen for this group. The lowest cost wins; ties keep the earlier
                         // candidate.
-                        double cost = base0 + extra + (direction.DotProduct(mainAxis) > 0.7 ? 0 : 18) + (hasPreference && direction.DotProduct(mainAxis) * preferredSide < -0.7 ? 12 : 0);
+                        double cost = baseOffset + extra + (direction.DotProduct(mainAxis) > 0.7 ? 0 : 18) + (hasPreference && direction.DotProduct(mainAxis) * preferredSide < -0.7 ? 12 : 0);
                         if (cost >= best) continue;
                         best = cost; position = head;
                     }
