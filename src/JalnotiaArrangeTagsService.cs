@@ -95,7 +95,7 @@ namespace JALNOTIA
                 operation.Step("collect-obstacles.begin");
                 var obstacles = CollectObstacles(doc, view, frame, operation);
                 operation.Step("collect-obstacles.end count=" + obstacles.Count);
-                int moved = 0, changed = 0;
+                int processed = 0, changed = 0;
                 JalnotiaPaperTagLayout.Result plan;
                 using (Transaction transaction = new Transaction(doc, allInView ? "JALNOTIA Arrange View Tags" : "JALNOTIA Align Selected Tags"))
                 {
@@ -132,10 +132,10 @@ namespace JALNOTIA
                             continue;
                         }
                         if (ApplyPlacement(state, placement, frame)) changed++;
-                        moved++;
-                        if (moved % 25 == 0) operation.Step("apply.progress processed=" + moved + " changed=" + changed);
+                        processed++;
+                        if (processed % 25 == 0) operation.Step("apply.progress processed=" + processed + " changed=" + changed);
                     }
-                    operation.Step("apply.end processed=" + moved + " changed=" + changed);
+                    operation.Step("apply.end processed=" + processed + " changed=" + changed);
                     operation.Check();
                     // When nothing changed, the transaction is rolled back rather than committed,
                     // so no empty undo entry is left and verification is skipped.
@@ -144,7 +144,7 @@ namespace JALNOTIA
                         operation.Step("transaction.rollback-no-changes.begin");
                         transaction.RollBack();
                         operation.Step("transaction.rollback-no-changes.end");
-                        ShowReport(view, frame, states, plan, moved, changed, boundaryNote);
+                        ShowReport(view, frame, states, plan, processed, changed, boundaryNote);
                         return Result.Succeeded;
                     }
                     operation.Step("regenerate-final.begin");
@@ -171,7 +171,7 @@ namespace JALNOTIA
                     }
                     operation.Step("commit.end");
                 }
-                ShowReport(view, frame, states, plan, moved, changed, boundaryNote);
+                ShowReport(view, frame, states, plan, processed, changed, boundaryNote);
                 return Result.Succeeded;
             }
             catch (OperationCanceledException ex)
@@ -703,39 +703,39 @@ namespace JALNOTIA
             // unresolved. Only the first 30 IDs and the first 6 reasons are listed.
             var problems = states.Where(delegate(TagState s) { return s.Requested && (s.Item.IsFixed || unresolved.Contains(s.Item.Id)); }).ToList();
             int unmeasured = states.Count(delegate(TagState s) { return s.Requested && !s.Item.IsMeasured; });
-            StringBuilder client = new StringBuilder();
-            client.AppendLine("Tags processed: " + processed);
-            client.AppendLine("Tags changed: " + changed);
-            client.AppendLine("Retained for review: " + problems.Count);
-            client.AppendLine("Target tags with estimated bounds: " + unmeasured);
+            StringBuilder report = new StringBuilder();
+            report.AppendLine("Tags processed: " + processed);
+            report.AppendLine("Tags changed: " + changed);
+            report.AppendLine("Retained for review: " + problems.Count);
+            report.AppendLine("Target tags with estimated bounds: " + unmeasured);
             if (problems.Count > 0)
             {
-                client.AppendLine("Tag IDs: " + string.Join(", ", problems.Take(30).Select(delegate(TagState s) { return s.Tag.Id.Value; })));
-                foreach (var reason in problems.Where(delegate(TagState s) { return s.SkipReason != null; }).Take(6))
+                report.AppendLine("Tag IDs: " + string.Join(", ", problems.Take(30).Select(delegate(TagState s) { return s.Tag.Id.Value; })));
+                foreach (var problem in problems.Where(delegate(TagState s) { return s.SkipReason != null; }).Take(6))
                 {
-                    client.AppendLine(reason.Tag.Id.Value + ": " + reason.SkipReason);
+                    report.AppendLine(problem.Tag.Id.Value + ": " + problem.SkipReason);
                 }
             }
             if (plan.CollisionReport.Count > 0)
             {
-                client.AppendLine("Clearance checks requiring review:");
-                foreach (string collision in plan.CollisionReport.Take(8)) client.AppendLine(collision);
+                report.AppendLine("Clearance checks requiring review:");
+                foreach (string collision in plan.CollisionReport.Take(8)) report.AppendLine(collision);
             }
             if (unresolved.Count > 0 || plan.CollisionReport.Count > 0)
             {
-                client.AppendLine();
-                client.AppendLine("Some tags still need review.");
+                report.AppendLine();
+                report.AppendLine("Some tags still need review.");
                 if (view.Scale >= 50)
-                    client.AppendLine("Consider a copy at 1:25 instead of 1:" + view.Scale + ", check crop and sheet fit, then run Arrange View again.");
+                    report.AppendLine("Consider a copy at 1:25 instead of 1:" + view.Scale + ", check crop and sheet fit, then run Arrange View again.");
                 else
-                    client.AppendLine("Consider a detail view of the crowded area and check its sheet fit.");
-                client.AppendLine("Review View can separate architectural and structural openings.");
+                    report.AppendLine("Consider a detail view of the crowded area and check its sheet fit.");
+                report.AppendLine("Review View can separate architectural and structural openings.");
             }
-            client.AppendLine("Checks cover tags, text notes and openings. Visually review other model geometry and dimensions.");
-            if (unmeasured > 0) client.AppendLine("Some labels could not be measured; actual overlap clearance is not fully verified.");
-            if (!string.IsNullOrEmpty(boundaryNote)) client.AppendLine(boundaryNote);
-            client.Append("View scale preserved. " + (changed > 0 ? "One Undo restores the previous arrangement." : "Tag positions were preserved."));
-            return client.ToString();
+            report.AppendLine("Checks cover tags, text notes and openings. Visually review other model geometry and dimensions.");
+            if (unmeasured > 0) report.AppendLine("Some labels could not be measured; actual overlap clearance is not fully verified.");
+            if (!string.IsNullOrEmpty(boundaryNote)) report.AppendLine(boundaryNote);
+            report.Append("View scale preserved. " + (changed > 0 ? "One Undo restores the previous arrangement." : "Tag positions were preserved."));
+            return report.ToString();
         }
 
         private static bool IsJalnotiaTag(Document doc, IndependentTag tag)
