@@ -621,7 +621,7 @@ namespace JALNOTIA
         private static Placement FindPlacement(Item item, Grid grid, Settings s)
         {
             Placement best = null;
-            var best_cost = double.MaxValue;
+            var bestCost = double.MaxValue;
             int limit = Math.Max(16, Math.Min(640, s.CandidateLimit));
             int c = 0;
             foreach (var head in CandidateHeads(item, s))
@@ -641,7 +641,7 @@ namespace JALNOTIA
                     var deltaX = head.X - item.OriginalHead.X;
                     var deltaY = head.Y - item.OriginalHead.Y;
                     var score = p.LeaderLengthMm + Math.Sqrt(deltaX * deltaX + deltaY * deltaY) * 0.08;
-                    if (score < best_cost - Epsilon) { best_cost = score; best = p; }
+                    if (score < bestCost - Epsilon) { bestCost = score; best = p; }
                 }
             }
             return best;
