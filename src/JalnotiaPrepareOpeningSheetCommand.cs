@@ -509,7 +509,7 @@ namespace JALNOTIA
             // Also clear the template dependency parameter where it can be changed.
             var dependency = view.get_Parameter(BuiltInParameter.VIEW_TEMPLATE_APPLIED_DEPENDENCY_ID);
             if (dependency != null && !dependency.IsReadOnly) dependency.Set(ElementId.InvalidElementId);
-            view.Scale = (int)Scale;
+            view.Scale = Scale;
             view.CropBoxActive = true;
             view.CropBoxVisible = false;
             using (var manager = view.GetCropRegionShapeManager())
