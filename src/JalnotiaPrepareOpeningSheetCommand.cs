@@ -155,9 +155,9 @@ namespace JALNOTIA
 
         /// <summary>The preview; the approved regions, or null with whether the user asked to edit the settings.</summary>
         private static List<JalnotiaPrintSheetLayout.Region> ShowPreview(List<JalnotiaPrintSheetLayout.Item> items,
-            List<JalnotiaPrintSheetLayout.Region> approved, PrintSheetOptions previous, RunContext run, out bool editSettings)
+            List<JalnotiaPrintSheetLayout.Region> approved, PrintSheetOptions options, RunContext run, out bool editSettings)
         {
-            var preview = new JalnotiaPrintSheetPreview(items, approved, previous);
+            var preview = new JalnotiaPrintSheetPreview(items, approved, options);
             new System.Windows.Interop.WindowInteropHelper(preview).Owner = run.Window;
             bool ok = preview.ShowDialog().GetValueOrDefault();
             editSettings = preview.EditSettings;
@@ -167,7 +167,7 @@ namespace JALNOTIA
         /// The work after the preview: creates the sheet, the region views (and the key map) and
         /// their viewports from the approved regions, as one undo step.
         /// </summary>
-        internal static Result CreateSheet(UIDocument uidoc, View sourceView, ViewSheet reference, PrintSheetOptions previous, Frame frame,
+        internal static Result CreateSheet(UIDocument uidoc, View sourceView, ViewSheet reference, PrintSheetOptions options, Frame frame,
             List<JalnotiaPrintSheetLayout.Item> items, List<JalnotiaPrintSheetLayout.Region> approved, RunContext run)
         {
             var doc = uidoc.Document;
@@ -197,7 +197,7 @@ namespace JALNOTIA
                         // When the length lives on the type, writing it to the existing type would
                         // resize every sheet using that type, so a uniquely named duplicate type
                         // is resized instead.
-                        if (previous.Length.OnType) {
+                        if (options.Length.OnType) {
                             symbol = symbol.Duplicate(Unique(symbol.Name + " - JALNOTIA Print",
                                 new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
                                 .Where(x => x.Family.Id == sourceBlock.Symbol.Family.Id)
@@ -207,28 +207,28 @@ namespace JALNOTIA
                             if (!symbol.IsActive) symbol.Activate();
                         }
                         seedSheet = ViewSheet.Create(doc, symbol.Id);
-                        seedSheet.SheetNumber = Unique(previous.NumberPrefix, new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Select(x => x.SheetNumber).ToHashSet(StringComparer.OrdinalIgnoreCase));
-                        seedSheet.Name = previous.SheetName;
+                        seedSheet.SheetNumber = Unique(options.NumberPrefix, new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Select(x => x.SheetNumber).ToHashSet(StringComparer.OrdinalIgnoreCase));
+                        seedSheet.Name = options.SheetName;
                         var block = TitleBlock(doc, seedSheet);
                         CopyInstanceSettings(sourceBlock, block);
                         if (sourceBlock.Location is LocationPoint source && block.Location is LocationPoint target)
                             ElementTransformUtils.MoveElement(doc, block.Id, source.Point - target.Point);
                         // The length parameter is read from the type or the instance, depending on
                         // where it was offered in the settings.
-                        Element owner = previous.Length.OnType ? symbol : (Element)block;
-                        length = ParameterById(owner, previous.Length.Id);
+                        Element owner = options.Length.OnType ? symbol : (Element)block;
+                        length = ParameterById(owner, options.Length.Id);
                         if (length == null || length.IsReadOnly || length.StorageType != StorageType.Double || !length.Definition.GetDataType().Equals(SpecTypeId.Length))
                             throw new InvalidOperationException("The selected sheet length parameter is not writable.");
                         run.Log("titleblock.preflight.begin");
                         // The starting length is clamped to at least 300 mm and at most the
                         // allowed maximum.
-                        double originalLength = Math.Min(previous.MaxLength, Math.Max(300, previous.Reference.Width));
+                        double originalLength = Math.Min(options.MaxLength, Math.Max(300, options.Reference.Width));
                         // Sets a length 17 mm shorter and then the real one. SetSheetLength skips
                         // the write when the value already matches, so this guarantees one real
                         // write and measurement before any views exist; a parameter that does not
                         // drive the paper size fails here.
-                        SetSheetLength(doc, seedSheet, length, originalLength - 17, previous.Reference.Height, run);
-                        SetSheetLength(doc, seedSheet, length, originalLength, previous.Reference.Height, run);
+                        SetSheetLength(doc, seedSheet, length, originalLength - 17, options.Reference.Height, run);
+                        SetSheetLength(doc, seedSheet, length, originalLength, options.Reference.Height, run);
                         Commit(transaction); run.Log("titleblock.preflight.end");
                     }
 
@@ -236,7 +236,7 @@ namespace JALNOTIA
                     {
                         transaction.Start();
                         var names = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Select(x => x.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                        if (previous.Overview) duplicatedViews.Add(CreateOverview(doc, sourceView, frame, approved, names, run));
+                        if (options.Overview) duplicatedViews.Add(CreateOverview(doc, sourceView, frame, approved, names, run));
                         for (int ordinal = 0; ordinal < approved.Count; ordinal++)
                         {
                             run.Check(); run.Log("duplicate.begin region=" + (ordinal + 1));
@@ -260,12 +260,12 @@ namespace JALNOTIA
                             // The count is taken before the new viewport is added. With a key map
                             // the first viewport is the overview, so this yields -1 and the
                             // rotation check is skipped for it.
-                            int regionIndex = viewports.Count - (previous.Overview ? 1 : 0);
+                            int regionIndex = viewports.Count - (options.Overview ? 1 : 0);
                             if (regionIndex >= 0 && approved[regionIndex].RotateOnSheet)
                                 viewport.Rotation = ViewportRotation.Clockwise;
                             var labelParameter = viewport.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER);
                             if (labelParameter != null && !labelParameter.IsReadOnly)
-                                labelParameter.Set(viewports.Count == 0 && previous.Overview ? "KEY" : (viewports.Count + (previous.Overview ? 0 : 1)).ToString("00"));
+                                labelParameter.Set(viewports.Count == 0 && options.Overview ? "KEY" : (viewports.Count + (options.Overview ? 0 : 1)).ToString("00"));
                             viewports.Add(viewport); run.Log("viewport.create.end index=" + (viewports.Count - 1));
                         }
                         // Viewport sizes are established by the view crops. Regenerate, measure
@@ -277,11 +277,11 @@ namespace JALNOTIA
                         run.Log("measure-viewports.regenerate.end");
                         var measured = new List<JalnotiaPrintSheetLayout.Box>();
                         for (int ordinal = 0; ordinal < viewports.Count; ordinal++) { run.Check(); run.Log("viewport.measure.begin index=" + ordinal); measured.Add(ViewportBounds(viewports[ordinal])); run.Log("viewport.measure.end index=" + ordinal); }
-                        var packed = JalnotiaPrintSheetLayout.Pack(measured, previous.UsableHeight, previous.Gap, previous.UsableWidthLimit);
+                        var packed = JalnotiaPrintSheetLayout.Pack(measured, options.UsableHeight, options.Gap, options.UsableWidthLimit);
                         // Usable content width plus both margins, rounded up to whole millimetres,
                         // becomes the new title-block length.
-                        double paperLength = Math.Ceiling(packed.Max(x => x.Bounds.X1) + previous.Left + previous.Right);
-                        var sheetBox = SetSheetLength(doc, seedSheet, length, paperLength, previous.Reference.Height, run);
+                        double paperLength = Math.Ceiling(packed.Max(x => x.Bounds.X1) + options.Left + options.Right);
+                        var sheetBox = SetSheetLength(doc, seedSheet, length, paperLength, options.Reference.Height, run);
                         for (int ordinal = 0; ordinal < viewports.Count; ordinal++)
                         {
                             run.Check();
@@ -290,13 +290,13 @@ namespace JALNOTIA
                             // Y0 growing downward. X shifts the current left edge to sheet left +
                             // left margin + packed X0. Y puts the current top edge at sheet top −
                             // top margin − packed Y0. The result is converted back to feet.
-                            var move = new XYZ((sheetBox.X0 + previous.Left + desired.X0 - before.X0) / Mm,
-                                               (sheetBox.Y1 - previous.Top - desired.Y0 - before.Y1) / Mm, 0);
+                            var move = new XYZ((sheetBox.X0 + options.Left + desired.X0 - before.X0) / Mm,
+                                               (sheetBox.Y1 - options.Top - desired.Y0 - before.Y1) / Mm, 0);
                             viewports[ordinal].SetBoxCenter(viewports[ordinal].GetBoxCenter() + move);
                         }
-                        CopySheetFurniture(doc, reference, seedSheet, previous, run);
+                        CopySheetFurniture(doc, reference, seedSheet, options, run);
                         doc.Regenerate();
-                        ValidateSheet(doc, seedSheet, viewports, previous);
+                        ValidateSheet(doc, seedSheet, viewports, options);
                         Commit(transaction);
                     }
 
@@ -308,7 +308,7 @@ namespace JALNOTIA
                         run.Check(); run.Log("verify-region.begin region=" + (ordinal + 1));
                         // With a key map present, duplicatedViews is shifted by one against the
                         // approved regions.
-                        var copy = duplicatedViews[ordinal + (previous.Overview ? 1 : 0)];
+                        var copy = duplicatedViews[ordinal + (options.Overview ? 1 : 0)];
                         var visible = new FilteredElementCollector(doc, copy.Id).WhereElementIsNotElementType()
                             .WherePasses(new ElementMulticategoryFilter(new List<BuiltInCategory> {
                                 BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_GenericModel })).Where(x => !x.IsHidden(copy) && OpeningDetectionEngine.IsOpeningElement(x)).ToList();
@@ -320,11 +320,11 @@ namespace JALNOTIA
                         // Any other visible opening must lie outside the region's bounds. An
                         // opening with no bounding box counts as a failure, because it cannot be
                         // shown to be outside.
-                        foreach (var hidden in visible.Where(x => !intended.Contains(x.Id.Value))) {
+                        foreach (var unexpected in visible.Where(x => !intended.Contains(x.Id.Value))) {
                             run.Check();
-                            var hiddenBox = hidden.get_BoundingBox(null);
-                            if (hiddenBox == null || approved[ordinal].Bounds.Intersects(frame.Project(hiddenBox)))
-                                throw new InvalidOperationException("Unexpected opening " + hidden.Id.Value + " appears in region " + (ordinal + 1) + ". Source crop scope was not preserved. No sheet was retained.");
+                            var unexpectedBox = unexpected.get_BoundingBox(null);
+                            if (unexpectedBox == null || approved[ordinal].Bounds.Intersects(frame.Project(unexpectedBox)))
+                                throw new InvalidOperationException("Unexpected opening " + unexpected.Id.Value + " appears in region " + (ordinal + 1) + ". Source crop scope was not preserved. No sheet was retained.");
                         }
                     }
                     run.Check();
@@ -435,9 +435,9 @@ namespace JALNOTIA
             internal JalnotiaPrintSheetLayout.Box Project(BoundingBoxXYZ box)
             {
                 var x = new List<double>(); var y = new List<double>();
-                for (int ordinal = 0; ordinal < 8; ordinal++)
+                for (int corner = 0; corner < 8; corner++)
                 {
-                    var point = box.Transform.OfPoint(new XYZ((ordinal & 1) == 0 ? box.Min.X : box.Max.X, (ordinal & 2) == 0 ? box.Min.Y : box.Max.Y, (ordinal & 4) == 0 ? box.Min.Z : box.Max.Z)) - View.Origin;
+                    var point = box.Transform.OfPoint(new XYZ((corner & 1) == 0 ? box.Min.X : box.Max.X, (corner & 2) == 0 ? box.Min.Y : box.Max.Y, (corner & 4) == 0 ? box.Min.Z : box.Max.Z)) - View.Origin;
                     x.Add(point.DotProduct(View.RightDirection) / Unit);
                     y.Add(point.DotProduct(View.UpDirection) / Unit);
                 }
@@ -520,11 +520,11 @@ namespace JALNOTIA
                 // Corners run counter-clockwise and are closed back to the first, forming a valid
                 // closed loop.
                 var corners = new[] { frame.World(box.X0, box.Y0), frame.World(box.X1, box.Y0), frame.World(box.X1, box.Y1), frame.World(box.X0, box.Y1) };
-                var loop = new CurveLoop(); for (int ordinal = 0; ordinal < 4; ordinal++) loop.Append(Line.CreateBound(corners[ordinal], corners[(ordinal + 1) % 4]));
+                var loop = new CurveLoop(); for (int edge = 0; edge < 4; edge++) loop.Append(Line.CreateBound(corners[edge], corners[(edge + 1) % 4]));
                 manager.SetCropShape(loop);
-                var linkParameter = view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE);
-                if (linkParameter == null || linkParameter.IsReadOnly) throw new InvalidOperationException("Annotation crop cannot be controlled in the new view.");
-                linkParameter.Set(1);
+                var annotationCrop = view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE);
+                if (annotationCrop == null || annotationCrop.IsReadOnly) throw new InvalidOperationException("Annotation crop cannot be controlled in the new view.");
+                annotationCrop.Set(1);
                 // Use a fixed, small annotation crop allowance on every side.
                 manager.LeftAnnotationCropOffset = manager.RightAnnotationCropOffset =
                     manager.TopAnnotationCropOffset = manager.BottomAnnotationCropOffset = 1.0 / 3.0 / 25.4;
@@ -576,7 +576,7 @@ namespace JALNOTIA
             if (width == null || height == null || width.StorageType != StorageType.Double || height.StorageType != StorageType.Double)
                 throw new InvalidOperationException("The title block does not expose Sheet Width and Sheet Height.");
             var x = new List<double>(); var y = new List<double>();
-            for (int ordinal = 0; ordinal < 8; ordinal++) { var p = frameBox.Transform.OfPoint(new XYZ((ordinal & 1) == 0 ? frameBox.Min.X : frameBox.Max.X, (ordinal & 2) == 0 ? frameBox.Min.Y : frameBox.Max.Y, (ordinal & 4) == 0 ? frameBox.Min.Z : frameBox.Max.Z)); x.Add(p.X*Mm); y.Add(p.Y*Mm); }
+            for (int corner = 0; corner < 8; corner++) { var p = frameBox.Transform.OfPoint(new XYZ((corner & 1) == 0 ? frameBox.Min.X : frameBox.Max.X, (corner & 2) == 0 ? frameBox.Min.Y : frameBox.Max.Y, (corner & 4) == 0 ? frameBox.Min.Z : frameBox.Max.Z)); x.Add(p.X*Mm); y.Add(p.Y*Mm); }
             return JalnotiaPrintSheetLayout.TitleBlockPaper(new JalnotiaPrintSheetLayout.Box(x.Min(), y.Min(), x.Max(), y.Max()), width.AsDouble() * Mm, height.AsDouble() * Mm);
         }
         static JalnotiaPrintSheetLayout.Box SetSheetLength(Document doc, ViewSheet sheet, Parameter length, double required, double height, RunContext run)
@@ -650,7 +650,7 @@ namespace JALNOTIA
             }
             // Notes, detail lines and annotations are gathered first and copied in one call with
             // the same translation.
-            if (copied.Count > 0) using (var options2 = new CopyPasteOptions()) ElementTransformUtils.CopyElements(source, copied, target, Transform.CreateTranslation(delta), options2);
+            if (copied.Count > 0) using (var pasteOptions = new CopyPasteOptions()) ElementTransformUtils.CopyElements(source, copied, target, Transform.CreateTranslation(delta), pasteOptions);
         }
         static JalnotiaPrintSheetLayout.Box PaperBox(BoundingBoxXYZ b) { return new JalnotiaPrintSheetLayout.Box(b.Min.X * Mm, b.Min.Y * Mm, b.Max.X * Mm, b.Max.Y * Mm); }
         /// <summary>
