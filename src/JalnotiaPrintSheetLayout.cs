@@ -195,11 +195,11 @@ namespace JALNOTIA
                 }
                 // Rotation is considered only when the region is still over a limit after no
                 // further split is possible.
-                bool rotateHigh = total.Width > width + .01 || tall;
+                bool overLimit = total.Width > width + .01 || tall;
                 // A 90-degree turn swaps the axes, so the region's width must fit the height limit
                 // and its height must fit the width limit.
-                bool rotate = rotateHigh && s.AllowRotation && total.Width <= s.MaxHeight + .01 && total.Height <= width + .01;
-                if (rotateHigh && !rotate)
+                bool rotate = overLimit && s.AllowRotation && total.Width <= s.MaxHeight + .01 && total.Height <= width + .01;
+                if (overLimit && !rotate)
                 {
                     string limit = tall ? "The fixed sheet height is the limiting dimension; increasing sheet length alone will not solve it." : "Increase maximum sheet length or use a reference sheet with more usable space.";
                     string blocked = string.Join(", ", items.OrderByDescending(x => tall ? x.Bounds.Height : x.Bounds.Width).ThenBy(x => x.Id)
@@ -319,21 +319,21 @@ namespace JALNOTIA
         {
             if (height <= 0 || gap < 0 || maxWidth <= 0) throw new ArgumentException("Invalid paper limits.");
             var result = new List<Placement>();
-            double x = 0, y = 0, rowW = 0;
+            double x = 0, y = 0, columnWidth = 0;
             for (int i = 0; i < sizes.Count; i++)
             {
                 double w = sizes[i].Width, h = sizes[i].Height;
                 if (!Valid(sizes[i]) || h > height + .01) throw new System.InvalidOperationException("Viewport " + (i + 1) + " exceeds the usable sheet height, including its title.");
                 // Fills columns top to bottom. The y > 0 check means the first viewport in a
                 // column is always placed, and heights above the limit are already rejected above.
-                if (y > 0 && y + h > height + .01) { x += rowW + gap; y = 0; rowW = 0; }
+                if (y > 0 && y + h > height + .01) { x += columnWidth + gap; y = 0; columnWidth = 0; }
                 // Moving to a new column is the only way x grows, so overflow here means the sheet
                 // length is exhausted.
                 if (x + w > maxWidth + .01) throw new System.InvalidOperationException("The required sheet length exceeds the configured maximum.");
                 result.Add(new Placement { Index = i, Bounds = new Box(x, y, x + w, y + h) });
                 // Column width is the widest viewport so far. For example, with height 740 and gap
                 // 15, heights 400 and 300 stack as 0–400 and 415–715.
-                y += h + gap; rowW = Math.Max(rowW, w);
+                y += h + gap; columnWidth = Math.Max(columnWidth, w);
             }
             return result;
         }
