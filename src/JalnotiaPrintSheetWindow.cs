@@ -29,7 +29,7 @@ namespace JALNOTIA
         internal PrintSheetOptions Options { get; private set; }
 
         internal JalnotiaPrintSheetWindow(IList<PrintSheetChoice> sources, IList<PrintReferenceSheet> sheets,
-            long activeView, PrintSheetOptions previous = null)
+            long activeViewId, PrintSheetOptions previous = null)
         {
             Title = "JALNOTIA - Prepare Opening Sheet";
             Width = 680; Height = 780; MinWidth = 580; MinHeight = 480;
@@ -59,11 +59,11 @@ namespace JALNOTIA
             // Preselects the entry whose Id matches the active view, or the first entry if none
             // match. Stays unselected only when the list is empty.
             source = new ComboBox { ItemsSource = sources,
-                SelectedItem = sources.FirstOrDefault(x => x.Id == activeView) ?? sources.FirstOrDefault() };
+                SelectedItem = sources.FirstOrDefault(x => x.Id == activeViewId) ?? sources.FirstOrDefault() };
             // Picks the reference sheet in this order: one whose Id matches the active view, then
             // the first with Height between 800 and 860 inclusive, then the first sheet.
             reference = new ComboBox { ItemsSource = sheets,
-                SelectedItem = sheets.FirstOrDefault(x => x.Id == activeView) ??
+                SelectedItem = sheets.FirstOrDefault(x => x.Id == activeViewId) ??
                     sheets.FirstOrDefault(x => x.Height >= 800 && x.Height <= 860) ?? sheets.FirstOrDefault() };
             length = new ComboBox();
             Add(panel, "Source plan at 1:25", source);
