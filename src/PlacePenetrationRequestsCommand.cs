@@ -122,7 +122,7 @@ namespace JALNOTIA
                     // cannot touch.
                     if (!Intersects(host.Bounds, sys.Bounds)) continue;
                     string baseKey = host.Source + ":" + host.Element.UniqueId + "|" + sys.Source + ":" + sys.Element.UniqueId;
-                    bool has = false;
+                    bool crosses = false;
                     BoundingBoxXYZ union = null;
                     foreach (var a in host.Solids)
                     {
@@ -135,7 +135,7 @@ namespace JALNOTIA
                                 // Near-zero volumes (below 1e-7 cubic feet) are treated as
                                 // mere touching, not as a crossing.
                                 if (solid == null || solid.Volume < 0.0000001) continue;
-                                has = true;
+                                crosses = true;
                                 var o = Bounds(solid);
                                 if (union == null) union = new BoundingBoxXYZ { Min = o.MinimumPoint, Max = o.MaximumPoint };
                                 else union = new BoundingBoxXYZ { Min = Min(union.Min, o.MinimumPoint), Max = Max(union.Max, o.MaximumPoint) };
@@ -144,7 +144,7 @@ namespace JALNOTIA
                             catch (ArgumentException) { failures++; }
                         }
                     }
-                    if (!has) continue;
+                    if (!crosses) continue;
                     intersections++;
                     // The crossing is still counted as an intersection before the duplicate
                     // check. A host/system pair yields at most one request, even though many
@@ -589,7 +589,7 @@ namespace JALNOTIA
         private static XYZ Min(XYZ a, XYZ b) { return new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)); }
         private static XYZ Max(XYZ a, XYZ b) { return new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)); }
 
-        private static Request BuildRequest(ShapeElement sys, ShapeElement host, string key, BoundingBoxXYZ b, bool exists, OpeningCreationOptions options, out bool verticalWallPipe)
+        private static Request BuildRequest(ShapeElement sys, ShapeElement host, string key, BoundingBoxXYZ crossingBox, bool exists, OpeningCreationOptions options, out bool verticalWallPipe)
         {
             verticalWallPipe = false;
             var mep = sys.Element as MEPCurve;
@@ -597,8 +597,8 @@ namespace JALNOTIA
             var trf = sys.Transform;
             // The centre of the union bounding box of all intersection solids stands for the
             // crossing point.
-            var center = (b.Min + b.Max) * 0.5;
-            Connector c = null;
+            var center = (crossingBox.Min + crossingBox.Max) * 0.5;
+            Connector connector = null;
             double dist = double.MaxValue;
             if (mep.ConnectorManager == null) return null;
             foreach (Connector cc in mep.ConnectorManager.Connectors)
@@ -607,10 +607,10 @@ namespace JALNOTIA
                 // Connector origins are in the source document, so they are transformed before
                 // their distance to the crossing is measured.
                 var d = trf.OfPoint(cc.Origin).DistanceTo(center);
-                if (d < dist) { dist = d; c = cc; }
+                if (d < dist) { dist = d; connector = cc; }
             }
-            if (c == null) return null;
-            var cs = c.CoordinateSystem;
+            if (connector == null) return null;
+            var cs = connector.CoordinateSystem;
             if (cs == null) return null;
             var bx = trf.OfVector(cs.BasisX).Normalize();
             var by = trf.OfVector(cs.BasisY).Normalize();
@@ -636,7 +636,7 @@ namespace JALNOTIA
                     {
                         // The eight corners of the intersection box are projected onto the system
                         // axis to get the extent of the crossing along it.
-                        double along = (new XYZ(xi == 0 ? b.Min.X : b.Max.X, yi == 0 ? b.Min.Y : b.Max.Y, zi == 0 ? b.Min.Z : b.Max.Z) - axisPoint).DotProduct(bz);
+                        double along = (new XYZ(xi == 0 ? crossingBox.Min.X : crossingBox.Max.X, yi == 0 ? crossingBox.Min.Y : crossingBox.Max.Y, zi == 0 ? crossingBox.Min.Z : crossingBox.Max.Z) - axisPoint).DotProduct(bz);
                         if (along < minAlong) minAlong = along;
                         if (along > maxAlong) maxAlong = along;
                     }
@@ -659,47 +659,47 @@ namespace JALNOTIA
                 // each face. For example, a 250 mm slab gives 250 + 600 = 850 mm.
                 len = host.Bounds.MaximumPoint.Z - host.Bounds.MinimumPoint.Z + 2 * FloorVerticalExtension;
             }
-            double d1 = 0, dm = 0, dh = 0; bool round;
+            double openingDiameter = 0, openingWidth = 0, openingHeight = 0; bool round;
             string size;
-            if (c.Shape == ConnectorProfileType.Round && c.Radius > 0)
+            if (connector.Shape == ConnectorProfileType.Round && connector.Radius > 0)
             {
                 bool duct = sys.Element.Category.Id.Value == (int)BuiltInCategory.OST_DuctCurves;
                 var kind = SourceKind((BuiltInCategory)sys.Element.Category.Id.Value);
                 // Round ducts have no output type here, since ducts are always output as
                 // rectangular. They return null and are counted as unsupported.
                 if (duct) return null;
-                double size1 = 2.0 * c.Radius;
+                double sourceDiameter = 2.0 * connector.Radius;
                 var pipe = sys.Element as Pipe;
                 if (pipe != null)
                 {
                     var diameter = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
                     // The nominal diameter replaces the connector size when it is set. The outer
                     // diameter is then used if it is larger.
-                    if (diameter != null && diameter.AsDouble() > 0) size1 = diameter.AsDouble();
+                    if (diameter != null && diameter.AsDouble() > 0) sourceDiameter = diameter.AsDouble();
                     var outer = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER);
                     if (outer != null && outer.StorageType == StorageType.Double && outer.HasValue
                         && outer.AsDouble() > 0)
-                        size1 = Math.Max(size1, outer.AsDouble());
+                        sourceDiameter = Math.Max(sourceDiameter, outer.AsDouble());
                     // Insulation is read once per system element and cached, because the same pipe
                     // can cross many hosts.
                     if (!sys.PipeInsulationThickness.HasValue)
                         sys.PipeInsulationThickness = ReadPipeInsulationThickness(pipe);
-                    d1 = options.PipeOpeningDiameterFeet(size1, sys.PipeInsulationThickness.Value);
+                    openingDiameter = options.PipeOpeningDiameterFeet(sourceDiameter, sys.PipeInsulationThickness.Value);
                 }
-                else d1 = options.OpeningDimensionFeet(size1, kind);
-                round = true; size = "Ø" + Math.Round(d1 * MmPerFoot, 1) + " mm";
+                else openingDiameter = options.OpeningDimensionFeet(sourceDiameter, kind);
+                round = true; size = "Ø" + Math.Round(openingDiameter * MmPerFoot, 1) + " mm";
             }
-            else if (c.Shape == ConnectorProfileType.Rectangular && c.Width > 0 && c.Height > 0)
+            else if (connector.Shape == ConnectorProfileType.Rectangular && connector.Width > 0 && connector.Height > 0)
             {
                 var kind = SourceKind((BuiltInCategory)sys.Element.Category.Id.Value);
-                dm = options.OpeningDimensionFeet(c.Width, kind);
-                dh = options.OpeningDimensionFeet(c.Height, kind);
-                round = false; size = Math.Round(dm * MmPerFoot, 1) + " × " + Math.Round(dh * MmPerFoot, 1) + " mm";
+                openingWidth = options.OpeningDimensionFeet(connector.Width, kind);
+                openingHeight = options.OpeningDimensionFeet(connector.Height, kind);
+                round = false; size = Math.Round(openingWidth * MmPerFoot, 1) + " × " + Math.Round(openingHeight * MmPerFoot, 1) + " mm";
             }
             else return null;
             // The checked cast throws if the category id does not fit in an int. The caller
             // catches that and counts it as a failure.
-            return new Request { Key = key, Existing = exists, Start = start, End = start + bz * len, WidthAxis = bx, Round = round, Diameter = d1, Width = dm, Height = dh, SourceSystem = sys.Source + ":" + sys.Element.UniqueId, SourceSystemName = GetSourceSystemName(sys.Element), OpeningSize = size, HostCategory = checked((int)host.Element.Category.Id.Value), Description = "JALNOTIA opening request | " + size + " | " + host.Source + "/" + host.Element.Id.Value + " | " + sys.Source + "/" + sys.Element.Id.Value };
+            return new Request { Key = key, Existing = exists, Start = start, End = start + bz * len, WidthAxis = bx, Round = round, Diameter = openingDiameter, Width = openingWidth, Height = openingHeight, SourceSystem = sys.Source + ":" + sys.Element.UniqueId, SourceSystemName = GetSourceSystemName(sys.Element), OpeningSize = size, HostCategory = checked((int)host.Element.Category.Id.Value), Description = "JALNOTIA opening request | " + size + " | " + host.Source + "/" + host.Element.Id.Value + " | " + sys.Source + "/" + sys.Element.Id.Value };
         }
 
         private static double ReadPipeInsulationThickness(Pipe pipe)
