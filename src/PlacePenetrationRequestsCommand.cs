@@ -68,10 +68,8 @@ namespace JALNOTIA
                 var modelChoices = GetModelChoices(doc, view);
                 var window = new OpeningCreationWindow(modelChoices, scope.Description);
                 new System.Windows.Interop.WindowInteropHelper(window).Owner = data.Application.MainWindowHandle;
-                var selected = window.ShowDialog();
-                if (selected != true) return Result.Cancelled;
-                var options = window.Options;
-                return CreateOpenings(data, ref message, doc, view, scope, modelChoices, options);
+                if (window.ShowDialog() != true) return Result.Cancelled;
+                return CreateOpenings(data, ref message, doc, view, scope, modelChoices, window.Options);
             }
             catch (Exception ex)
             {
