@@ -401,18 +401,18 @@ namespace JALNOTIA
                         " in mapped phase " + IdText(source.Phase) + "; an existing/new physical host is required.";
                 }
             }
-            DesignOption optionA = opening.DesignOption;
-            DesignOption optionB = candidate.Host.Element.DesignOption;
+            DesignOption openingOption = opening.DesignOption;
+            DesignOption hostOption = candidate.Host.Element.DesignOption;
             // Any optioned host inside a link, or one whose option differs from the opening's,
             // cannot be matched across documents and is flagged.
-            if (optionB != null && (source.Link != null || optionA == null || optionA.Id != optionB.Id)) {
+            if (hostOption != null && (source.Link != null || openingOption == null || openingOption.Id != hostOption.Id)) {
                 candidate.ContextIssue = "An intersecting wall/floor belongs to a design option whose compatibility with this opening cannot be verified.";
             }
             if (source.Link != null) {
-                DesignOption host = source.Link.DesignOption;
+                DesignOption linkOption = source.Link.DesignOption;
                 // A link placed in a design option is accepted only when the opening
                 // belongs to the same option.
-                if (host != null && (optionA == null || optionA.Id != host.Id)) {
+                if (linkOption != null && (openingOption == null || openingOption.Id != linkOption.Id)) {
                     candidate.ContextIssue = "An intersecting host link belongs to an unverified design option.";
                 }
             }
