@@ -316,7 +316,7 @@ namespace JALNOTIA
                                 // Any overlap above 1e-7 cubic feet already makes this candidate a
                                 // host, so further pairs would only spend budget. This check and
                                 // the one below leave both loops early.
-                                if (best > 0.0000001) break;
+                                if (best > JalnotiaPhysicalHostEvidence.VolumeTolerance) break;
                                 foreach (OwnedSolid right in hostShape.Solids) {
                                     Check();
                                     if (!left.Bounds.Intersects(right.Bounds)) continue;
@@ -343,12 +343,12 @@ namespace JALNOTIA
                                         }
                                         best = Math.Max(best, volume);
                                     }
-                                    if (best > 0.0000001) break;
+                                    if (best > JalnotiaPhysicalHostEvidence.VolumeTolerance) break;
                                 }
                             }
                         }
                         evidence.Add(new JalnotiaPhysicalHostEvidence.Evidence { Key = candidate.Host.Key,
-                            IntersectionVolume = best, Complete = best <= 0.0000001 || string.IsNullOrEmpty(candidate.ContextIssue),
+                            IntersectionVolume = best, Complete = best <= JalnotiaPhysicalHostEvidence.VolumeTolerance || string.IsNullOrEmpty(candidate.ContextIssue),
                             FailureReason = candidate.ContextIssue ?? "" });
                     }
                 } finally { openingShape.Dispose(); }
@@ -360,7 +360,7 @@ namespace JALNOTIA
                     reason = inference.Reason;
                     // A disjoint opening is a separate, expected state. Do not say that the
                     // complete source search failed merely because no nearby host was found.
-                    if (inference.HostKeys.Count == 0 && evidence.All(x => x.Complete && x.IntersectionVolume <= 0.0000001))
+                    if (inference.HostKeys.Count == 0 && evidence.All(x => x.Complete && x.IntersectionVolume <= JalnotiaPhysicalHostEvidence.VolumeTolerance))
                         reason += " Physical recovery checks the active model and directly loaded links only; a host already cut away by a void cannot be recovered by overlap.";
                     Log(opening, candidates.Count, pairs, 0, reason);
                     return false;
