@@ -86,7 +86,7 @@ namespace JALNOTIA
     {
         static readonly double Tolerance=UnitUtils.ConvertToInternalUnits(2,UnitTypeId.Millimeters);
         static readonly double Cell=UnitUtils.ConvertToInternalUnits(10,UnitTypeId.Millimeters);
-        static long Q(double value){return (long)Math.Floor(value/Cell);}
+        static long CellIndex(double value){return (long)Math.Floor(value/Cell);}
         static bool Near(double a,double b){return Math.Abs(a-b)<=Tolerance;}
 
         internal static bool Exact(OpeningSnapshot a,OpeningSnapshot b)
@@ -126,7 +126,7 @@ namespace JALNOTIA
             root=i=>parent[i]==i?i:parent[i]=root(parent[i]);
             for(int i=0;i<items.Count;i++)
             {
-                XYZ p=items[i].Point;long cx=Q(p.X),cy=Q(p.Y),cz=Q(p.Z);
+                XYZ p=items[i].Point;long cx=CellIndex(p.X),cy=CellIndex(p.Y),cz=CellIndex(p.Z);
                 // Each cell is 10 mm and the match tolerance is 2 mm, so any exact match lies in
                 // the same or an adjacent cell. Cells are filled only after the search, so each
                 // item is compared only with earlier items, and each pair once.
