@@ -40,20 +40,18 @@ namespace JALNOTIA
                     // נמשיך עם Unknown
                 }
 
-                // The version and build stage are literals repeated in the expanded text; when
-                // bumping them, change both strings together.
                 string mainContent =
                     "Opening Management Suite for Autodesk Revit\n\n" +
-                    "Version: " + "0.4.24" + "\n" +
-                    "Build: " + "Beta" + "\n" +
+                    "Version: " + JalnotiaProductInfo.Version + "\n" +
+                    "Build: " + JalnotiaProductInfo.BuildStage + "\n" +
                     "Revit: " + revitVersion;
 
                 string expandedContent =
                     "Product: Opening Management Suite\n\n" +
                     "Short Name: JALNOTIA\n\n" +
-                    "JALNOTIA Version: " + "0.4.24" + "\n\n" +
-                    "Build Stage: " + "Beta" + "\n\n" +
-                    "Supported Revit Version: " + "2026" + "\n\n" +
+                    "JALNOTIA Version: " + JalnotiaProductInfo.Version + "\n\n" +
+                    "Build Stage: " + JalnotiaProductInfo.BuildStage + "\n\n" +
+                    "Supported Revit Version: " + JalnotiaProductInfo.RevitVersion + "\n\n" +
                     "Current Revit Version: " + revitVersion + "\n\n" +
                     "Local Log Folder:\n" +
                     JalnotiaLogService.LogsFolder;
