@@ -47,10 +47,10 @@ namespace JALNOTIA
             var entity = new Entity(schema);
             // The field is Int32 while server revisions are long, so values are clamped into
             // 0..int.MaxValue. For example, -5 is stored as 0 and 3000000000 as 2147483647.
-            int safe = serverRevision > int.MaxValue
+            int clampedRevision = serverRevision > int.MaxValue
                 ? int.MaxValue
                 : (int)Math.Max(0, serverRevision);
-            entity.Set(schema.GetField("ServerRevision"), safe);
+            entity.Set(schema.GetField("ServerRevision"), clampedRevision);
             entity.Set(schema.GetField("UpdatedAtUtc"), updatedAtUtc ?? "");
             // Replaces any previous entity. The caller must already have an open transaction,
             // since none is started here.
