@@ -66,7 +66,7 @@ namespace JALNOTIA
         public static JalnotiaProjectHealthReport CheckProject(Document doc)
         {
             var report = new JalnotiaProjectHealthReport();
-            report.JalnotiaVersion = "0.4.24";
+            report.JalnotiaVersion = JalnotiaProductInfo.Version;
 
             // With no document the report holds a single Missing item, so IsProjectReady is false.
             if (doc == null)
@@ -88,7 +88,7 @@ namespace JALNOTIA
             // This is an exact, case-insensitive match, so "Unknown" or any other release gives a
             // Warning rather than Missing.
             bool supported2026 =
-                string.Equals(revitVersion, "2026", StringComparison.OrdinalIgnoreCase);
+                string.Equals(revitVersion, JalnotiaProductInfo.RevitVersion, StringComparison.OrdinalIgnoreCase);
 
             report.Items.Add(new JalnotiaHealthItem
             {
