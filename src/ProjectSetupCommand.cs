@@ -212,7 +212,7 @@ namespace JALNOTIA
 
             foreach (JalnotiaHealthItem item in report.Items)
             {
-                sb.AppendLine(GetRuntimeStateText(item.State)
+                sb.AppendLine(GetHealthStateText(item.State)
                     + "  " + item.Name);
 
                 if (!string.IsNullOrWhiteSpace(
@@ -316,7 +316,7 @@ namespace JALNOTIA
 
             foreach (JalnotiaHealthItem item in health.Items)
             {
-                sb.AppendLine(GetRuntimeStateText(item.State)
+                sb.AppendLine(GetHealthStateText(item.State)
                     + "  " + item.Name);
             }
 
@@ -332,7 +332,7 @@ namespace JALNOTIA
         /// The default branch catches any value outside the three defined states, for example a
         /// cast integer, so the text never throws.
         /// </summary>
-        private static string GetRuntimeStateText(
+        private static string GetHealthStateText(
             JalnotiaHealthState state)
         {
             switch (state)
