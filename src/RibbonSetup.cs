@@ -383,7 +383,7 @@ namespace JALNOTIA
                     assemblyFolder,
                     fileName);
 
-                var iconPath = null as string;
+                string iconPath = null;
                 foreach (var candidate in new[]
                 {
                     resourcesNativePath,
